@@ -1,0 +1,1 @@
+namespace Meow.Core { public enum Unreachable{OffScreen,ChatWindowClosed,OtherTab} }

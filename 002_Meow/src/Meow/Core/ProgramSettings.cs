@@ -1,0 +1,1 @@
+namespace Meow.Core { public enum UpdateFailure{NotConfigured,Unreachable,BadSignature,Checksum} }
