@@ -178,11 +178,11 @@ public sealed class ChatRelay
     {
         get
         {
-            if (!settings.Live || !license.IsValidNow())
+            if (!settings.Live || !license.IsValidNow)
             {
                 return false;
             }
-            return license.Snapshot().EvaluateAt(DateTimeOffset.UtcNow);
+            return license.Snapshot.IsValidAt(DateTimeOffset.UtcNow);
         }
     }
 
@@ -198,9 +198,9 @@ public sealed class ChatRelay
         // counter differs from the value stored on the next line.
         profileChecked = Suspended;
         windowChangesAtCheck = weChat.WindowChanges;
-        emit(new BotEvent.Started(settings.Live, license.IsValidNow()));
+        emit(new BotEvent.Started(settings.Live, license.IsValidNow));
         LogManager.Write(LocalizedString486(),
-            $"{LocalizedString560()}{settings.Live}{LocalizedString561()}{license.IsValidNow()}{LocalizedString562()}{(int)settings.IdleSeconds}{LocalizedString563()}{(int)settings.PollSeconds}{LocalizedString564()}{LocalizedString565()}{settings.FollowedGroups.Count}{LocalizedString566()}{settings.ReplyToGroupMentions}{LocalizedString567()}{settings.AnswerInFileTransfer}{LocalizedString264()}{LocalizedString568()}{settings.OwnerWeChatIds.Count}{LocalizedString569()}{settings.MaxRepliesPerChatPerHour}{LocalizedString7()}{settings.MaxRepliesPerHour}",
+            $"{LocalizedString560()}{settings.Live}{LocalizedString561()}{license.IsValidNow}{LocalizedString562()}{(int)settings.IdleSeconds}{LocalizedString563()}{(int)settings.PollSeconds}{LocalizedString564()}{LocalizedString565()}{settings.FollowedGroups.Count}{LocalizedString566()}{settings.ReplyToGroupMentions}{LocalizedString567()}{settings.AnswerInFileTransfer}{LocalizedString264()}{LocalizedString568()}{settings.OwnerWeChatIds.Count}{LocalizedString569()}{settings.MaxRepliesPerChatPerHour}{LocalizedString7()}{settings.MaxRepliesPerHour}",
             null);
         // The chat layer asks this callback before bringing its window forward; it is allowed only
         // when CanComeForward is true.

@@ -25,7 +25,7 @@ public sealed class LicenseSession
 	private DateTimeOffset? lastSeen;
 
 	public LicenseSession(DateTimeOffset? notBefore)
-		: this(notBefore, LicenseManager.GetTrustedKeys())
+		: this(notBefore, LicenseManager.GetTrustedKeys)
 	{
 	}
 

@@ -147,6 +147,31 @@ public sealed partial class KnownChats
         Update(chat, e => { e.WeChatId = id; e.IdAt = Stamp(); });
     }
 
+    /// Applies one change to the chat's entry under the lock and writes the cache back.
+    private void Update(string chat, Action<Entry> change)
+    {
+        lock (gate)
+        {
+            if (!entries.TryGetValue(chat, out var e))
+            {
+                entries[chat] = e = new Entry();
+            }
+            change(e);
+            if (path is null)
+            {
+                return;
+            }
+            try
+            {
+                Settings.AtomicWrite(path, JsonSerializer.Serialize(entries, Json));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // The value stays known for this process.
+            }
+        }
+    }
+
     /// <summary>
     /// True when nothing is remembered or isOwner accepts the remembered ID.
     /// </summary>

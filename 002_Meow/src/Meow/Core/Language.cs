@@ -25,11 +25,11 @@ public static class Language
         {
             // Only the text en, ignoring surrounding whitespace, selects English. Anything else,
             // including an empty file or a failed read, gives Chinese.
-            return File.ReadAllText(path).Trim() == "en" ? AppLanguage.En : AppLanguage.Zh;
+            return File.ReadAllText(path).Trim() == "en" ? AppLanguage.English : AppLanguage.Chinese;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            return AppLanguage.Zh;
+            return AppLanguage.Chinese;
         }
     }
 
@@ -42,7 +42,7 @@ public static class Language
             // Creates the directory first, so a save succeeds even when its folder does not exist
             // yet.
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, language == AppLanguage.En ? "en" : "zh");
+            File.WriteAllText(path, language == AppLanguage.English ? "en" : "zh");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -51,16 +51,16 @@ public static class Language
     }
 
     public static string Translate(string english, string chinese) =>
-        Current == AppLanguage.En ? english : chinese;
+        Current == AppLanguage.English ? english : chinese;
 
     public static string Label(AppLanguage language) =>
-        language == AppLanguage.En ? "English" : "中文";
+        language == AppLanguage.English ? "English" : "中文";
 
     public static CultureInfo Culture
     {
         get
         {
-            if (Current == AppLanguage.Zh)
+            if (Current == AppLanguage.Chinese)
             {
                 return CultureInfo.GetCultureInfo("zh-CN");
             }

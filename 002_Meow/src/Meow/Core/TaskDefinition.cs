@@ -1,2 +1,2 @@
 using System.Text.Json.Serialization;
-namespace Meow.Core { public enum AppLanguage{Zh,En} public enum ChatKind{Single,Group,Unknown} public enum Direction{Incoming,Outgoing,Unknown} }
+namespace Meow.Core { public enum AppLanguage{Chinese,English} public enum ChatKind{Single,Group,Unknown} public enum Direction{Incoming,Outgoing,Unknown} }

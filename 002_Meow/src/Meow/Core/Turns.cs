@@ -469,7 +469,7 @@ public static class Turns
             var prefixed = b with { };
             // Every bubble gets a direction here; with no usable signature all of them become
             // incoming.
-            prefixed.Dir = sigs.Count > 0 && Signed(b.Text, sigs) ? Direction.Outgoing : Direction.Incoming;
+            prefixed = prefixed with { Dir = sigs.Count > 0 && Signed(b.Text, sigs) ? Direction.Outgoing : Direction.Incoming };
             return prefixed;
         }).ToList();
     }

@@ -17,10 +17,10 @@ public class WeChatException : Exception
     public WeChatException(string message) : base(message) { }
 
     /// <summary>
-    /// Computed on every read through Language.Tr, so the equality test in IsDraftInInput matches
-    /// only while Language.Tr returns the same text it gave when the exception was built.
+    /// Computed on every read through Language.Translate, so the equality test in IsDraftInInput matches
+    /// only while Language.Translate returns the same text it gave when the exception was built.
     /// </summary>
-    public static string DraftInInputMessage => Language.Tr(
+    public static string DraftInInputMessage => Language.Translate(
         "Clear the draft in their input row first, so sending photos doesn't overwrite it.",
         "先把弹出框里未发送的草稿清掉，发图才不会覆盖它。");
     public static WeChatException DraftInInput() => new WeChatDraftException();
@@ -36,6 +36,8 @@ public class WeChatException : Exception
 
 public sealed class WeChatNameException : WeChatException
 {
+    public WeChatNameException(string message, int found) : base(message) { Found = found; }
+
     public int Found { get; }
 }
 
@@ -50,7 +52,7 @@ public sealed class WeChatDraftException : WeChatException
 
 public sealed class WeChatNeedsForegroundException : WeChatException
 {
-    public WeChatNeedsForegroundException() : base(Language.Tr(
+    public WeChatNeedsForegroundException() : base(Language.Translate(
         "WeChat wasn't in front. Meow asked it to come forward and found it wouldn't, for what this step needed. Nothing here was lost before anyone asked, and there's nothing in front of the runner that puts that here.",
         "WeChat 不在前置状态。Meow 问它要前置，它没有给这一步要的东西。这儿不是在要求任何人，也没有东西摆在跑步器面前。")) { }
 }
