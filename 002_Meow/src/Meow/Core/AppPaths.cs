@@ -17,6 +17,8 @@ public static class AppPaths
     public static string ConfigFile => Path.Combine(HomeDir, "config.json");
     public static string SettingsFile => Path.Combine(SupportDir, "settings.json");
     public static string LanguageFile => Path.Combine(SupportDir, "language");
+    /// The reply daemon writes its address (`http`) and token here; the app reads them to find it.
+    public static string DaemonAddressFile => Path.Combine(SupportDir, "daemon.json");
 }
 
 /// A read-only list over a fixed set of items.
