@@ -466,10 +466,9 @@ public static class Turns
         {
             // A with-expression copies the bubble, so setting Dir on the copy leaves the caller's
             // bubbles unchanged.
-            var prefixed = b with { };
             // Every bubble gets a direction here; with no usable signature all of them become
             // incoming.
-            prefixed = prefixed with { Dir = sigs.Count > 0 && Signed(b.Text, sigs) ? Direction.Outgoing : Direction.Incoming };
+            var prefixed = b with { Dir = sigs.Count > 0 && Signed(b.Text, sigs) ? Direction.Outgoing : Direction.Incoming };
             return prefixed;
         }).ToList();
     }
