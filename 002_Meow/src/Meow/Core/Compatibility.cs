@@ -15,7 +15,7 @@ namespace Meow.Core;
 public sealed class Compatibility
 {
     /// <summary>The app versions this cat has been driven against, as short versions.</summary>
-    public static readonly IReadOnlySet<string> VerifiedVersions = new HashSet<string> { "1.0.1.0" };
+    public static readonly IReadOnlySet<string> VerifiedVersions = new HashSet<string> { "1.0.1" };
 
     private static string ItemChanged => StringTable.LocalizedString25();
 
