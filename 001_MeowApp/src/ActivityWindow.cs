@@ -90,13 +90,13 @@ public partial class ActivityWindow : Window
     /// </summary>
     static string Label(Filter filter) => filter switch
     {
-        Filter.All => Meow.Core.Language.Tr("All", "すべて"),
-        Filter.Replies => Meow.Core.Language.Tr("Replies", "返答"),
-        Filter.Quiet => Meow.Core.Language.Tr("Quiet", "静かな通知"),
-        Filter.Mail => Meow.Core.Language.Tr("Mail", "メール"),
-        Filter.Commands => Meow.Core.Language.Tr("Commands", "コマンド"),
-        Filter.Cost => Meow.Core.Language.Tr("Cost", "費用"),
-        _ => Meow.Core.Language.Tr("Problems", "問題"),
+        Filter.All => Meow.Core.Language.Translate("All", "すべて"),
+        Filter.Replies => Meow.Core.Language.Translate("Replies", "返答"),
+        Filter.Quiet => Meow.Core.Language.Translate("Quiet", "静かな通知"),
+        Filter.Mail => Meow.Core.Language.Translate("Mail", "メール"),
+        Filter.Commands => Meow.Core.Language.Translate("Commands", "コマンド"),
+        Filter.Cost => Meow.Core.Language.Translate("Cost", "費用"),
+        _ => Meow.Core.Language.Translate("Problems", "問題"),
     };
 
     /// <summary>
@@ -146,10 +146,10 @@ public partial class ActivityWindow : Window
             Filters.Children.Add(button);
         }
 
-        Title = Meow.Core.Language.Tr("Recent activity", "最近の動作");
-        ShowLog.Content = Meow.Core.Language.Tr("Open log file", "ログファイルを開く");
-        ClearSearch.ToolTip = Meow.Core.Language.Tr("Clear search", "検索をクリア");
-        Ui.Placeholder(Search, Meow.Core.Language.Tr("Search recent activity", "最近の動作を検索"));
+        Title = Meow.Core.Language.Translate("Recent activity", "最近の動作");
+        ShowLog.Content = Meow.Core.Language.Translate("Open log file", "ログファイルを開く");
+        ClearSearch.ToolTip = Meow.Core.Language.Translate("Clear search", "検索をクリア");
+        Ui.Placeholder(Search, Meow.Core.Language.Translate("Search recent activity", "最近の動作を検索"));
 
         Search.TextChanged += (_, _) =>
         {
@@ -213,7 +213,7 @@ public partial class ActivityWindow : Window
         if (showingCost)
         {
             List.Visibility = Empty.Visibility = Visibility.Collapsed;
-            Count.Text = Meow.Core.Language.Tr("Provider spend estimates", "プロバイダーの使用量見積もり");
+            Count.Text = Meow.Core.Language.Translate("Provider spend estimates", "プロバイダーの使用量見積もり");
             RenderCost();
             return;
         }
@@ -256,10 +256,10 @@ public partial class ActivityWindow : Window
         // The empty state tells an empty log apart from a log where nothing matched the filter or
         // search.
         EmptyIcon.Text = entries.Count == 0 ? "○" : "⌕";
-        EmptyTitle.Text = entries.Count == 0 ? Meow.Core.Language.Tr("No activity recorded", "動作はまだ記録されていません") : Meow.Core.Language.Tr("No matches", "一致する項目がありません");
-        EmptyText.Text = entries.Count == 0 ? Meow.Core.Language.Tr("Events will appear here after the agent runs.", "エージェントが動くと、ここに記録された操作が表示されます。") : Meow.Core.Language.Tr("Clear the search or switch the filter.", "検索条件を消すか、フィルターを変更してください。");
+        EmptyTitle.Text = entries.Count == 0 ? Meow.Core.Language.Translate("No activity recorded", "動作はまだ記録されていません") : Meow.Core.Language.Translate("No matches", "一致する項目がありません");
+        EmptyText.Text = entries.Count == 0 ? Meow.Core.Language.Translate("Events will appear here after the agent runs.", "エージェントが動くと、ここに記録された操作が表示されます。") : Meow.Core.Language.Translate("Clear the search or switch the filter.", "検索条件を消すか、フィルターを変更してください。");
         // Counts entries only; day headings are not included.
-        Count.Text = Meow.Core.Language.Tr($"{shown.Count} shown", $"{shown.Count} 件表示");
+        Count.Text = Meow.Core.Language.Translate($"{shown.Count} shown", $"{shown.Count} 件表示");
     }
 
     async Task LoadCost()
@@ -300,7 +300,7 @@ public partial class ActivityWindow : Window
         if (cost is not { Requests: > 0 })
         {
             CostRows.Children.Add(Ui.Text(
-                !costRead ? Meow.Core.Language.Tr("Reading usage", "使用量を取得しています") : cost is null ? Meow.Core.Language.Tr("Usage is unavailable", "使用量を取得できません") : Meow.Core.Language.Tr("No successful requests yet", "成功したリクエストはまだありません"),
+                !costRead ? Meow.Core.Language.Translate("Reading usage", "使用量を取得しています") : cost is null ? Meow.Core.Language.Translate("Usage is unavailable", "使用量を取得できません") : Meow.Core.Language.Translate("No successful requests yet", "成功したリクエストはまだありません"),
                 14, brush: Ui.Res("Faint")));
             return;
         }
@@ -321,7 +321,7 @@ public partial class ActivityWindow : Window
             text.Children.Add(Ui.Text(detail, 12, brush: Ui.Res("Faint")));
 
             // A row with no estimate shows "No price" in the faint brush instead of an amount.
-            var value = Ui.Text(estimate is null ? Meow.Core.Language.Tr("No price", "価格なし") : Meow.Core.Language.Tr("About " + estimate, "約 " + estimate),
+            var value = Ui.Text(estimate is null ? Meow.Core.Language.Translate("No price", "価格なし") : Meow.Core.Language.Translate("About " + estimate, "約 " + estimate),
                 14, brush: estimate is null ? Ui.Res("Faint") : null);
             value.VerticalAlignment = VerticalAlignment.Center;
 
@@ -329,7 +329,7 @@ public partial class ActivityWindow : Window
             CostRows.Children.Add(Ui.Divider(8));
         }
 
-        Head(Meow.Core.Language.Tr("Today", "今日"));
+        Head(Meow.Core.Language.Translate("Today", "今日"));
         // A missing provider list counts as empty here.
         foreach (var provider in cost.Providers ?? [])
             Row(provider.ProviderName, Requests(provider.Requests), provider.Estimate);
@@ -338,17 +338,17 @@ public partial class ActivityWindow : Window
         // the rows above instead would show the same amount twice in the
         // common single-provider case.
         if (cost.Providers is null && cost.CostUsd is { } amount)
-            Row(Meow.Core.Language.Tr("Estimated total", "見積もり合計"), Requests(cost.Requests),
+            Row(Meow.Core.Language.Translate("Estimated total", "見積もり合計"), Requests(cost.Requests),
                 new UsageCost { Provider = "", Requests = cost.Requests, CostUsd = amount }.Estimate);
 
         if (cost.Models is { Count: > 0 })
         {
-            Head(Meow.Core.Language.Tr("By model", "モデル別"));
+            Head(Meow.Core.Language.Translate("By model", "モデル別"));
             foreach (var model in cost.Models)
                 Row(model.Model ?? model.ProviderName, Requests(model.Requests), model.Estimate);
         }
 
-        Head(Meow.Core.Language.Tr("Recent usage", "最近の使用量"));
+        Head(Meow.Core.Language.Translate("Recent usage", "最近の使用量"));
         // Groups by the provider's own date, which is what the report is in,
         // not re-dated against this machine's clock.
         foreach (var group in (cost.Days ?? [])
@@ -373,8 +373,8 @@ public partial class ActivityWindow : Window
     /// weekday-day-month pattern, and other languages use the current language's culture.
     /// </summary>
     static string DayTitle(DateTime day) =>
-        day == DateTime.Today ? Meow.Core.Language.Tr("Today", "今日")
-        : day == DateTime.Today.AddDays(-1) ? Meow.Core.Language.Tr("Yesterday", "昨日")
+        day == DateTime.Today ? Meow.Core.Language.Translate("Today", "今日")
+        : day == DateTime.Today.AddDays(-1) ? Meow.Core.Language.Translate("Yesterday", "昨日")
         : Meow.Core.Language.Current == Meow.Core.Language.Code.English
         ? day.ToString("ddd d MMM", Ui.English)
         : day.ToString("M月d日（ddd）", Meow.Core.Language.Culture);
@@ -382,7 +382,7 @@ public partial class ActivityWindow : Window
     /// <summary>
     /// Shared by every cost row to phrase a request count in the current language.
     /// </summary>
-    internal static string Requests(long n) => Meow.Core.Language.Tr(
+    internal static string Requests(long n) => Meow.Core.Language.Translate(
         $"{n} requests",
         $"{n} 件のリクエスト");
 }

@@ -198,11 +198,11 @@ public partial class App : System.Windows.Application {
     /// </summary>
     internal static (string title, string message) ActivationQuestion(string key, string? current) {
         var shown = Unbroken(Format.KeyForDisplay(key));
-        var message = Language.Tr(rr.aec.Ct() + shown + rr.aec.CU(), rr.aec.Cu() + shown + rr.aec.CV());
+        var message = Language.Translate(rr.aec.Ct() + shown + rr.aec.CU(), rr.aec.Cu() + shown + rr.aec.CV());
         // Saying what it is already set to lets someone notice the difference.
         if (current is not null && current != key)
-            message += Language.Tr(rr.aec.Cv() + Unbroken(Format.KeyForDisplay(current)) + rr.aec.CW(), rr.aec.Cw() + Unbroken(Format.KeyForDisplay(current)) + rr.aec.CX());
-        return (Language.Tr(rr.aec.Cx(), rr.aec.CY()), message);
+            message += Language.Translate(rr.aec.Cv() + Unbroken(Format.KeyForDisplay(current)) + rr.aec.CW(), rr.aec.Cw() + Unbroken(Format.KeyForDisplay(current)) + rr.aec.CX());
+        return (Language.Translate(rr.aec.Cx(), rr.aec.CY()), message);
     }
 
     /// <summary>
@@ -211,8 +211,8 @@ public partial class App : System.Windows.Application {
     /// </summary>
     internal static (string title, string message) ActivationResult(string? problem, string summary) {
         return problem is null
-            ? (Language.Tr(rr.aec.Cz(), rr.aec.cA()), Language.Tr(summary + rr.aec.ca(), summary + rr.aec.cB()))
-            : (Language.Tr(rr.aec.Cy(), rr.aec.CZ()), problem);
+            ? (Language.Translate(rr.aec.Cz(), rr.aec.cA()), Language.Translate(summary + rr.aec.ca(), summary + rr.aec.cB()))
+            : (Language.Translate(rr.aec.Cy(), rr.aec.CZ()), problem);
     }
 
     /// <summary>
@@ -224,13 +224,13 @@ public partial class App : System.Windows.Application {
             if (Meow.Core.DeepLink.ActivationKey(link) is { } key) {
                 var license = App.Model.License;
                 var (title, message) = App.ActivationQuestion(key, license.CurrentKey);
-                if (Alert.Ask(title, message, new[] { Language.Tr(rr.aec.fY(), rr.aec.fy()), Language.Tr(rr.aec.Gm(), rr.aec.GN()) }) == 0) {
+                if (Alert.Ask(title, message, new[] { Language.Translate(rr.aec.fY(), rr.aec.fy()), Language.Translate(rr.aec.Gm(), rr.aec.GN()) }) == 0) {
                     var (atitle, amessage) = App.ActivationResult(await license.Activate(key), license.Summary());
-                    Alert.Ask(atitle, amessage, new[] { Language.Tr(rr.aec.OW(), rr.aec.Ow()) });
+                    Alert.Ask(atitle, amessage, new[] { Language.Translate(rr.aec.OW(), rr.aec.Ow()) });
                 }
             }
         } catch (Exception e) {
-            App.Model.Log(Language.Tr(rr.aec.OX() + e.Message, rr.aec.Ox() + e.Message), error: true);
+            App.Model.Log(Language.Translate(rr.aec.OX() + e.Message, rr.aec.Ox() + e.Message), error: true);
         }
     }
 

@@ -319,7 +319,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
 
         var title = new System.Windows.Controls.TextBlock
         {
-            Text = Language.Tr(Strs.Checking, Strs.PreparingScan),
+            Text = Language.Translate(Strs.Checking, Strs.PreparingScan),
             FontSize = 26,
             FontWeight = FontWeights.SemiBold,
             Foreground = System.Windows.Media.Brushes.White,
@@ -338,7 +338,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
 
         var note = new System.Windows.Controls.TextBlock
         {
-            Text = Language.Tr(Strs.ScanNote, Strs.ScanNoteZh),
+            Text = Language.Translate(Strs.ScanNote, Strs.ScanNoteZh),
             FontSize = 14,
             Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)),
             TextWrapping = TextWrapping.Wrap,
@@ -372,9 +372,9 @@ public sealed class BusyView : System.Windows.Controls.Grid
             Margin = new Thickness(0, 8, 0, 0),
             Children =
             {
-                new System.Windows.Controls.TextBlock { Text = Language.Tr(Strs.PressToCancel, Strs.PressToCancelZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center },
+                new System.Windows.Controls.TextBlock { Text = Language.Translate(Strs.PressToCancel, Strs.PressToCancelZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center },
                 escTo,
-                new System.Windows.Controls.TextBlock { Text = Language.Tr(Strs.Restart, Strs.RestartZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center }
+                new System.Windows.Controls.TextBlock { Text = Language.Translate(Strs.Restart, Strs.RestartZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center }
             }
         };
 
@@ -410,7 +410,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
         set
         {
             count = value;
-            countText.Text = value is > 0 ? Language.Tr($"{value} files so far", $"已处理 {value} 个文件") : Language.Tr(Strs.Preparing, Strs.PreparingZh);
+            countText.Text = value is > 0 ? Language.Translate($"{value} files so far", $"已处理 {value} 个文件") : Language.Translate(Strs.Preparing, Strs.PreparingZh);
         }
     }
 
@@ -513,7 +513,7 @@ public static class Contact
     private static string Hint(string? zip) =>
         zip == null
             ? ""
-            : "\n\n" + Language.Tr(
+            : "\n\n" + Language.Translate(
                 "I saved a diagnostics file to my computer: " + System.IO.Path.GetFileName(zip) + ". Please attach it if you can. If my antivirus stopped that file, rename it to something.txt first and attach that.",
                 "我已在电脑上保存了一个诊断文件：" + System.IO.Path.GetFileName(zip) + "。如果可以，请把它作为附件发送。如果杀毒软件拦下了这个文件，请先把它改名为 something.txt 再附上。");
 

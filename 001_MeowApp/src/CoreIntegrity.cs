@@ -27,11 +27,11 @@ public static class CoreIntegrity
         {
             // ToHexString writes upper-case hex, which is why the comparison below ignores case.
             string actual = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Meow.Core.dll"))));
-            return string.Equals(actual, hash, StringComparison.OrdinalIgnoreCase) ? (true, (string?)null) : (false, Meow.Core.Language.Tr("A required part of this download has been changed. Download Meow again from its website.", "本下载中的某个必要组件已被改动。请到 Meow 的官方网站重新下载。"));
+            return string.Equals(actual, hash, StringComparison.OrdinalIgnoreCase) ? (true, (string?)null) : (false, Meow.Core.Language.Translate("A required part of this download has been changed. Download Meow again from its website.", "本下载中的某个必要组件已被改动。请到 Meow 的官方网站重新下载。"));
         }
         catch
         {
-            return (false, Meow.Core.Language.Tr("Could not check a required part of this download. Download Meow again from its website.", "无法验证本下载中的某个必要组件。请到 Meow 的官方网站重新下载。"));
+            return (false, Meow.Core.Language.Translate("Could not check a required part of this download. Download Meow again from its website.", "无法验证本下载中的某个必要组件。请到 Meow 的官方网站重新下载。"));
         }
     }
 }

@@ -31,7 +31,7 @@ public static class DiagnosticsBundle
         {
             BundleBuilder.Copy(bundle, CrashReports(), Summary());
             var zip = Path.Combine(destination ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                Language.Tr(Strings.ZipNameEnglish, Strings.ZipNameChinese) + Strings.NameSeparator + stamp + Strings.ZipExtension);
+                Language.Translate(Strings.ZipNameEnglish, Strings.ZipNameChinese) + Strings.NameSeparator + stamp + Strings.ZipExtension);
             // CreateFromDirectory fails when the target exists, so an earlier zip with the same
             // name is removed first; deleting a missing file does nothing.
             File.Delete(zip);

@@ -245,7 +245,7 @@ public sealed class MenuWindow : Window
     private UIElement Header()
     {
         toggle.Style = Ui.StyleOf("Check");
-        AutomationProperties.SetName(toggle, Meow.Core.Language.Tr(Meow.rr.aec.cI(), Meow.rr.aec.ci()));
+        AutomationProperties.SetName(toggle, Meow.Core.Language.Translate(Meow.rr.aec.cI(), Meow.rr.aec.ci()));
         // By the time Click fires, WPF has already flipped IsChecked, so checked means a request
         // to start. Render then sets IsChecked back from model.IsRunning, so the box follows the
         // service rather than the click.
@@ -271,13 +271,13 @@ public sealed class MenuWindow : Window
         // last tick time is added when LastTick has a value.
         return model.Status switch
         {
-            BotModel.BotStatus.Stopped => Meow.Core.Language.Tr(Meow.rr.aec.FZ(), Meow.rr.aec.Fz()),
-            BotModel.BotStatus.Starting => Meow.Core.Language.Tr(Meow.rr.aec.cJ(), Meow.rr.aec.cj()),
-            BotModel.BotStatus.WaitingForIdle => Meow.Core.Language.Tr(Meow.rr.aec.fA(), Meow.rr.aec.fa()),
-            BotModel.BotStatus.WaitingForWindow => model.WaitingText ?? Meow.Core.Language.Tr(Meow.rr.aec.fB(), Meow.rr.aec.ab()),
-            BotModel.BotStatus.Failing => model.LastError ?? Meow.Core.Language.Tr(Meow.rr.aec.fb(), Meow.rr.aec.fC()),
-            _ => (Sending(model) ? Meow.Core.Language.Tr(Meow.rr.aec.fe(), Meow.rr.aec.fF()) : model.Settings.Live ? Meow.Core.Language.Tr(Meow.rr.aec.fd(), Meow.rr.aec.fE()) : Meow.Core.Language.Tr(Meow.rr.aec.fc(), Meow.rr.aec.fD()))
-                + (model.LastTick is { } at ? Meow.Core.Language.Tr(Meow.rr.aec.ff(), Meow.rr.aec.fG()) + Ui.ShortTime(at) : Meow.rr.aec.B()),
+            BotModel.BotStatus.Stopped => Meow.Core.Language.Translate(Meow.rr.aec.FZ(), Meow.rr.aec.Fz()),
+            BotModel.BotStatus.Starting => Meow.Core.Language.Translate(Meow.rr.aec.cJ(), Meow.rr.aec.cj()),
+            BotModel.BotStatus.WaitingForIdle => Meow.Core.Language.Translate(Meow.rr.aec.fA(), Meow.rr.aec.fa()),
+            BotModel.BotStatus.WaitingForWindow => model.WaitingText ?? Meow.Core.Language.Translate(Meow.rr.aec.fB(), Meow.rr.aec.ab()),
+            BotModel.BotStatus.Failing => model.LastError ?? Meow.Core.Language.Translate(Meow.rr.aec.fb(), Meow.rr.aec.fC()),
+            _ => (Sending(model) ? Meow.Core.Language.Translate(Meow.rr.aec.fe(), Meow.rr.aec.fF()) : model.Settings.Live ? Meow.Core.Language.Translate(Meow.rr.aec.fd(), Meow.rr.aec.fE()) : Meow.Core.Language.Translate(Meow.rr.aec.fc(), Meow.rr.aec.fD()))
+                + (model.LastTick is { } at ? Meow.Core.Language.Translate(Meow.rr.aec.ff(), Meow.rr.aec.fG()) + Ui.ShortTime(at) : Meow.rr.aec.B()),
         };
     }
 
@@ -302,34 +302,34 @@ public sealed class MenuWindow : Window
         {
             // This row is not required, so it never disables the start switch. Its button hides
             // the card and opens setup.
-            items.Add(new Problem(Meow.Core.Language.Tr(Meow.rr.aec.fg(), Meow.rr.aec.fH()), Meow.Core.Language.Tr(Meow.rr.aec.fh(), Meow.rr.aec.fI()), Meow.Core.Language.Tr(Meow.rr.aec.fi(), Meow.rr.aec.fJ()), Required: false,
+            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.fg(), Meow.rr.aec.fH()), Meow.Core.Language.Translate(Meow.rr.aec.fh(), Meow.rr.aec.fI()), Meow.Core.Language.Translate(Meow.rr.aec.fi(), Meow.rr.aec.fJ()), Required: false,
                 () => { HideMenu(); SetupWindow.Show(model); }));
         }
         // A reported WeChat problem is required, so it blocks starting until it is cleared. The
         // model's own text is used as the explanation.
-        if (model.WeChatProblem is { } problem) { items.Add(new Problem(Meow.Core.Language.Tr(Meow.rr.aec.Dn(), Meow.rr.aec.fj()), problem, Meow.Core.Language.Tr(Meow.rr.aec.fi(), Meow.rr.aec.fK()), Required: true, () => { HideMenu(); SetupWindow.Show(model); })); }
+        if (model.WeChatProblem is { } problem) { items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.Dn(), Meow.rr.aec.fj()), problem, Meow.Core.Language.Translate(Meow.rr.aec.fi(), Meow.rr.aec.fK()), Required: true, () => { HideMenu(); SetupWindow.Show(model); })); }
         if (!model.HasWeChatFiles)
         {
             // This row's button only asks the model to recheck. The returned task is discarded,
             // and the next Changed redraws the card.
-            items.Add(new Problem(Meow.Core.Language.Tr(Meow.rr.aec.fk(), Meow.rr.aec.fL()), Meow.Core.Language.Tr(Meow.rr.aec.fl(), Meow.rr.aec.fM()), Meow.Core.Language.Tr(Meow.rr.aec.fm(), Meow.rr.aec.fN()), Required: false,
+            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.fk(), Meow.rr.aec.fL()), Meow.Core.Language.Translate(Meow.rr.aec.fl(), Meow.rr.aec.fM()), Meow.Core.Language.Translate(Meow.rr.aec.fm(), Meow.rr.aec.fN()), Required: false,
                 () => _ = model.RefreshChecks()));
         }
         // Any service state other than Running is required, with the model's ServiceText as the
         // reason, and its fix opens Settings.
         if (model.ServiceState != Meow.Core.ReplyService.State.Running)
         {
-            items.Add(new Problem(Meow.Core.Language.Tr(Meow.rr.aec.j(), Meow.rr.aec.J()), model.ServiceText,
-                Meow.Core.Language.Tr(Meow.rr.aec.fn(), Meow.rr.aec.fJ()), Required: true, ShowSettings));
+            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.j(), Meow.rr.aec.J()), model.ServiceText,
+                Meow.Core.Language.Translate(Meow.rr.aec.fn(), Meow.rr.aec.fJ()), Required: true, ShowSettings));
         }
         // The fix label shows whether a compatibility check is already running.
-        string fixText = model.CompatibilityChecking ? Meow.Core.Language.Tr(Meow.rr.aec.fP(), Meow.rr.aec.fp()) : Meow.Core.Language.Tr(Meow.rr.aec.fO(), Meow.rr.aec.fo());
+        string fixText = model.CompatibilityChecking ? Meow.Core.Language.Translate(Meow.rr.aec.fP(), Meow.rr.aec.fp()) : Meow.Core.Language.Translate(Meow.rr.aec.fO(), Meow.rr.aec.fo());
         // Only a check that exists and failed adds a row. A null Compatibility adds nothing here.
         if (model.Compatibility is { Passed: false } check)
         {
             // The true passed by position is Required, so an unsupported WeChat version also
             // blocks the switch. The button reruns the compatibility check.
-            items.Add(new Problem(Meow.Core.Language.Tr(Meow.rr.aec.fQ(), Meow.rr.aec.fq()), Meow.Core.Language.Tr("WeChat " + check.Version + " is not supported", "WeChat " + check.Version + Meow.rr.aec.Dp()) + check.ProblemSummary, fixText, true,
+            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.fQ(), Meow.rr.aec.fq()), Meow.Core.Language.Translate("WeChat " + check.Version + " is not supported", "WeChat " + check.Version + Meow.rr.aec.Dp()) + check.ProblemSummary, fixText, true,
                 () => model.CheckCompatibility(false)));
         }
 
@@ -344,11 +344,11 @@ public sealed class MenuWindow : Window
             // replies\nFixes" becomes "Faster replies".
             string why = updates.Busy ? updates.StatusText
                 : compatVersion.Length > 0 && updates.Supports(compatVersion) && model.Compatibility?.Verified != true
-                    ? Meow.Core.Language.Tr("To work with WeChat " + compatVersion, Meow.rr.aec.fS() + compatVersion)
+                    ? Meow.Core.Language.Translate("To work with WeChat " + compatVersion, Meow.rr.aec.fS() + compatVersion)
                     : update.Details.Split('\n')[0];
             // The button hides the card before the updater asks for confirmation.
-            items.Add(new Problem(Meow.Core.Language.Tr("Version " + update.Version + " is available", Meow.rr.aec.ft() + update.Version), why,
-                updates.Busy ? Meow.Core.Language.Tr("Installing", Meow.rr.aec.fv()) : Meow.Core.Language.Tr("Review and install", Meow.rr.aec.fu()), Required: false,
+            items.Add(new Problem(Meow.Core.Language.Translate("Version " + update.Version + " is available", Meow.rr.aec.ft() + update.Version), why,
+                updates.Busy ? Meow.Core.Language.Translate("Installing", Meow.rr.aec.fv()) : Meow.Core.Language.Translate("Review and install", Meow.rr.aec.fu()), Required: false,
                 () => { HideMenu(); updates.ConfirmAndInstall(); }));
         }
 
@@ -356,7 +356,7 @@ public sealed class MenuWindow : Window
         // license is still pending, and the button opens the license settings.
         if (model.Settings.Live && !model.License.Allows)
         {
-            items.Add(new Problem(Meow.Core.Language.Tr(Meow.rr.aec.fW(), Meow.rr.aec.fw()), model.License.Reason, model.License.Pending is null ? Meow.Core.Language.Tr(Meow.rr.aec.fY(), Meow.rr.aec.fy()) : Meow.Core.Language.Tr(Meow.rr.aec.fX(), Meow.rr.aec.fx()),
+            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.fW(), Meow.rr.aec.fw()), model.License.Reason, model.License.Pending is null ? Meow.Core.Language.Translate(Meow.rr.aec.fY(), Meow.rr.aec.fy()) : Meow.Core.Language.Translate(Meow.rr.aec.fX(), Meow.rr.aec.fx()),
                 Required: false, ShowLicense));
         }
         return items;
@@ -382,8 +382,8 @@ public sealed class MenuWindow : Window
         // The heading has three forms: blocked while running, blocked while stopped, and nothing
         // blocking.
         rows.Children.Add(Ui.Text(blocked
-            ? (model.IsRunning ? Meow.Core.Language.Tr(Meow.rr.aec.GB(), Meow.rr.aec.Gb()) : Meow.Core.Language.Tr(Meow.rr.aec.GA(), Meow.rr.aec.Ga()))
-            : Meow.Core.Language.Tr(Meow.rr.aec.fZ(), Meow.rr.aec.fz()), Shadow, weight: FontWeights.SemiBold, foreground: Ui.Res("TextSecondary"), wrap: false));
+            ? (model.IsRunning ? Meow.Core.Language.Translate(Meow.rr.aec.GB(), Meow.rr.aec.Gb()) : Meow.Core.Language.Translate(Meow.rr.aec.GA(), Meow.rr.aec.Ga()))
+            : Meow.Core.Language.Translate(Meow.rr.aec.fZ(), Meow.rr.aec.fz()), Shadow, weight: FontWeights.SemiBold, foreground: Ui.Res("TextSecondary"), wrap: false));
 
         foreach (var item in problems)
         {
@@ -415,8 +415,8 @@ public sealed class MenuWindow : Window
         if (year is null) { return; }
 
         var icon = new Image { Width = 22, Height = 22, Source = Brand.LogoAt(22) };
-        var text = Ui.Text(Meow.Core.Language.Tr($"Your {year} recap is ready", $"{Meow.rr.aec.GG()}{year}{Meow.rr.aec.Gg()}"), 14, FontWeights.Medium, wrap: true);
-        var view = Ui.Btn(Meow.Core.Language.Tr("Take a look", Meow.rr.aec.Gh()), OpenSeasonRecap, Meow.rr.aec.Gd(), true);
+        var text = Ui.Text(Meow.Core.Language.Translate($"Your {year} recap is ready", $"{Meow.rr.aec.GG()}{year}{Meow.rr.aec.Gg()}"), 14, FontWeights.Medium, wrap: true);
+        var view = Ui.Btn(Meow.Core.Language.Translate("Take a look", Meow.rr.aec.Gh()), OpenSeasonRecap, Meow.rr.aec.Gd(), true);
 
         var row = Ui.Leading(Ui.Beside(icon, text), view);
         // Built like the attention card, so the two read as a set.
@@ -434,9 +434,9 @@ public sealed class MenuWindow : Window
         // the recap opens directly.
         if (model.License.Allows && Meow.Core.ReportSeason.IsStale(model.ContactsScannedAt?.ToLocalTime(), DateTime.Now))
         {
-            int choice = Alert.Ask(Meow.Core.Language.Tr("Want the last 12 months too?", Meow.rr.aec.GJ()),
-                Meow.Core.Language.Tr(Meow.rr.aec.Gj(), Meow.rr.aec.GK()),
-                Meow.Core.Language.Tr("Scan and recount", Meow.rr.aec.GL()), Meow.Core.Language.Tr("Open it", Meow.rr.aec.GM()), Meow.Core.Language.Tr("Cancel", Meow.rr.aec.GN()));
+            int choice = Alert.Ask(Meow.Core.Language.Translate("Want the last 12 months too?", Meow.rr.aec.GJ()),
+                Meow.Core.Language.Translate(Meow.rr.aec.Gj(), Meow.rr.aec.GK()),
+                Meow.Core.Language.Translate("Scan and recount", Meow.rr.aec.GL()), Meow.Core.Language.Translate("Open it", Meow.rr.aec.GM()), Meow.Core.Language.Translate("Cancel", Meow.rr.aec.GN()));
             // 0 scans first and opens the recap once the scan finishes, through ReportAfterScan. 1
             // opens it as it is. Any other answer, such as Cancel, does nothing.
             if (choice == 0) { model.ReportAfterScan = ReportKind.Recap; model.ScanContacts(); }
@@ -460,12 +460,12 @@ public sealed class MenuWindow : Window
         // row of zeros.
         if (t.Replies + t.Quiet + t.Alerts == 0)
         {
-            summary.Inlines.Add(model.IsRunning ? Meow.Core.Language.Tr(Meow.rr.aec.Go(), Meow.rr.aec.GP()) : Meow.Core.Language.Tr(Meow.rr.aec.Gn(), Meow.rr.aec.GO()));
+            summary.Inlines.Add(model.IsRunning ? Meow.Core.Language.Translate(Meow.rr.aec.Go(), Meow.rr.aec.GP()) : Meow.Core.Language.Translate(Meow.rr.aec.Gn(), Meow.rr.aec.GO()));
             return;
         }
 
         // English has its own wording; the other languages pick the word for one or for many by the count.
-        if (Meow.Core.Language.Current == Meow.Core.Language.Lang.EN)
+        if (Meow.Core.Language.Current == Meow.Core.AppLanguage.English)
         {
             // English puts each count inside fixed bold phrases and does not choose between one
             // and many.
@@ -493,10 +493,10 @@ public sealed class MenuWindow : Window
     private UIElement TimelineHeader()
     {
         // Both this link and each timeline row hide the card and open the activity window.
-        var heading = new Button { Style = Ui.StyleOf("Link"), Content = Ui.Text(Meow.Core.Language.Tr("Developer details", Meow.rr.aec.Gx()), Shadow, foreground: Ui.Res("TextSecondary"), wrap: false), ToolTip = Meow.Core.Language.Tr("For help solving a problem posted online", Meow.rr.aec.Gy()), Padding = new Thickness(0) };
+        var heading = new Button { Style = Ui.StyleOf("Link"), Content = Ui.Text(Meow.Core.Language.Translate("Developer details", Meow.rr.aec.Gx()), Shadow, foreground: Ui.Res("TextSecondary"), wrap: false), ToolTip = Meow.Core.Language.Translate("For help solving a problem posted online", Meow.rr.aec.Gy()), Padding = new Thickness(0) };
         heading.Click += (_, _) => { HideMenu(); ActivityWindow.Show(); };
 
-        var row = Ui.Leading(Ui.Text(Meow.Core.Language.Tr("Today", Meow.rr.aec.FR()), Shadow, weight: FontWeights.SemiBold, foreground: Ui.Res("TextSecondary"), wrap: false), heading);
+        var row = Ui.Leading(Ui.Text(Meow.Core.Language.Translate("Today", Meow.rr.aec.FR()), Shadow, weight: FontWeights.SemiBold, foreground: Ui.Res("TextSecondary"), wrap: false), heading);
         row.Margin = new Thickness(16, 0, 16, 4);
         return row;
     }
@@ -568,7 +568,7 @@ public sealed class MenuWindow : Window
         liveCell.Click += (_, _) => ToggleSending();
 
         // The Settings cell is built once. Its label does not change with state.
-        var settings = Cell(Ui.Row(5, Ui.Icon("", Shadow, null), new TextBlock { Text = Meow.Core.Language.Tr("Settings", Meow.rr.aec.fJ()), FontSize = 14, VerticalAlignment = VerticalAlignment.Center }), Meow.Core.Language.Tr("Settings", Meow.rr.aec.fJ()), ShowSettings);
+        var settings = Cell(Ui.Row(5, Ui.Icon("", Shadow, null), new TextBlock { Text = Meow.Core.Language.Translate("Settings", Meow.rr.aec.fJ()), FontSize = 14, VerticalAlignment = VerticalAlignment.Center }), Meow.Core.Language.Translate("Settings", Meow.rr.aec.fJ()), ShowSettings);
         more.Content = Ui.Icon("", Shadow, Ui.Res("TextTertiary"));
         more.Width = 52;
         // A fresh context menu is built on every click, anchored above the button.
@@ -619,7 +619,7 @@ public sealed class MenuWindow : Window
             HideMenu();
             // Any answer other than the first button leaves sending off and leaves sendConfirmed
             // unset, so the next attempt asks again.
-            if (Alert.Ask(Meow.Core.Language.Tr("Turn on sending?", Meow.rr.aec.gc()), Meow.Core.Language.Tr("Meow will read new messages and reply to them. Prefer to try it out first? Turn on Test run in Settings.", Meow.rr.aec.gd()), Meow.Core.Language.Tr("Turn on sending", Meow.rr.aec.ge()), Meow.Core.Language.Tr("Keep Test run", Meow.rr.aec.GN())) != 0) { return; }
+            if (Alert.Ask(Meow.Core.Language.Translate("Turn on sending?", Meow.rr.aec.gc()), Meow.Core.Language.Translate("Meow will read new messages and reply to them. Prefer to try it out first? Turn on Test run in Settings.", Meow.rr.aec.gd()), Meow.Core.Language.Translate("Turn on sending", Meow.rr.aec.ge()), Meow.Core.Language.Translate("Keep Test run", Meow.rr.aec.GN())) != 0) { return; }
             // The flag is static, so every MenuWindow in the process shares it.
             sendConfirmed = true;
         }
@@ -639,10 +639,10 @@ public sealed class MenuWindow : Window
     private ContextMenu MoreMenu()
     {
         var menu = new ContextMenu { PlacementTarget = more, Placement = PlacementMode.Top };
-        menu.Items.Add(Item(Meow.Core.Language.Tr("Set up", Meow.rr.aec.gf()), () => { HideMenu(); SetupWindow.Show(model); }));
-        menu.Items.Add(Item(Meow.Core.Language.Tr("Contact the developer", Meow.rr.aec.gg()), () => contact.IsOpen = true));
+        menu.Items.Add(Item(Meow.Core.Language.Translate("Set up", Meow.rr.aec.gf()), () => { HideMenu(); SetupWindow.Show(model); }));
+        menu.Items.Add(Item(Meow.Core.Language.Translate("Contact the developer", Meow.rr.aec.gg()), () => contact.IsOpen = true));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Item(Meow.Core.Language.Tr("Quit", Meow.rr.aec.gh()), App.Quit));
+        menu.Items.Add(Item(Meow.Core.Language.Translate("Quit", Meow.rr.aec.gh()), App.Quit));
         return menu;
     }
 
@@ -685,7 +685,7 @@ public sealed class MenuWindow : Window
             icon.ClearValue(TextBlock.ForegroundProperty);
         }
 
-        var label = new TextBlock { Text = live ? Meow.Core.Language.Tr("Handling everything", Meow.rr.aec.gj()) : Meow.Core.Language.Tr("Only watching", Meow.rr.aec.Bb()), FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
+        var label = new TextBlock { Text = live ? Meow.Core.Language.Translate("Handling everything", Meow.rr.aec.gj()) : Meow.Core.Language.Translate("Only watching", Meow.rr.aec.Bb()), FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
         if (accent is not null)
         {
             label.Foreground = accent;
@@ -694,7 +694,7 @@ public sealed class MenuWindow : Window
         liveCell.Content = Ui.Row(5, icon, label);
         // There are three tooltips: one while sending, one when sending could be turned on, and
         // one when the license is missing.
-        liveCell.ToolTip = live ? Meow.Core.Language.Tr("Meow is reading and sending: click to go back to only watching", Meow.rr.aec.gm()) : model.License.Allows ? Meow.Core.Language.Tr("Meow only reads your chats: click to turn on sending", Meow.rr.aec.gl()) : Meow.Core.Language.Tr("Meow only reads your chats: sending needs Meow App Key", Meow.rr.aec.gk());
+        liveCell.ToolTip = live ? Meow.Core.Language.Translate("Meow is reading and sending: click to go back to only watching", Meow.rr.aec.gm()) : model.License.Allows ? Meow.Core.Language.Translate("Meow only reads your chats: click to turn on sending", Meow.rr.aec.gl()) : Meow.Core.Language.Translate("Meow only reads your chats: sending needs Meow App Key", Meow.rr.aec.gk());
     }
 
     private void ShowSettings() { HideMenu(); SettingsWindow.Show(model); }
@@ -730,7 +730,7 @@ public sealed class MenuWindow : Window
         toggle.IsEnabled = !blocked || model.IsRunning;   // never trap anyone in a running service
         // The tooltip explains the switch in each of its three states: blocked, running and
         // stopped.
-        toggle.ToolTip = blocked && !model.IsRunning ? Meow.Core.Language.Tr("Fix the first problem listed first", Meow.rr.aec.gp()) : model.IsRunning ? Meow.Core.Language.Tr("Click to Stop, everything will go back to the way it was", Meow.rr.aec.go()) : Meow.Core.Language.Tr("Click to Start", Meow.rr.aec.gn());
+        toggle.ToolTip = blocked && !model.IsRunning ? Meow.Core.Language.Translate("Fix the first problem listed first", Meow.rr.aec.gp()) : model.IsRunning ? Meow.Core.Language.Translate("Click to Stop, everything will go back to the way it was", Meow.rr.aec.go()) : Meow.Core.Language.Translate("Click to Start", Meow.rr.aec.gn());
 
         // The problem list is computed once per render and shared, so the heading, the switch
         // state and the rows always agree.

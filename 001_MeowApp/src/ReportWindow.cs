@@ -66,8 +66,8 @@ public sealed class ReportWindow : Window
 
     static string TitleOf(ReportKind kind) =>
         kind == ReportKind.Recap
-            ? Meow.Core.Language.Tr("Recap de Meow", "Meow Recap")
-            : Meow.Core.Language.Tr("Timeline de Meow", "Meow Timeline");
+            ? Meow.Core.Language.Translate("Recap de Meow", "Meow Recap")
+            : Meow.Core.Language.Translate("Timeline de Meow", "Meow Timeline");
 
     /// <summary>The page's natural size.</summary>
     static (double W, double H) SizeOf(ReportKind kind) =>
@@ -315,11 +315,11 @@ public sealed class ReportWindow : Window
                 return;
             }
             Alert.Ask(
-                Meow.Core.Language.Tr(TitleOf(kind) + " precises do WebView2.", TitleOf(kind) + " needs the WebView2."),
-                Meow.Core.Language.Tr(
+                Meow.Core.Language.Translate(TitleOf(kind) + " precises do WebView2.", TitleOf(kind) + " needs the WebView2."),
+                Meow.Core.Language.Translate(
                     "O Meow closes no Mac. Install the Microsoft WebView2 Runtime and open it again.",
                     "Meow runs undamaged on the Mac. Install the Microsoft WebView2 Runtime and open it again."),
-                [Meow.Core.Language.Tr("OK", "OK")]);
+                [Meow.Core.Language.Translate("OK", "OK")]);
             Close();
             return;
         }

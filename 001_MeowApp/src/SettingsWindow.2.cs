@@ -77,7 +77,7 @@ public sealed partial class SettingsWindow
     /// The save action goes straight to the button; nothing here goes through Change.
     /// </summary>
     private static UIElement FooterWithSave(string text, Action save) =>
-        Ui.Leading(Ui.Note(text), Ui.Btn(Tr(rr.aec.Kt(), rr.aec.KU()), save));
+        Ui.Leading(Ui.Note(text), Ui.Btn(Translate(rr.aec.Kt(), rr.aec.KU()), save));
 
     private static Grid Labeled(string label, UIElement control) => Labeled(Ui.Text(label), control);
 
@@ -230,7 +230,7 @@ public sealed partial class SettingsWindow
 
     private static Grid StatusRow(Ellipse dot, TextBlock text, double maxWidth)
     {
-        var name = Ui.Text(Tr(rr.aec.Kv(), rr.aec.KW()));
+        var name = Ui.Text(Translate(rr.aec.Kv(), rr.aec.KW()));
         name.VerticalAlignment = VerticalAlignment.Top;
         var value = Ui.DotText(dot, text, maxWidth);
         value.HorizontalAlignment = HorizontalAlignment.Right;
@@ -246,7 +246,7 @@ public sealed partial class SettingsWindow
         // The abbreviated path is also the tooltip, and the text trims with an ellipsis when it is
         // too wide.
         refreshers.Add(() => path.ToolTip = path.Text = Abbreviate(get()));
-        var choose = Ui.Btn(Tr(rr.aec.Kw(), rr.aec.KX()), () =>
+        var choose = Ui.Btn(Translate(rr.aec.Kw(), rr.aec.KX()), () =>
         {
             var dialog = new OpenFolderDialog {Title = label};
             // Starts the dialog in the current folder only if it exists; a cancelled dialog
@@ -254,7 +254,7 @@ public sealed partial class SettingsWindow
             if (Directory.Exists(get())) dialog.InitialDirectory = get();
             if (dialog.ShowDialog(this) == true) Change(s => set(dialog.FolderName));
         });
-        var open = Ui.Btn(Tr(rr.aec.jl(), rr.aec.jM()), () =>
+        var open = Ui.Btn(Translate(rr.aec.jl(), rr.aec.jM()), () =>
         {
             // Creates the folder first, so a folder that was configured but never created can
             // still be opened.
@@ -298,7 +298,7 @@ public sealed partial class SettingsWindow
                 {
                     Style = Ui.StyleOf(rr.aec.Gw()),
                     Content = Ui.Icon(rr.aec.Qa(), 11),
-                    ToolTip = Tr(rr.aec.QB(), rr.aec.Qb()),
+                    ToolTip = Translate(rr.aec.QB(), rr.aec.Qb()),
                 };
                 // Removes the first equal entry from the live list when clicked; the refresh after
                 // Change rebuilds the rows.
@@ -315,7 +315,7 @@ public sealed partial class SettingsWindow
     {
         var box = new TextBox();
         Ui.Placeholder(box, hint);
-        var add = Ui.Btn(Tr(rr.aec.KY(), rr.aec.Ky()), () => { });
+        var add = Ui.Btn(Translate(rr.aec.KY(), rr.aec.Ky()), () => { });
         void Add()
         {
             var name = box.Text.Trim();

@@ -93,7 +93,7 @@ public sealed partial class SettingsWindow : Window
     {
         this.model = model;
         Ui.Prepare(this);
-        Title = Tr(rr.aec.IH(), rr.aec.Ih());
+        Title = Translate(rr.aec.IH(), rr.aec.Ih());
         Width = pagesSize.Width;
         Height = pagesSize.Height;
         MinWidth = 660;
@@ -106,17 +106,17 @@ public sealed partial class SettingsWindow : Window
         refreshers.Add(Room.Refresh);
         // Added first and without the padded scroll card, so it is the page selected at index 0
         // below and fills the tab edge to edge.
-        Add(rr.aec.hC(), Tr(rr.aec.II(), rr.aec.Ii()), Room, false);
-        Add(rr.aec.IJ(), Tr(rr.aec.Ij(), rr.aec.IK()), General());
-        Add(rr.aec.Ik(), Tr(rr.aec.IL(), rr.aec.Be()), You());
-        Add(rr.aec.GT(), Tr(rr.aec.ba(), rr.aec.bB()), Replies());
-        Add(rr.aec.Il(), Tr(rr.aec.IM(), rr.aec.Bd()), Groups());
+        Add(rr.aec.hC(), Translate(rr.aec.II(), rr.aec.Ii()), Room, false);
+        Add(rr.aec.IJ(), Translate(rr.aec.Ij(), rr.aec.IK()), General());
+        Add(rr.aec.Ik(), Translate(rr.aec.IL(), rr.aec.Be()), You());
+        Add(rr.aec.GT(), Translate(rr.aec.ba(), rr.aec.bB()), Replies());
+        Add(rr.aec.Il(), Translate(rr.aec.IM(), rr.aec.Bd()), Groups());
         // The tab is kept so the selection handler can recognise the assistant page and fetch
         // usage each time it is opened.
-        var assistant = Add(rr.aec.Im(), Tr(rr.aec.j(), rr.aec.J()), Assistant());
-        Add(rr.aec.hQ(), Tr(rr.aec.IN(), rr.aec.av()), Files());
-        Add(rr.aec.In(), Tr(rr.aec.bc(), rr.aec.bD()), Mail());
-        Add(rr.aec.dF(), Tr(rr.aec.fW(), rr.aec.fw()), LicensePage());
+        var assistant = Add(rr.aec.Im(), Translate(rr.aec.j(), rr.aec.J()), Assistant());
+        Add(rr.aec.hQ(), Translate(rr.aec.IN(), rr.aec.av()), Files());
+        Add(rr.aec.In(), Translate(rr.aec.bc(), rr.aec.bD()), Mail());
+        Add(rr.aec.dF(), Translate(rr.aec.fW(), rr.aec.fw()), LicensePage());
 
         tabs.SelectionChanged += (_, e) =>
         {
@@ -317,18 +317,18 @@ public sealed partial class SettingsWindow : Window
         Section(null, new UIElement[]
         {
             Labeled(rr.aec.eC(), Interface.Picker(280)),
-            Toggle(Tr(rr.aec.K(), rr.aec.k()), () => model.LaunchAtLogin, model.SetLaunchAtLogin, direct: true),
+            Toggle(Translate(rr.aec.K(), rr.aec.k()), () => model.LaunchAtLogin, model.SetLaunchAtLogin, direct: true),
             // A stepper, because this is a one-dimensional choice.
             Stepper(
                 () => S.IdleSeconds == 0
-                    ? Tr(rr.aec.kB(), rr.aec.kb())
-                    : Tr($"{rr.aec.KZ()}{(int)S.IdleSeconds}{rr.aec.Kz()}", $"{rr.aec.kA()}{(int)S.IdleSeconds}{rr.aec.ka()}"),
+                    ? Translate(rr.aec.kB(), rr.aec.kb())
+                    : Translate($"{rr.aec.KZ()}{(int)S.IdleSeconds}{rr.aec.Kz()}", $"{rr.aec.kA()}{(int)S.IdleSeconds}{rr.aec.ka()}"),
                 () => S.IdleSeconds, v => S.IdleSeconds = v, low: 0, high: 600, step: 15),
-        }, Tr(rr.aec.IO(), rr.aec.Io())),
+        }, Translate(rr.aec.IO(), rr.aec.Io())),
         Section(null, new UIElement[]
         {
-            Toggle(Tr(rr.aec.IP(), rr.aec.Ip()), () => model.KeepAwake, model.SetKeepAwake, direct: true),
-        }, Tr(rr.aec.IQ(), rr.aec.Iq())),
+            Toggle(Translate(rr.aec.IP(), rr.aec.Ip()), () => model.KeepAwake, model.SetKeepAwake, direct: true),
+        }, Translate(rr.aec.IQ(), rr.aec.Iq())),
         CompatibilitySection(),
         UpdatesSection());
 
@@ -353,9 +353,9 @@ public sealed partial class SettingsWindow : Window
             text.Foreground = Ui.Res(updates.State == UpdateModel.Phase.Failed ? rr.aec.bN() : rr.aec.bm());
             // Label precedence: an available update first, then a check in progress, then the idle
             // label.
-            button.Content = updates.Available is not null ? Tr(rr.aec.pi(), rr.aec.pJ())
-                           : updates.State == UpdateModel.Phase.Checking ? Tr(rr.aec.fP(), rr.aec.fp())
-                           : Tr(rr.aec.ph(), rr.aec.pI());
+            button.Content = updates.Available is not null ? Translate(rr.aec.pi(), rr.aec.pJ())
+                           : updates.State == UpdateModel.Phase.Checking ? Translate(rr.aec.fP(), rr.aec.fp())
+                           : Translate(rr.aec.ph(), rr.aec.pI());
             // Disabled while the updater reports itself busy, so a second check or install cannot
             // start from here.
             button.IsEnabled = !updates.Busy;
@@ -365,12 +365,12 @@ public sealed partial class SettingsWindow : Window
         });
         // The footer embeds UpdateModel.Version, with an extra segment chosen by A.b.B() between
         // fixed texts in both languages.
-        return Section(Tr(rr.aec.IR(), rr.aec.fu()), new UIElement[]
+        return Section(Translate(rr.aec.IR(), rr.aec.fu()), new UIElement[]
         {
-            Ui.Leading(Ui.Beside(Ui.Text(Tr(rr.aec.Ir(), rr.aec.IS())), text), button),
+            Ui.Leading(Ui.Beside(Ui.Text(Translate(rr.aec.Ir(), rr.aec.IS())), text), button),
             notes,
-            Toggle(Tr(rr.aec.Is(), rr.aec.IT()), () => updates.AutoCheck, v => updates.AutoCheck = v, direct: true),
-        }, Tr(rr.aec.It() + UpdateModel.Version + (A.b.B() ? rr.aec.IU() : rr.aec.B()) + rr.aec.Iu(),
+            Toggle(Translate(rr.aec.Is(), rr.aec.IT()), () => updates.AutoCheck, v => updates.AutoCheck = v, direct: true),
+        }, Translate(rr.aec.It() + UpdateModel.Version + (A.b.B() ? rr.aec.IU() : rr.aec.B()) + rr.aec.Iu(),
               rr.aec.IV() + UpdateModel.Version + (A.b.B() ? rr.aec.Iv() : rr.aec.B()) + rr.aec.IW()));
     }
 
@@ -389,13 +389,13 @@ public sealed partial class SettingsWindow : Window
             text.Text = CompatibilityText;
             // The status text switches to a different colour resource when the result blocks.
             text.Foreground = Ui.Res(model.CompatibilityBlocks ? rr.aec.bN() : rr.aec.bm());
-            check.Content = model.CompatibilityChecking ? Tr(rr.aec.fP(), rr.aec.fp()) : Tr(rr.aec.Ki(), rr.aec.KJ());
+            check.Content = model.CompatibilityChecking ? Translate(rr.aec.fP(), rr.aec.fp()) : Translate(rr.aec.Ki(), rr.aec.KJ());
             check.IsEnabled = !model.CompatibilityChecking;
         });
-        return Section(Tr(rr.aec.Dn(), rr.aec.fj()), new UIElement[]
+        return Section(Translate(rr.aec.Dn(), rr.aec.fj()), new UIElement[]
         {
-            Ui.Leading(Ui.Beside(Ui.Text(Tr(rr.aec.Iw(), rr.aec.IX())), text), check),
-        }, Tr(rr.aec.Ix(), rr.aec.IY()));
+            Ui.Leading(Ui.Beside(Ui.Text(Translate(rr.aec.Iw(), rr.aec.IX())), text), check),
+        }, Translate(rr.aec.Ix(), rr.aec.IY()));
     }
 
     private string CompatibilityText
@@ -404,17 +404,17 @@ public sealed partial class SettingsWindow : Window
         {
             var c = model.Compatibility;
             // No result yet gives a fixed message in place of a version and a time.
-            if (c is null) return Tr(rr.aec.Iy(), rr.aec.IZ());
+            if (c is null) return Translate(rr.aec.Iy(), rr.aec.IZ());
             // An empty version contributes nothing; otherwise the version is followed by a
             // separator.
             var version = c.Version.Length == 0 ? rr.aec.B() : c.Version + rr.aec.cp();
             // The check time is converted to local time and formatted with the interface culture,
             // so it matches the language the window was built in.
-            var when = Tr(rr.aec.ff(), rr.aec.fG()) + c.CheckedAt.ToLocalTime().ToString(rr.aec.Iz(), CoreLanguage.Culture);
+            var when = Translate(rr.aec.ff(), rr.aec.fG()) + c.CheckedAt.ToLocalTime().ToString(rr.aec.Iz(), CoreLanguage.Culture);
             // A pass puts a fixed phrase between version and time; a failure puts the model's
             // problem summary there.
             return c.Passed
-                ? version + Tr(rr.aec.iA(), rr.aec.ia()) + when
+                ? version + Translate(rr.aec.iA(), rr.aec.ia()) + when
                 : version + c.ProblemSummary + when;
         }
     }
@@ -426,13 +426,13 @@ public sealed partial class SettingsWindow : Window
     /// </summary>
     private UIElement You() => Page(
         AccountSection(),
-        Section(Tr(rr.aec.iB(), rr.aec.ib()), new UIElement[]
+        Section(Translate(rr.aec.iB(), rr.aec.ib()), new UIElement[]
         {
-            Field(Tr(rr.aec.iC(), rr.aec.ic()), () => S.OwnerName, v => S.OwnerName = v, Tr(rr.aec.iD(), rr.aec.id())),
-            NameList(Tr(rr.aec.iE(), rr.aec.ie()), Tr(rr.aec.iF(), rr.aec.@if()), () => S.OwnerWeChatIds),
-            AddRow(Tr(rr.aec.iG(), rr.aec.ig()), () => S.OwnerWeChatIds),
-            Toggle(Tr(rr.aec.iH(), rr.aec.ih()), () => S.AnswerInFileTransfer, v => S.AnswerInFileTransfer = v),
-        }, Tr(rr.aec.iI(), rr.aec.ii())));
+            Field(Translate(rr.aec.iC(), rr.aec.ic()), () => S.OwnerName, v => S.OwnerName = v, Translate(rr.aec.iD(), rr.aec.id())),
+            NameList(Translate(rr.aec.iE(), rr.aec.ie()), Translate(rr.aec.iF(), rr.aec.@if()), () => S.OwnerWeChatIds),
+            AddRow(Translate(rr.aec.iG(), rr.aec.ig()), () => S.OwnerWeChatIds),
+            Toggle(Translate(rr.aec.iH(), rr.aec.ih()), () => S.AnswerInFileTransfer, v => S.AnswerInFileTransfer = v),
+        }, Translate(rr.aec.iI(), rr.aec.ii())));
 
     /// <summary>Who is signed in sits above the rest of identity because every setting below it is
     /// wrong if the account behind them turns out not to be the one WeChat is logged into.</summary>
@@ -442,11 +442,11 @@ public sealed partial class SettingsWindow : Window
         text.HorizontalAlignment = HorizontalAlignment.Right;
         // Shows the account's name and id joined by a separator, or a fixed message when the model
         // has no account.
-        refreshers.Add(() => text.Text = model.Account is { } account ? account.Name + rr.aec.cp() + account.Id : Tr(rr.aec.pj(), rr.aec.pK()));
+        refreshers.Add(() => text.Text = model.Account is { } account ? account.Name + rr.aec.cp() + account.Id : Translate(rr.aec.pj(), rr.aec.pK()));
         return Section(null, new UIElement[]
         {
-            Ui.Leading(Ui.Text(Tr(rr.aec.Q(), rr.aec.q())), text),
-        }, Tr(rr.aec.iJ(), rr.aec.ij()));
+            Ui.Leading(Ui.Text(Translate(rr.aec.Q(), rr.aec.q())), text),
+        }, Translate(rr.aec.iJ(), rr.aec.ij()));
     }
 
     /// <summary>
@@ -458,19 +458,19 @@ public sealed partial class SettingsWindow : Window
     private UIElement Replies() => Page(
         Section(null, new UIElement[]
         {
-            Field(Tr(rr.aec.iK(), rr.aec.ik()), () => S.Signature, v => S.Signature = v, rr.aec.B(),
+            Field(Translate(rr.aec.iK(), rr.aec.ik()), () => S.Signature, v => S.Signature = v, rr.aec.B(),
                 prompt => prompt(Core.Settings.DefaultSignature)),
-        }, Tr(rr.aec.iL(), rr.aec.il())),
-        Section(Tr(rr.aec.iM(), rr.aec.im()), new UIElement[]
+        }, Translate(rr.aec.iL(), rr.aec.il())),
+        Section(Translate(rr.aec.iM(), rr.aec.im()), new UIElement[]
         {
-            Stepper(() => Tr($"{rr.aec.kC()}{(int)S.ReplyDelayMin}{rr.aec.kc()}", $"{rr.aec.kD()}{(int)S.ReplyDelayMin}{rr.aec.kd()}"), () => S.ReplyDelayMin, v => { S.ReplyDelayMin = v; if (S.ReplyDelayMax < v) S.ReplyDelayMax = v; }, low: 0, high: 60),
-            Stepper(() => Tr($"{rr.aec.kE()}{(int)S.ReplyDelayMax}{rr.aec.Kz()}", $"{rr.aec.ke()}{(int)S.ReplyDelayMax}{rr.aec.kd()}"), () => S.ReplyDelayMax, v => S.ReplyDelayMax = v, low: 0, high: 120, min: () => S.ReplyDelayMin),
-        }, Tr(rr.aec.iN(), rr.aec.@in())),
-        Section(Tr(rr.aec.iO(), rr.aec.io()), new UIElement[]
+            Stepper(() => Translate($"{rr.aec.kC()}{(int)S.ReplyDelayMin}{rr.aec.kc()}", $"{rr.aec.kD()}{(int)S.ReplyDelayMin}{rr.aec.kd()}"), () => S.ReplyDelayMin, v => { S.ReplyDelayMin = v; if (S.ReplyDelayMax < v) S.ReplyDelayMax = v; }, low: 0, high: 60),
+            Stepper(() => Translate($"{rr.aec.kE()}{(int)S.ReplyDelayMax}{rr.aec.Kz()}", $"{rr.aec.ke()}{(int)S.ReplyDelayMax}{rr.aec.kd()}"), () => S.ReplyDelayMax, v => S.ReplyDelayMax = v, low: 0, high: 120, min: () => S.ReplyDelayMin),
+        }, Translate(rr.aec.iN(), rr.aec.@in())),
+        Section(Translate(rr.aec.iO(), rr.aec.io()), new UIElement[]
         {
-            Stepper(() => Tr($"{rr.aec.kF()}{S.MaxRepliesPerChatPerHour}{rr.aec.kf()}", $"{rr.aec.kG()}{S.MaxRepliesPerChatPerHour}{rr.aec.CI()}"), () => S.MaxRepliesPerChatPerHour, v => S.MaxRepliesPerChatPerHour = (int)v, low: 1, high: 100),
-            Stepper(() => Tr($"{rr.aec.kg()}{S.MaxRepliesPerHour}{rr.aec.kH()}", $"{rr.aec.kh()}{S.MaxRepliesPerHour}{rr.aec.CI()}"), () => S.MaxRepliesPerHour, v => S.MaxRepliesPerHour = (int)v, low: 1, high: 500, step: 10),
-        }, Tr(rr.aec.iP(), rr.aec.ip()))
+            Stepper(() => Translate($"{rr.aec.kF()}{S.MaxRepliesPerChatPerHour}{rr.aec.kf()}", $"{rr.aec.kG()}{S.MaxRepliesPerChatPerHour}{rr.aec.CI()}"), () => S.MaxRepliesPerChatPerHour, v => S.MaxRepliesPerChatPerHour = (int)v, low: 1, high: 100),
+            Stepper(() => Translate($"{rr.aec.kg()}{S.MaxRepliesPerHour}{rr.aec.kH()}", $"{rr.aec.kh()}{S.MaxRepliesPerHour}{rr.aec.CI()}"), () => S.MaxRepliesPerHour, v => S.MaxRepliesPerHour = (int)v, low: 1, high: 500, step: 10),
+        }, Translate(rr.aec.iP(), rr.aec.ip()))
     );
 
     /// <summary>
@@ -479,23 +479,23 @@ public sealed partial class SettingsWindow : Window
     /// The follow-up stepper runs 0 to 240 in steps of 5, with its own label at zero.
     /// </summary>
     private UIElement Groups() => Page(
-        Section(Tr(rr.aec.iQ(), rr.aec.iq()), new UIElement[]
+        Section(Translate(rr.aec.iQ(), rr.aec.iq()), new UIElement[]
         {
-            NameList(Tr(rr.aec.iR(), rr.aec.iq()), Tr(rr.aec.ir(), rr.aec.iS()), () => S.FollowedGroups),
-            AddRow(Tr(rr.aec.@is(), rr.aec.iT()), () => S.FollowedGroups),
-        }, Tr(rr.aec.it(), rr.aec.iU())),
+            NameList(Translate(rr.aec.iR(), rr.aec.iq()), Translate(rr.aec.ir(), rr.aec.iS()), () => S.FollowedGroups),
+            AddRow(Translate(rr.aec.@is(), rr.aec.iT()), () => S.FollowedGroups),
+        }, Translate(rr.aec.it(), rr.aec.iU())),
         Section(null, new UIElement[]
         {
-            Toggle(Tr(rr.aec.iu(), rr.aec.iV()), () => S.ReplyToGroupMentions, v => S.ReplyToGroupMentions = v),
-            Field(Tr(rr.aec.iv(), rr.aec.iW()), () => S.GroupName, v => S.GroupName = v, GroupNamePrompt(),
+            Toggle(Translate(rr.aec.iu(), rr.aec.iV()), () => S.ReplyToGroupMentions, v => S.ReplyToGroupMentions = v),
+            Field(Translate(rr.aec.iv(), rr.aec.iW()), () => S.GroupName, v => S.GroupName = v, GroupNamePrompt(),
                 prompt => prompt(GroupNamePrompt())),
-        }, Tr(rr.aec.iw(), rr.aec.iX())),
-        Section(Tr(rr.aec.ix(), rr.aec.iY()), new UIElement[]
+        }, Translate(rr.aec.iw(), rr.aec.iX())),
+        Section(Translate(rr.aec.ix(), rr.aec.iY()), new UIElement[]
         {
-            Stepper(() => S.GroupFollowUpMinutes == 0 ? Tr(rr.aec.kK(), rr.aec.kk())
-                : Tr($"{rr.aec.kI()}{(int)S.GroupFollowUpMinutes}{rr.aec.ki()}", $"{rr.aec.kJ()}{(int)S.GroupFollowUpMinutes}{rr.aec.kj()}"),
+            Stepper(() => S.GroupFollowUpMinutes == 0 ? Translate(rr.aec.kK(), rr.aec.kk())
+                : Translate($"{rr.aec.kI()}{(int)S.GroupFollowUpMinutes}{rr.aec.ki()}", $"{rr.aec.kJ()}{(int)S.GroupFollowUpMinutes}{rr.aec.kj()}"),
                 () => S.GroupFollowUpMinutes, v => S.GroupFollowUpMinutes = v, low: 0, high: 240, step: 5),
-        }, Tr(rr.aec.iy(), rr.aec.iZ()))
+        }, Translate(rr.aec.iy(), rr.aec.iZ()))
     );
 
     private string GroupNamePrompt()
@@ -505,8 +505,8 @@ public sealed partial class SettingsWindow : Window
         // A non-blank owner name is appended to a translated prefix. A blank one falls back to the
         // same text the group-name field uses as its label.
         return owner.Length > 0
-            ? Tr(rr.aec.iz() + owner, rr.aec.JA() + owner)
-            : Tr(rr.aec.iv(), rr.aec.iW());
+            ? Translate(rr.aec.iz() + owner, rr.aec.JA() + owner)
+            : Translate(rr.aec.iv(), rr.aec.iW());
     }
 
     /// <summary>The models offered per provider.</summary>
@@ -516,15 +516,15 @@ public sealed partial class SettingsWindow : Window
         // which hides the model picker and makes IsCustom true for every model id.
         if (provider == Providers.Anthropic) return new[]
         {
-            (rr.aec.Ja(), Tr(rr.aec.JB(), rr.aec.Jb())),
-            (rr.aec.JC(), Tr(rr.aec.Jc(), rr.aec.JD())),
-            (rr.aec.Jd(), Tr(rr.aec.JE(), rr.aec.Je())),
-            (rr.aec.JF(), Tr(rr.aec.Jf(), rr.aec.JG())),
+            (rr.aec.Ja(), Translate(rr.aec.JB(), rr.aec.Jb())),
+            (rr.aec.JC(), Translate(rr.aec.Jc(), rr.aec.JD())),
+            (rr.aec.Jd(), Translate(rr.aec.JE(), rr.aec.Je())),
+            (rr.aec.JF(), Translate(rr.aec.Jf(), rr.aec.JG())),
         };
         if (provider == Providers.DeepSeek) return new[]
         {
-            (rr.aec.Jg(), Tr(rr.aec.JH(), rr.aec.Jh())),
-            (rr.aec.JI(), Tr(rr.aec.Ji(), rr.aec.JJ())),
+            (rr.aec.Jg(), Translate(rr.aec.JH(), rr.aec.Jh())),
+            (rr.aec.JI(), Translate(rr.aec.Ji(), rr.aec.JJ())),
         };
         return Array.Empty<(string, string)>();
     }
@@ -537,7 +537,7 @@ public sealed partial class SettingsWindow : Window
     private UIElement Assistant()
     {
         // The provider list comes from Providers.All and is fixed when the page is built.
-        var provider = Picker(Tr(rr.aec.Jj(), rr.aec.JK()), Providers.All.Select(p => (p.Id, p.Label)).ToArray(),
+        var provider = Picker(Translate(rr.aec.Jj(), rr.aec.JK()), Providers.All.Select(p => (p.Id, p.Label)).ToArray(),
             () => S.ProviderInfo.Id,
             v =>
             {
@@ -549,11 +549,11 @@ public sealed partial class SettingsWindow : Window
                 Change(s => { s.Provider = chosen.Id; s.Model = chosen.DefaultModel; });
             });
         // The base URL row is only made visible when the custom provider is selected.
-        var url = Field(Tr(rr.aec.Jk(), rr.aec.JL()), () => S.CustomBaseUrl, v => S.CustomBaseUrl = v, rr.aec.Jl());
+        var url = Field(Translate(rr.aec.Jk(), rr.aec.JL()), () => S.CustomBaseUrl, v => S.CustomBaseUrl = v, rr.aec.Jl());
         refreshers.Add(() => url.Visibility = Shown(S.ProviderInfo == Providers.Custom));
         // The options are recomputed on every refresh: the provider's stock models plus one custom
         // entry. Picker rebuilds its list only when that sequence actually changes.
-        var modelPicker = Picker(Tr(rr.aec.JM(), rr.aec.Jm()), () => ProviderModels.Append((rr.aec.pk(), Tr(rr.aec.pL(), rr.aec.pl()))).ToArray(),
+        var modelPicker = Picker(Translate(rr.aec.JM(), rr.aec.Jm()), () => ProviderModels.Append((rr.aec.pk(), Translate(rr.aec.pL(), rr.aec.pl()))).ToArray(),
             () => IsCustom ? rr.aec.pk() : S.Model,
             v =>
             {
@@ -567,53 +567,53 @@ public sealed partial class SettingsWindow : Window
         refreshers.Add(() => modelPicker.Visibility = Shown(ProviderModels.Length > 0));
         // For the custom provider the placeholder is a fixed hint; for the others it is that
         // provider's default model.
-        var modelId = Field(Tr(rr.aec.JN(), rr.aec.Jn()), () => S.Model, v => S.Model = v, rr.aec.B(),
-            prompt => prompt(S.ProviderInfo == Providers.Custom ? Tr(rr.aec.pM(), rr.aec.pm()) : S.ProviderInfo.DefaultModel));
+        var modelId = Field(Translate(rr.aec.JN(), rr.aec.Jn()), () => S.Model, v => S.Model = v, rr.aec.B(),
+            prompt => prompt(S.ProviderInfo == Providers.Custom ? Translate(rr.aec.pM(), rr.aec.pm()) : S.ProviderInfo.DefaultModel));
         refreshers.Add(() => modelId.Visibility = Shown(IsCustom));
         var modelNote = Ui.Note(rr.aec.B());
         refreshers.Add(() => modelNote.Text = ModelNote);
         var webNote = Ui.Note(rr.aec.B());
         // The note appears only when the provider cannot search; the web toggle below is disabled
         // in that case through its enabled callback.
-        refreshers.Add(() => { webNote.Text = S.ProviderSearches ? rr.aec.B() : Tr(rr.aec.pN(), rr.aec.pn()); webNote.Visibility = Shown(webNote.Text.Length > 0); });
+        refreshers.Add(() => { webNote.Text = S.ProviderSearches ? rr.aec.B() : Translate(rr.aec.pN(), rr.aec.pn()); webNote.Visibility = Shown(webNote.Text.Length > 0); });
         var capNote = Ui.Note(rr.aec.B());
-        refreshers.Add(() => capNote.Text = S.ProviderInfo == Providers.Custom ? Tr(rr.aec.pP(), rr.aec.pp()) : Tr(rr.aec.pO(), rr.aec.po()));
+        refreshers.Add(() => capNote.Text = S.ProviderInfo == Providers.Custom ? Translate(rr.aec.pP(), rr.aec.pp()) : Translate(rr.aec.pO(), rr.aec.po()));
         // Puts the no-usage message in place so the section isn't empty before the first LoadUsage
         // completes.
         ShowUsage(null);
 
         return Page(
-            Section(Tr(rr.aec.JM(), rr.aec.Jm()), new UIElement[]
+            Section(Translate(rr.aec.JM(), rr.aec.Jm()), new UIElement[]
             {
                 provider,
                 url,
                 modelPicker,
                 modelId,
-                Picker(Tr(rr.aec.JO(), rr.aec.Jo()), Core.Settings.Efforts.Select(e => (e, e)).ToArray(),
+                Picker(Translate(rr.aec.JO(), rr.aec.Jo()), Core.Settings.Efforts.Select(e => (e, e)).ToArray(),
                     () => S.Effort, v => Change(s => s.Effort = v), () => S.ModelTakesEffort),
             }, modelNote),
             KeySection(),
-            Section(Tr(rr.aec.bx(), rr.aec.bY()), new UIElement[] { usageRows }, Tr(rr.aec.JP(), rr.aec.Jp())),
-            Section(Tr(rr.aec.JQ(), rr.aec.Jq()), new UIElement[]
+            Section(Translate(rr.aec.bx(), rr.aec.bY()), new UIElement[] { usageRows }, Translate(rr.aec.JP(), rr.aec.Jp())),
+            Section(Translate(rr.aec.JQ(), rr.aec.Jq()), new UIElement[]
             {
                 // In dollars everywhere except Chinese on DeepSeek, which is billed in yuan; the
                 // setting itself is still stored in dollars.
-                Stepper(() => S.DailyBudgetUsd == 0 ? Tr(rr.aec.pr(), rr.aec.pS())
-                    : Tr(rr.aec.pQ() + CapText + rr.aec.pq(), rr.aec.pR() + CapText),
+                Stepper(() => S.DailyBudgetUsd == 0 ? Translate(rr.aec.pr(), rr.aec.pS())
+                    : Translate(rr.aec.pQ() + CapText + rr.aec.pq(), rr.aec.pR() + CapText),
                     () => CapSteps,
                     v => S.DailyBudgetUsd = v * CapUnit / CapRate, low: 0, high: 1000, step: 1),
             }, capNote),
-            Section(Tr(rr.aec.JR(), rr.aec.Jr()), new UIElement[]
+            Section(Translate(rr.aec.JR(), rr.aec.Jr()), new UIElement[]
             {
-                Toggle(Tr(rr.aec.JS(), rr.aec.Js()), () => S.Web, v => S.Web = v, () => S.ProviderSearches),
+                Toggle(Translate(rr.aec.JS(), rr.aec.Js()), () => S.Web, v => S.Web = v, () => S.ProviderSearches),
             }, webNote),
             // A stepper rather than a slider; a range slider looks precise about something that does not need to be.
-            Section(Tr(rr.aec.JT(), rr.aec.Jt()), new UIElement[]
+            Section(Translate(rr.aec.JT(), rr.aec.Jt()), new UIElement[]
             {
-                Stepper(() => S.MemoryMinutes == 0 ? Tr(rr.aec.pt(), rr.aec.pU())
-                    : Tr($"{rr.aec.ps()}{S.MemoryMinutes}{rr.aec.ki()}", $"{rr.aec.pT()}{S.MemoryMinutes}{rr.aec.kj()}"),
+                Stepper(() => S.MemoryMinutes == 0 ? Translate(rr.aec.pt(), rr.aec.pU())
+                    : Translate($"{rr.aec.ps()}{S.MemoryMinutes}{rr.aec.ki()}", $"{rr.aec.pT()}{S.MemoryMinutes}{rr.aec.kj()}"),
                     () => S.MemoryMinutes, v => S.MemoryMinutes = (int)v, low: 0, high: 240, step: 5),
-            }, Tr(rr.aec.JU(), rr.aec.Ju())));
+            }, Translate(rr.aec.JU(), rr.aec.Ju())));
     }
 
     // A model is custom when it was chosen by hand or when the stock list does not know it.
@@ -648,10 +648,10 @@ public sealed partial class SettingsWindow : Window
     /// own note, and every other provider shares a third.
     /// </summary>
     private string ModelNote => S.ProviderInfo == Providers.Anthropic
-        ? (S.ModelTakesEffort ? Tr(rr.aec.Jz(), rr.aec.jA()) : Tr(rr.aec.Jy(), rr.aec.JZ()))
+        ? (S.ModelTakesEffort ? Translate(rr.aec.Jz(), rr.aec.jA()) : Translate(rr.aec.Jy(), rr.aec.JZ()))
         : S.ProviderInfo == Providers.DeepSeek
-            ? Tr(rr.aec.Jx(), rr.aec.JY())
-            : Tr(rr.aec.Jw(), rr.aec.JX());
+            ? Translate(rr.aec.Jx(), rr.aec.JY())
+            : Translate(rr.aec.Jw(), rr.aec.JX());
 
     /// <summary>
     /// Callers do not await this. Each result replaces the rows whenever it arrives.
@@ -665,7 +665,7 @@ public sealed partial class SettingsWindow : Window
         // A null usage, or one with zero or negative requests, shows a single message and no rows.
         if (usage is null || usage.Requests <= 0)
         {
-            usageRows.Children.Add(Ui.Text(Tr(rr.aec.bu(), rr.aec.bV()), 14, null, Ui.Res(rr.aec.bm())));
+            usageRows.Children.Add(Ui.Text(Translate(rr.aec.bu(), rr.aec.bV()), 14, null, Ui.Res(rr.aec.bm())));
             return;
         }
         // Per provider rather than one total, the current one first; a provider with no rate card
@@ -679,11 +679,11 @@ public sealed partial class SettingsWindow : Window
             // OrderBy is stable, so after the current provider moves to the front the others keep
             // the order the usage gave them.
             foreach (var p in providers.OrderBy(p => p.Provider == current ? 0 : 1))
-                rows.Add((Tr(rr.aec.ja() + p.ProviderName, rr.aec.jB() + p.ProviderName),
-                    p.Estimate is { } amount ? Tr(rr.aec.Cg() + amount, rr.aec.CH() + amount) : Tr(rr.aec.jb(), rr.aec.jC())));
+                rows.Add((Translate(rr.aec.ja() + p.ProviderName, rr.aec.jB() + p.ProviderName),
+                    p.Estimate is { } amount ? Translate(rr.aec.Cg() + amount, rr.aec.CH() + amount) : Translate(rr.aec.jb(), rr.aec.jC())));
         }
         else if (usage.CostUsd is { } total)
-            rows.Add((Tr(rr.aec.jc(), rr.aec.jD()), Tr(rr.aec.jd(), rr.aec.jE()) + total.ToString(total < 10 ? rr.aec.Jv() : rr.aec.JW(), CultureInfo.InvariantCulture)));
+            rows.Add((Translate(rr.aec.jc(), rr.aec.jD()), Translate(rr.aec.jd(), rr.aec.jE()) + total.ToString(total < 10 ? rr.aec.Jv() : rr.aec.JW(), CultureInfo.InvariantCulture)));
         // Each row after the first gets a divider before it. Cleared children make the first row
         // divider-free.
         foreach (var row in rows)
@@ -699,14 +699,14 @@ public sealed partial class SettingsWindow : Window
     private UIElement Files() => Page(
         Section(null, new UIElement[]
         {
-            FolderRow(Tr(rr.aec.je(), rr.aec.jF()), () => S.PublicDir, v => S.PublicDir = v),
-            FolderRow(Tr(rr.aec.jf(), rr.aec.jG()), () => S.PrivateDir, v => S.PrivateDir = v),
-        }, Tr(rr.aec.jg(), rr.aec.jH())),
+            FolderRow(Translate(rr.aec.je(), rr.aec.jF()), () => S.PublicDir, v => S.PublicDir = v),
+            FolderRow(Translate(rr.aec.jf(), rr.aec.jG()), () => S.PrivateDir, v => S.PrivateDir = v),
+        }, Translate(rr.aec.jg(), rr.aec.jH())),
         Section(null, new UIElement[]
         {
-            NameList(Tr(rr.aec.jh(), rr.aec.jI()), Tr(rr.aec.ji(), rr.aec.iS()), () => S.Trusted),
-            AddRow(Tr(rr.aec.jJ(), rr.aec.jj()), () => S.Trusted),
-        }, Tr(rr.aec.jK(), rr.aec.jk()))
+            NameList(Translate(rr.aec.jh(), rr.aec.jI()), Translate(rr.aec.ji(), rr.aec.iS()), () => S.Trusted),
+            AddRow(Translate(rr.aec.jJ(), rr.aec.jj()), () => S.Trusted),
+        }, Translate(rr.aec.jK(), rr.aec.jk()))
     );
 
     // ── Mail alerts ───────────────────────────────────────────────────
@@ -730,28 +730,28 @@ public sealed partial class SettingsWindow : Window
         var showKey = false;
         // Created with an empty action; the real toggle is attached to Click below, once
         // RefreshKey exists.
-        var show = Ui.Btn(Tr(rr.aec.jl(), rr.aec.jM()), () => { });
+        var show = Ui.Btn(Translate(rr.aec.jl(), rr.aec.jM()), () => { });
         void RefreshKey()
         {
             key.Text = showKey ? Secrets.MailKeyCreatingIfNeeded() : new string('•', 12);
-            show.Content = showKey ? Tr(rr.aec.pu(), rr.aec.pV()) : Tr(rr.aec.jl(), rr.aec.jM());
+            show.Content = showKey ? Translate(rr.aec.pu(), rr.aec.pV()) : Translate(rr.aec.jl(), rr.aec.jM());
         }
         // Each click flips between revealed and hidden, and relabels the button to match.
         show.Click += (_, _) => { showKey = !showKey; RefreshKey(); };
         RefreshKey();
 
-        var copy = Ui.Btn(Tr(rr.aec.gQ(), rr.aec.gq()), () => Ui.Copy(Secrets.MailKeyCreatingIfNeeded()));
+        var copy = Ui.Btn(Translate(rr.aec.gQ(), rr.aec.gq()), () => Ui.Copy(Secrets.MailKeyCreatingIfNeeded()));
         var keyRow = Ui.Stack(6,
-            Ui.Leading(Ui.Text(Tr(rr.aec.jm(), rr.aec.jN())), Ui.Row(6, show, copy)),
+            Ui.Leading(Ui.Text(Translate(rr.aec.jm(), rr.aec.jN())), Ui.Row(6, show, copy)),
             key);
 
         // Collapsed inside an expander, so the key stays out of view until the user opens it.
         var destination = new Expander
         {
-            Header = Ui.Text(Tr(rr.aec.jo(), rr.aec.jP())),
+            Header = Ui.Text(Translate(rr.aec.jo(), rr.aec.jP())),
             Content = Ui.Stack(8,
                 keyRow,
-                Ui.Note(Tr(rr.aec.jn(), rr.aec.jO()))),
+                Ui.Note(Translate(rr.aec.jn(), rr.aec.jO()))),
             Margin = new(0),
         };
         ((FrameworkElement)destination.Content).Margin = new Thickness(0, 8, 0, 0);
@@ -759,20 +759,20 @@ public sealed partial class SettingsWindow : Window
         // The alert mode goes through Change from a fixed list of three values. The chat field
         // commits through Field, which also goes through Change.
         return Page(
-            Section(Tr(rr.aec.jp(), rr.aec.jQ()), new UIElement[]
+            Section(Translate(rr.aec.jp(), rr.aec.jQ()), new UIElement[]
             {
-                Picker(Tr(rr.aec.jq(), rr.aec.jR()),
+                Picker(Translate(rr.aec.jq(), rr.aec.jR()),
                     new (string, string)[]
                     {
-                        (rr.aec.jr(), Tr(rr.aec.jS(), rr.aec.js())),
-                        (rr.aec.jT(), Tr(rr.aec.jt(), rr.aec.jU())),
-                        (rr.aec.ju(), Tr(rr.aec.jV(), rr.aec.jv())),
+                        (rr.aec.jr(), Translate(rr.aec.jS(), rr.aec.js())),
+                        (rr.aec.jT(), Translate(rr.aec.jt(), rr.aec.jU())),
+                        (rr.aec.ju(), Translate(rr.aec.jV(), rr.aec.jv())),
                     },
                     () => S.MailAlerts,
                     v => Change(s => s.MailAlerts = v)),
-                Field(Tr(rr.aec.jW(), rr.aec.jw()), () => S.MailAlertChat, v => S.MailAlertChat = v, Tr(rr.aec.jX(), rr.aec.jx())),
-            }, Tr(rr.aec.jY(), rr.aec.jy())),
-            Section(Tr(rr.aec.jZ(), rr.aec.jz()), new UIElement[] { new MailSetupView(model) }, Tr(rr.aec.KA(), rr.aec.Ka())),
+                Field(Translate(rr.aec.jW(), rr.aec.jw()), () => S.MailAlertChat, v => S.MailAlertChat = v, Translate(rr.aec.jX(), rr.aec.jx())),
+            }, Translate(rr.aec.jY(), rr.aec.jy())),
+            Section(Translate(rr.aec.jZ(), rr.aec.jz()), new UIElement[] { new MailSetupView(model) }, Translate(rr.aec.KA(), rr.aec.Ka())),
             Section(null, new UIElement[] { destination }, (string?)null)
         );
     }
@@ -793,10 +793,10 @@ public sealed partial class SettingsWindow : Window
         string? checkResult = null;
         // Enter saves, because for a one-field row the whole intent is "store this".
         key.KeyDown += (_, e) => { if (e.Key == Key.Enter) SaveKey(); };
-        var guide = Ui.Btn(Tr(rr.aec.KB(), rr.aec.Kb()), () => Ui.Open(Website.KeyGuide(S.ProviderInfo)));
+        var guide = Ui.Btn(Translate(rr.aec.KB(), rr.aec.Kb()), () => Ui.Open(Website.KeyGuide(S.ProviderInfo)));
         guide.VerticalAlignment = VerticalAlignment.Center;
         var result = Ui.Secondary(rr.aec.B(), 12, true);
-        var test = Ui.Btn(Tr(rr.aec.KC(), rr.aec.Kc()), () => _ = RunCheck());
+        var test = Ui.Btn(Translate(rr.aec.KC(), rr.aec.Kc()), () => _ = RunCheck());
         test.VerticalAlignment = VerticalAlignment.Center;
         void SaveKey()
         {
@@ -817,8 +817,8 @@ public sealed partial class SettingsWindow : Window
                 Ui.SetSecret(key, Secrets.ApiKey(provider) ?? rr.aec.B(), provider.KeyPrompt);
                 checkResult = null;
             }
-            keyLabel.Text = Tr(provider.Label + rr.aec.pv(), provider.Label + rr.aec.pW());
-            test.Content = checking ? Tr(rr.aec.pw(), rr.aec.pX()) : Tr(rr.aec.KC(), rr.aec.Kc());
+            keyLabel.Text = Translate(provider.Label + rr.aec.pv(), provider.Label + rr.aec.pW());
+            test.Content = checking ? Translate(rr.aec.pw(), rr.aec.pX()) : Translate(rr.aec.KC(), rr.aec.Kc());
             // Testing needs the reply service running and no test already in flight.
             test.IsEnabled = !checking && model.ServiceState == ReplyService.State.Running;
             result.Text = checkResult ?? rr.aec.B();
@@ -829,12 +829,12 @@ public sealed partial class SettingsWindow : Window
         return Section(rr.aec.KD(), new UIElement[]
         {
             Labeled(keyLabel, key),
-            Ui.Leading(Ui.Text(Tr(rr.aec.Kd(), rr.aec.KE())), guide),
+            Ui.Leading(Ui.Text(Translate(rr.aec.Kd(), rr.aec.KE())), guide),
             Status(() => model.ServiceText, () => model.ServiceState == ReplyService.State.Running),
             // Save stores; this proves the stored key reaches the configured Provider, and says
             // why not when it cannot.
-            Ui.Leading(Ui.Stack(1, Ui.Text(Tr(rr.aec.Ke(), rr.aec.KF())), result), test),
-        }, FooterWithSave(Tr(rr.aec.Kf(), rr.aec.KG()), SaveKey));
+            Ui.Leading(Ui.Stack(1, Ui.Text(Translate(rr.aec.Ke(), rr.aec.KF())), result), test),
+        }, FooterWithSave(Translate(rr.aec.Kf(), rr.aec.KG()), SaveKey));
 
         // Refreshes before and after the await, so the button shows its in-progress label and
         // state during the check. A null result from CheckAssistant is replaced by a fixed
@@ -842,7 +842,7 @@ public sealed partial class SettingsWindow : Window
         async Task RunCheck()
         {
             checking = true; Refresh();
-            checkResult = await model.CheckAssistant() ?? Tr(rr.aec.rO(), rr.aec.ro());
+            checkResult = await model.CheckAssistant() ?? Translate(rr.aec.rO(), rr.aec.ro());
             checking = false; Refresh();
         }
     }
@@ -860,19 +860,19 @@ public sealed partial class SettingsWindow : Window
         var summary = Ui.Text(rr.aec.B(), 14, null, null, true);
         var line = StatusRow(dot, summary, 320);
         var masked = Ui.Text(rr.aec.B(), 14, null, Ui.Res(rr.aec.bm()));
-        var keyRow = Ui.Leading(Ui.Text(Tr(rr.aec.Kg(), rr.aec.KH())), masked);
+        var keyRow = Ui.Leading(Ui.Text(Translate(rr.aec.Kg(), rr.aec.KH())), masked);
         var devices = Ui.Text(rr.aec.B(), 14, null, Ui.Res(rr.aec.bm()));
-        var devicesRow = Ui.Leading(Ui.Text(Tr(rr.aec.Kh(), rr.aec.KI())), devices);
+        var devicesRow = Ui.Leading(Ui.Text(Translate(rr.aec.Kh(), rr.aec.KI())), devices);
         // The check and deactivate buttons call the licence directly, and their labels and enabled
         // state come from the refresher.
-        var check = Ui.Btn(Tr(rr.aec.Ki(), rr.aec.KJ()), () => license.f());
-        var deactivate = Ui.Btn(Tr(rr.aec.Kj(), rr.aec.KK()), () => license.G());
+        var check = Ui.Btn(Translate(rr.aec.Ki(), rr.aec.KJ()), () => license.f());
+        var deactivate = Ui.Btn(Translate(rr.aec.Kj(), rr.aec.KK()), () => license.G());
         var actions = Ui.Row(8, check, deactivate);
         var input = new TextBox();
         Ui.Placeholder(input, rr.aec.Kk());
         // Created with an empty action; clicks are routed through Activate, which repeats the
         // enabled check.
-        var activate = Ui.Btn(Tr(rr.aec.fY(), rr.aec.fy()), () => { });
+        var activate = Ui.Btn(Translate(rr.aec.fY(), rr.aec.fy()), () => { });
         activate.Click += (_, _) => _ = Activate();
         var entry = Ui.FieldWithButton(input, activate);
         // Activation needs non-blank input and license.d() returning false.
@@ -895,16 +895,16 @@ public sealed partial class SettingsWindow : Window
             Padding = new(0),
             TextWrapping = TextWrapping.Wrap,
         };
-        var copy = Ui.Btn(Tr(rr.aec.KL(), rr.aec.Kl()), () => { });
+        var copy = Ui.Btn(Translate(rr.aec.KL(), rr.aec.Kl()), () => { });
         // After copying, the label changes and stays changed for the life of the window.
-        copy.Click += (_, _) => { Ui.Copy(license.amk()); copy.Content = Tr(rr.aec.px(), rr.aec.pY()); };
+        copy.Click += (_, _) => { Ui.Copy(license.amk()); copy.Content = Translate(rr.aec.px(), rr.aec.pY()); };
         var offlineKey = new TextBox();
-        Ui.Placeholder(offlineKey, Tr(rr.aec.Kg(), rr.aec.KH()));
+        Ui.Placeholder(offlineKey, Translate(rr.aec.Kg(), rr.aec.KH()));
         var lease = new TextBox { TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, MinLines = 2, MaxLines = 4, VerticalContentAlignment = VerticalAlignment.Top };
-        Ui.Placeholder(lease, Tr(rr.aec.KM(), rr.aec.Km()));
+        Ui.Placeholder(lease, Translate(rr.aec.KM(), rr.aec.Km()));
         // A null message from license.A(lease, key) counts as success and clears both boxes. Any
         // other message is kept and shown in the note on the next refresh.
-        var use = Ui.Btn(Tr(rr.aec.KN(), rr.aec.Kn()), () => { message = license.A(lease.Text, offlineKey.Text); if (message is null) { lease.Text = rr.aec.B(); offlineKey.Text = rr.aec.B(); } Refresh(); });
+        var use = Ui.Btn(Translate(rr.aec.KN(), rr.aec.Kn()), () => { message = license.A(lease.Text, offlineKey.Text); if (message is null) { lease.Text = rr.aec.B(); offlineKey.Text = rr.aec.B(); } Refresh(); });
         // Only the lease is required to enable the button; the offline key box may be blank.
         void RefreshUse() => use.IsEnabled = lease.Text.Trim().Length > 0;
         lease.TextChanged += (_, _) => RefreshUse();
@@ -912,8 +912,8 @@ public sealed partial class SettingsWindow : Window
 
         var offline = new Expander
         {
-            Header = Ui.Text(Tr(rr.aec.KO(), rr.aec.Ko())),
-            Content = Ui.Stack(8, Ui.Note(Tr(rr.aec.KP(), rr.aec.Kp())), Ui.Leading(request, copy), offlineKey, lease, use.WithAlignment(HorizontalAlignment.Left)),
+            Header = Ui.Text(Translate(rr.aec.KO(), rr.aec.Ko())),
+            Content = Ui.Stack(8, Ui.Note(Translate(rr.aec.KP(), rr.aec.Kp())), Ui.Leading(request, copy), offlineKey, lease, use.WithAlignment(HorizontalAlignment.Left)),
             Margin = new(0),
         };
         ((FrameworkElement)offline.Content).Margin = new Thickness(0, 8, 0, 0);
@@ -934,10 +934,10 @@ public sealed partial class SettingsWindow : Window
             // value.
             devicesRow.Visibility = Shown(key is not null && license.cei?.c() is not null);
             if (license.cei?.c() is { } used)
-                devices.Text = Tr($"{used.a()}{rr.aec.py()}{used.B()}", $"{used.a()}{rr.aec.pZ()}{used.B()}");
-            check.Content = license.d() ? Tr(rr.aec.fP(), rr.aec.fp()) : Tr(rr.aec.Ki(), rr.aec.KJ());
+                devices.Text = Translate($"{used.a()}{rr.aec.py()}{used.B()}", $"{used.a()}{rr.aec.pZ()}{used.B()}");
+            check.Content = license.d() ? Translate(rr.aec.fP(), rr.aec.fp()) : Translate(rr.aec.Ki(), rr.aec.KJ());
             check.IsEnabled = deactivate.IsEnabled = !license.d();
-            activate.Content = license.d() ? Tr(rr.aec.pz(), rr.aec.QA()) : Tr(rr.aec.fY(), rr.aec.fy());
+            activate.Content = license.d() ? Translate(rr.aec.pz(), rr.aec.QA()) : Translate(rr.aec.fY(), rr.aec.fy());
             RefreshEnabled();
             // The message from the last activation or lease takes precedence over license.B, then
             // license.b. The note is hidden only when all three are null.
@@ -946,10 +946,10 @@ public sealed partial class SettingsWindow : Window
             note.Visibility = Shown(text is not null);
         });
         return Page(
-            Section(Tr(rr.aec.fW(), rr.aec.fw()), new UIElement[] { line, keyRow, devicesRow, actions, entry, note }, Tr(rr.aec.KQ(), rr.aec.Kq())),
+            Section(Translate(rr.aec.fW(), rr.aec.fw()), new UIElement[] { line, keyRow, devicesRow, actions, entry, note }, Translate(rr.aec.KQ(), rr.aec.Kq())),
             Section(null, new UIElement[] { offline }, (string?)null),
-            Section(null, new UIElement[] { Ui.Row(8, Ui.Btn(Tr(rr.aec.KR(), rr.aec.Kr()), () => Ui.Open(Website.Pricing)),
-                Ui.Btn(Tr(rr.aec.KS(), rr.aec.Ks()), () => Ui.Open(Website.Account))) }, (string?)null)
+            Section(null, new UIElement[] { Ui.Row(8, Ui.Btn(Translate(rr.aec.KR(), rr.aec.Kr()), () => Ui.Open(Website.Pricing)),
+                Ui.Btn(Translate(rr.aec.KS(), rr.aec.Ks()), () => Ui.Open(Website.Account))) }, (string?)null)
         );
 
         async Task Activate()

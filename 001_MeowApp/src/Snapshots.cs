@@ -472,19 +472,19 @@ public static class Snapshots
             Capture(new Alert(title, text, buttons), name);
 
         var (ask, askText) = App.ActivationQuestion(SampleKey, "PREVIEW-PC");
-        await Alert("dialog-ask", ask, askText, Language.Tr("Activate", "激活"), Language.Tr("Cancel", "取消"));
+        await Alert("dialog-ask", ask, askText, Language.Translate("Activate", "激活"), Language.Translate("Cancel", "取消"));
 
         // A null error with the Active licence summary gives the success dialog; an error message
         // with an empty summary gives the refusal.
         var (taken, takenText) = App.ActivationResult(null, SampleLicense(Lic.Active).Summary());
-        await Alert("dialog-done", taken, takenText, Language.Tr("Not now", "以后再说"));
+        await Alert("dialog-done", taken, takenText, Language.Translate("Not now", "以后再说"));
 
         var (refused, refusedText) = App.ActivationResult("That licence code does not belong to this computer.", "");
-        await Alert("dialog-refused", refused, refusedText, Language.Tr("Not now", "以后再说"));
+        await Alert("dialog-refused", refused, refusedText, Language.Translate("Not now", "以后再说"));
 
-        await Alert("dialog-prompt", Language.Tr("Confirm reply", "确认回复"),
-            Language.Tr("Authorise this message?", "允许回复这条消息？"),
-            Language.Tr("Always allow Ava", "始终允许 Ava"), Language.Tr("Cancel", "取消"));
+        await Alert("dialog-prompt", Language.Translate("Confirm reply", "确认回复"),
+            Language.Translate("Authorise this message?", "允许回复这条消息？"),
+            Language.Translate("Always allow Ava", "始终允许 Ava"), Language.Translate("Cancel", "取消"));
     }
 
     /// <summary>

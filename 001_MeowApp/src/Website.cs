@@ -39,15 +39,15 @@ public static class ProviderText
     /// Only Anthropic and DeepSeek get their own text; every other provider gets the Custom text.
     /// </summary>
     public static string Pitch(Core.ProviderInfo provider) =>
-        provider == Core.Providers.Anthropic ? Language.Tr("Anthropic is sold separately from OpenAI; see the Pricing page for what that costs and what the API key is for.", "Anthropic 与 OpenAI 分开收费，收费与 API 密钥用途见定价页面。") :
-        provider == Core.Providers.DeepSeek ? Language.Tr("DeepSeek is sold separately from OpenAI; see the Pricing page for what that costs and what the API key is for.", "DeepSeek 与 OpenAI 分开收费，收费与 API 密钥用途见定价页面。") :
-        Language.Tr("Custom lets you enter any other OpenAI-compatible provider's address yourself.", "自定义可以让你自行填写任何其他兼容 OpenAI 的服务商的地址。");
+        provider == Core.Providers.Anthropic ? Language.Translate("Anthropic is sold separately from OpenAI; see the Pricing page for what that costs and what the API key is for.", "Anthropic 与 OpenAI 分开收费，收费与 API 密钥用途见定价页面。") :
+        provider == Core.Providers.DeepSeek ? Language.Translate("DeepSeek is sold separately from OpenAI; see the Pricing page for what that costs and what the API key is for.", "DeepSeek 与 OpenAI 分开收费，收费与 API 密钥用途见定价页面。") :
+        Language.Translate("Custom lets you enter any other OpenAI-compatible provider's address yourself.", "自定义可以让你自行填写任何其他兼容 OpenAI 的服务商的地址。");
 
     /// <summary>
     /// Custom gets a generic label, while any other provider has its Label inserted.
     /// </summary>
     public static string GetKey(Core.ProviderInfo provider) =>
-        provider == Core.Providers.Custom ? Language.Tr("Get a key", "获取密钥") : Language.Tr("Get a " + provider.Label + " key", "获取 " + provider.Label + " 密钥");
+        provider == Core.Providers.Custom ? Language.Translate("Get a key", "获取密钥") : Language.Translate("Get a " + provider.Label + " key", "获取 " + provider.Label + " 密钥");
 
     /// <summary>
     /// Anchor suffix for KeyGuide; any provider other than the two named ones maps to custom.

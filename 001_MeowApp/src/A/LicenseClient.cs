@@ -185,35 +185,35 @@ public sealed class LicenseClient
 				// A stored Error replaces the generic text only when a server is configured.
 				if (ServerUrl != null)
 				{
-					return Error ?? Language.Tr(aec.ec(), aec.eD());
+					return Error ?? Language.Translate(aec.ec(), aec.eD());
 				}
-				return Language.Tr(aec.ed(), aec.eE());
+				return Language.Translate(aec.ed(), aec.eE());
 			case b.b.a:
 			{
 				DateTimeOffset? until = current.d();
 				if (until.HasValue)
 				{
-					return Language.Tr(b.a(current.b()) + aec.eg() + FormatDate(until.GetValueOrDefault()), b.a(current.b()) + aec.eH() + FormatDate(until.GetValueOrDefault()));
+					return Language.Translate(b.a(current.b()) + aec.eg() + FormatDate(until.GetValueOrDefault()), b.a(current.b()) + aec.eH() + FormatDate(until.GetValueOrDefault()));
 				}
 				DateTimeOffset? grace = current.E();
 				if (grace.HasValue)
 				{
-					return Language.Tr(aec.ef() + FormatDate(grace.GetValueOrDefault()), aec.eG() + FormatDate(grace.GetValueOrDefault()));
+					return Language.Translate(aec.ef() + FormatDate(grace.GetValueOrDefault()), aec.eG() + FormatDate(grace.GetValueOrDefault()));
 				}
-				return Language.Tr(aec.ee(), aec.eF());
+				return Language.Translate(aec.ee(), aec.eF());
 			}
 			case b.b.B:
 				// A date is always printed here, because d() (or E()) falls back to D() when it is
 				// null.
-				return Language.Tr(aec.eh() + FormatDate(current.d() ?? current.D()) + aec.eI(), aec.ei() + FormatDate(current.d() ?? current.D()) + aec.eJ());
+				return Language.Translate(aec.eh() + FormatDate(current.d() ?? current.D()) + aec.eI(), aec.ei() + FormatDate(current.d() ?? current.D()) + aec.eJ());
 			case b.b.b:
-				return Language.Tr(aec.ej(), aec.eK());
+				return Language.Translate(aec.ej(), aec.eK());
 			case b.b.d:
-				return Language.Tr(aec.ek() + FormatDate(current.E() ?? current.D()) + aec.Dv(), aec.eL() + FormatDate(current.E() ?? current.D()) + aec.el());
+				return Language.Translate(aec.ek() + FormatDate(current.E() ?? current.D()) + aec.Dv(), aec.eL() + FormatDate(current.E() ?? current.D()) + aec.el());
 			case b.b.C:
-				return Language.Tr(aec.eM(), aec.em());
+				return Language.Translate(aec.eM(), aec.em());
 			default:
-				return Language.Tr(aec.eN(), aec.en());
+				return Language.Translate(aec.eN(), aec.en());
 			}
 		}
 	}
@@ -282,13 +282,13 @@ public sealed class LicenseClient
 		b.a parsed = b.A(input, (IReadOnlyDictionary<string, byte[]>?)null);
 		if (parsed == null)
 		{
-			return Language.Tr(aec.eO(), aec.eo());
+			return Language.Translate(aec.eO(), aec.eo());
 		}
 		// A key whose device value differs from this DeviceId is rejected before anything is
 		// stored.
 		if (parsed.C() != DeviceId)
 		{
-			return Language.Tr(aec.eP(), aec.ep());
+			return Language.Translate(aec.eP(), aec.ep());
 		}
 		bool before = IsActive;
 		string? normalized = b.B(server);
@@ -302,7 +302,7 @@ public sealed class LicenseClient
 		_store.A(LicenseItem.LicenseKey, input);
 		_revoked = false;
 		Error = null;
-		Notice = Language.Tr(aec.eQ(), aec.eq());
+		Notice = Language.Translate(aec.eQ(), aec.eq());
 		Tracker.A(parsed, DeviceId, Tracker.b());
 		State = Tracker.A();
 		NotifyChanged(before);
@@ -370,7 +370,7 @@ public sealed class LicenseClient
 		string? server = b.B(raw);
 		if (server == null)
 		{
-			return Language.Tr(aec.op(), aec.oQ());
+			return Language.Translate(aec.op(), aec.oQ());
 		}
 		InFlight = true;
 		_lastAttempt = DateTimeOffset.UtcNow;
@@ -384,7 +384,7 @@ public sealed class LicenseClient
 			ServerUrl = server;
 			bool accepted = Accept(response);
 			B.A(aec.dF(), accepted ? aec.oR() + Summary : aec.oq(), null);
-			return accepted ? null : Language.Tr(aec.@or(), aec.oS());
+			return accepted ? null : Language.Translate(aec.@or(), aec.oS());
 		}
 		catch (LicenseServerException ex)
 		{
@@ -420,7 +420,7 @@ public sealed class LicenseClient
 			d.B response = await _server.A(server, DeviceId, AppVersion, CancellationToken.None);
 			if (!Accept(response))
 			{
-				Error = Language.Tr(aec.@or(), aec.oS());
+				Error = Language.Translate(aec.@or(), aec.oS());
 			}
 			B.A(aec.dF(), aec.oT() + Summary, null);
 		}
@@ -478,7 +478,7 @@ public sealed class LicenseClient
 		Error = null;
 		string? message = response.b();
 		// Without a server message, any earlier Notice is cleared.
-		Notice = (message != null) ? Language.Tr(aec.eR() + message + aec.er(), aec.eS() + message + aec.es()) : null;
+		Notice = (message != null) ? Language.Translate(aec.eR() + message + aec.er(), aec.eS() + message + aec.es()) : null;
 		_revoked = false;
 		Tracker.A(key, DeviceId, Tracker.b());
 		State = Tracker.A();
@@ -515,7 +515,7 @@ public sealed class LicenseClient
 	{
 		// Dates are shown in local time with the current culture, and English uses a different
 		// pattern from the other languages.
-		if (Language.Current != Lang.EN)
+		if (Language.Current != AppLanguage.English)
 		{
 			return date.ToLocalTime().ToString(aec.eT(), Language.Culture);
 		}
