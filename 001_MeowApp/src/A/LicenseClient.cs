@@ -21,7 +21,7 @@ using Microsoft.Win32;
 
 using Meow.App;
 using Meow.Core;
-using rr;
+using Meow.rr;
 
 namespace A;
 

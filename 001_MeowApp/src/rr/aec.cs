@@ -2,7 +2,7 @@
  * Stand-in for the app's hidden string table, which is not part of this checkout. It holds only the
  * members the app calls; each returns its own name, never a guessed text.
  */
-namespace rr;
+namespace Meow.rr;
 
 public static class aec
 {
