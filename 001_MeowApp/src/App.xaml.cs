@@ -7,6 +7,7 @@
  * builds the model and tray, and uses a one-second timer to defer setup and link handling.
  * ShutdownCleanly and OnExit shut the model down, dispose the tray and release the mutex.
  */
+using System.IO;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;

@@ -4,6 +4,7 @@
  * rewrites the whole file. Nullable switches left unset fall back to on. The two server settings
  * are only read from the file, and an empty string there counts as missing.
  */
+using System.IO;
 using System.Text.Json;
 
 namespace Meow.App;

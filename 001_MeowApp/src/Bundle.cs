@@ -2,6 +2,8 @@
  * Resolves a named resource, preferring the application's base directory and otherwise searching
  * upward for a source-tree folder.
  */
+using System.IO;
+
 namespace Meow.App;
 
 /// <summary>Finds files next to the executable, also under the source project while using dotnet run.</summary>

@@ -319,7 +319,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
 
         var title = new System.Windows.Controls.TextBlock
         {
-            Text = Language.Translate(Strs.Checking, Strs.PreparingScan),
+            Text = Meow.Core.Language.Translate(Strs.Checking, Strs.PreparingScan),
             FontSize = 26,
             FontWeight = FontWeights.SemiBold,
             Foreground = System.Windows.Media.Brushes.White,
@@ -338,7 +338,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
 
         var note = new System.Windows.Controls.TextBlock
         {
-            Text = Language.Translate(Strs.ScanNote, Strs.ScanNoteZh),
+            Text = Meow.Core.Language.Translate(Strs.ScanNote, Strs.ScanNoteZh),
             FontSize = 14,
             Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)),
             TextWrapping = TextWrapping.Wrap,
@@ -372,9 +372,9 @@ public sealed class BusyView : System.Windows.Controls.Grid
             Margin = new Thickness(0, 8, 0, 0),
             Children =
             {
-                new System.Windows.Controls.TextBlock { Text = Language.Translate(Strs.PressToCancel, Strs.PressToCancelZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center },
+                new System.Windows.Controls.TextBlock { Text = Meow.Core.Language.Translate(Strs.PressToCancel, Strs.PressToCancelZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center },
                 escTo,
-                new System.Windows.Controls.TextBlock { Text = Language.Translate(Strs.Restart, Strs.RestartZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center }
+                new System.Windows.Controls.TextBlock { Text = Meow.Core.Language.Translate(Strs.Restart, Strs.RestartZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center }
             }
         };
 
@@ -410,7 +410,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
         set
         {
             count = value;
-            countText.Text = value is > 0 ? Language.Translate($"{value} files so far", $"已处理 {value} 个文件") : Language.Translate(Strs.Preparing, Strs.PreparingZh);
+            countText.Text = value is > 0 ? Meow.Core.Language.Translate($"{value} files so far", $"已处理 {value} 个文件") : Meow.Core.Language.Translate(Strs.Preparing, Strs.PreparingZh);
         }
     }
 

@@ -4,6 +4,7 @@
  * preference files for an extension entry. Chrome's location is probed again from registry and
  * disk on every read of ChromePath, which Open and ChromeInstalled both rely on.
  */
+using System.IO;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Microsoft.Win32;

@@ -54,7 +54,7 @@ public sealed class ContactCard : Border
         // The button is given an empty action, and the real work is attached as an async Click
         // handler so it can await the label reset.
         var copy = Ui.Btn(
-            Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc),
+            Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc),
             () => { },
             primary: true);
         // The label shows confirmation for 1500 ms and then reverts; a second click inside that
@@ -62,9 +62,9 @@ public sealed class ContactCard : Border
         copy.Click += async (_, _) =>
         {
             Contact.Copy();
-            copy.Content = Language.Translate(StringCatalog.UiLDMsgc, StringCatalog.UiADMsgc);
+            copy.Content = Meow.Core.Language.Translate(StringCatalog.UiLDMsgc, StringCatalog.UiADMsgc);
             await Task.Delay(1500);
-            copy.Content = Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc);
+            copy.Content = Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc);
         };
 
         // Being read-only, the box still lets the user select and copy the address by hand; no
@@ -89,7 +89,7 @@ public sealed class ContactCard : Border
 
         var attach = new CheckBox
         {
-            Content = Language.Translate(StringCatalog.MsgDiagnosticReport, StringCatalog.MsgDiagnosticReportZhHant),
+            Content = Meow.Core.Language.Translate(StringCatalog.MsgDiagnosticReport, StringCatalog.MsgDiagnosticReportZhHant),
             IsChecked = true,
             FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center,
@@ -97,7 +97,7 @@ public sealed class ContactCard : Border
         // Whatever its variable name, this button only opens the diagnostics help page; the report
         // itself is written by ReportForMail.
         var saveReport = Ui.Btn(
-            Language.Translate(StringCatalog.UiSave, StringCatalog.UiDSave),
+            Meow.Core.Language.Translate(StringCatalog.UiSave, StringCatalog.UiDSave),
             () => Ui.Open(Website.DiagnosticsHelp),
             Ui.Res("Panel"),
             false);
@@ -135,7 +135,7 @@ public sealed class ContactCard : Border
             {
                 // The exception message is appended to both language variants, so the detail
                 // appears whichever one Tr returns.
-                problem.Text = Language.Translate(
+                problem.Text = Meow.Core.Language.Translate(
                     StringCatalog.LaunchDiagnostics + ex.Message,
                     StringCatalog.LaunchDiagZhHant + ex.Message);
                 problem.Visibility = Visibility.Visible;
@@ -144,11 +144,11 @@ public sealed class ContactCard : Border
         }
 
         var send = Ui.Btn(
-            Language.Translate(StringCatalog.MsgWriteGmail, StringCatalog.MsgWriteGmailZhHant),
+            Meow.Core.Language.Translate(StringCatalog.MsgWriteGmail, StringCatalog.MsgWriteGmailZhHant),
             () => Ui.Open(Contact.GmailWith(ReportForMail())),
             Brand.ToggleOn);
         var write = Ui.Btn(
-            Language.Translate(StringCatalog.MsgDefaultMailApp, StringCatalog.MsgDefaultMailAppZhHant),
+            Meow.Core.Language.Translate(StringCatalog.MsgDefaultMailApp, StringCatalog.MsgDefaultMailAppZhHant),
             () => Ui.Open(Contact.MailToWith(ReportForMail())));
         // Two equal columns; the 4-unit inner margins on each button add up to an 8-unit gap
         // between them.
@@ -162,12 +162,12 @@ public sealed class ContactCard : Border
         // click.
         Child = Ui.Stack(12,
             Ui.Stack(2,
-                Ui.Text(Language.Translate(StringCatalog.MsgContact, StringCatalog.MsgContactZhHant), 14, FontWeights.SemiBold),
-                Ui.Secondary(Language.Translate(StringCatalog.MsgFeedbackAddress, StringCatalog.MsgFeedbackAddressZhHant), 12, wrap: true)),
+                Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgContact, StringCatalog.MsgContactZhHant), 14, FontWeights.SemiBold),
+                Ui.Secondary(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackAddress, StringCatalog.MsgFeedbackAddressZhHant), 12, wrap: true)),
             addressBox,
             Ui.Leading(attach, saveReport, 10),
             actions,
             problem,
-            Ui.Text(Language.Translate(StringCatalog.MsgFeedbackPrivacy, StringCatalog.MsgFeedbackPrivacyZhHant), 12, color: Ui.Res("TextSecondary"), wrap: true));
+            Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackPrivacy, StringCatalog.MsgFeedbackPrivacyZhHant), 12, color: Ui.Res("TextSecondary"), wrap: true));
     }
 }

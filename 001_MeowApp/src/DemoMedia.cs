@@ -6,6 +6,7 @@
  * unchanged file needs no new download, and falls back to whatever is already on disk when the
  * request fails. Poster and Glow return null until a load succeeds.
  */
+using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;

@@ -4,6 +4,7 @@
  * is removed whether or not that succeeds. The crash list is a lazy sequence, read only as
  * BundleBuilder.Copy enumerates it.
  */
+using System.IO;
 using System.Diagnostics;
 using System.IO.Compression;
 using Meow.Core;

@@ -4,6 +4,7 @@
  * deletes the file instead of storing it, and a file that cannot be decrypted reads as if no
  * secret were saved.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Meow.Core;

@@ -181,7 +181,7 @@ public sealed class PeopleRoom : Border
     /// Any kind other than Recap gets the timeline title.
     /// </summary>
     private static string Title(ReportKind kind)
-        => kind == ReportKind.Recap ? L.Tr(Strings.RecapTitle, "年度回忆") : L.Tr(Strings.TimelineTitle, "时间");
+        => kind == ReportKind.Recap ? L.Translate(Strings.RecapTitle, "年度回忆") : L.Translate(Strings.TimelineTitle, "时间");
 
     /// <summary>
     /// Replaces the part's whole margin with a top gap; parts that are not FrameworkElements get no
@@ -331,7 +331,7 @@ public sealed class PeopleRoom : Border
         {
             CornerRadius = new CornerRadius(8), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(9),
             Background = Black(0.5), IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
-            Child = Ui.Text(L.Tr(Strings.ComingSoon, "即将推出"), 12, FontWeights.SemiBold, Brushes.White, false),
+            Child = Ui.Text(L.Translate(Strings.ComingSoon, "即将推出"), 12, FontWeights.SemiBold, Brushes.White, false),
         };
 
         var sound = Icon(Glyphs.Mute, 12);
@@ -374,7 +374,7 @@ public sealed class PeopleRoom : Border
             speaker.Visibility = Shown(playing && !over);
             sound.Text = theater.Muted ? Glyphs.Mute : Glyphs.Sound;
             // The label names the action: while muted the button offers sound, otherwise silence.
-            var named = theater.Muted ? L.Tr(Strings.SoundOn, "播放声音") : L.Tr(Strings.SoundOff, "静音");
+            var named = theater.Muted ? L.Translate(Strings.SoundOn, "播放声音") : L.Translate(Strings.SoundOff, "静音");
             speaker.ToolTip = named;
             AutomationProperties.SetName(speaker, named);
             screen.Cursor = theater.Waiting ? Cursors.Hand : null;
@@ -443,9 +443,9 @@ public sealed class PeopleRoom : Border
     /// </summary>
     private void EndCard()
     {
-        var greeting = Ui.Text(L.Tr(Strings.FilmEnd, "结束"), 14, FontWeights.SemiBold, White(0.9), true);
+        var greeting = Ui.Text(L.Translate(Strings.FilmEnd, "结束"), 14, FontWeights.SemiBold, White(0.9), true);
         greeting.TextAlignment = TextAlignment.Center;
-        var ask = Ui.Text(L.Tr(Strings.FilmAsk, "让时光照亮现在"), 26, FontWeights.SemiBold, Brand.Accent, false);
+        var ask = Ui.Text(L.Translate(Strings.FilmAsk, "让时光照亮现在"), 26, FontWeights.SemiBold, Brand.Accent, false);
         ask.FontFamily = Ui.Font(WindowsFonts.Heading);
         ask.HorizontalAlignment = HorizontalAlignment.Center;
         var cta = Cta();
@@ -454,7 +454,7 @@ public sealed class PeopleRoom : Border
         {
             Style = Ui.StyleOf(WindowsTemplates.ChromeButton),
             HorizontalAlignment = HorizontalAlignment.Center,
-            Content = Ui.Row(5, Icon(Glyphs.Replay, 12), Ui.Text(L.Tr(Strings.FilmReplay, "重播"), 12, null, null, false)),
+            Content = Ui.Row(5, Icon(Glyphs.Replay, 12), Ui.Text(L.Translate(Strings.FilmReplay, "重播"), 12, null, null, false)),
         };
         // Replay rewinds and clears the waiting state, so it plays even when system animations are
         // off.
@@ -483,7 +483,7 @@ public sealed class PeopleRoom : Border
     {
         var about = Ui.Text("", 14, null, White(0.85), true);
         var mine = Ui.Text("", 14, FontWeights.SemiBold, Brand.Accent, true);
-        var tagline = Ui.Text(L.Tr(Strings.BrandTagline, "银河助手"), 12, null, White(0.4), true);
+        var tagline = Ui.Text(L.Translate(Strings.BrandTagline, "银河助手"), 12, null, White(0.4), true);
         var brand = Ui.Stack(5, about, mine, tagline);
         Grid.SetColumn(brand, 0);
         brand.VerticalAlignment = VerticalAlignment.Center;
@@ -491,7 +491,7 @@ public sealed class PeopleRoom : Border
         var license = new Button
         {
             Style = Ui.StyleOf(WindowsTemplates.ChromeButton),
-            Content = L.Tr(Strings.EnterLicense, Strings.EnterLicenseEn),
+            Content = L.Translate(Strings.EnterLicense, Strings.EnterLicenseEn),
             HorizontalAlignment = HorizontalAlignment.Right,
         };
         license.Click += (_, _) => enterLicense();
@@ -513,7 +513,7 @@ public sealed class PeopleRoom : Border
         refreshers.Add(() =>
         {
             // The first line depends on the selected report.
-            about.Text = film == ReportKind.Timeline ? L.Tr(Strings.SortMe, "银河助手") : L.Tr(Strings.SortMeTitle, "给记忆分分类");
+            about.Text = film == ReportKind.Timeline ? L.Translate(Strings.SortMe, "银河助手") : L.Translate(Strings.SortMeTitle, "给记忆分分类");
             mine.Text = Mine ?? "";
             // The report line is collapsed while no contacts are stored.
             mine.Visibility = Shown(Mine is not null);
@@ -536,9 +536,9 @@ public sealed class PeopleRoom : Border
                 return null;
             var since = model.ContactsFirstYear;
             return since is { } year
-                ? L.Tr($"我为你找到了 {people} 位来自不同年代的联系人，最新添加于 {year} 年",
+                ? L.Translate($"我为你找到了 {people} 位来自不同年代的联系人，最新添加于 {year} 年",
                     $"I found {people} contacts in your phone from across the years, the latest added in {year}. Tag them and the reports get warmer.")
-                : L.Tr($"我为你找到了 {people} 位来自不同年代的联系人",
+                : L.Translate($"我为你找到了 {people} 位来自不同年代的联系人",
                     $"I found {people} contacts in your phone from across the years. Tag them and the reports get warmer.");
         }
     }
@@ -581,9 +581,9 @@ public sealed class PeopleRoom : Border
         {
             // Three labels: upgrade without a licence, the report's own label with contacts,
             // otherwise the discover label.
-            label.Text = !Member ? L.Tr(Strings.FilmUpgrade, "银河助手")
-                : model.ContactCount > 0 ? (film == ReportKind.Recap ? L.Tr(Strings.FilmRecapCta, "银河助手") : L.Tr(Strings.FilmTimelineCta, "银河助手"))
-                : L.Tr(Strings.Discover, "银河助手");
+            label.Text = !Member ? L.Translate(Strings.FilmUpgrade, "银河助手")
+                : model.ContactCount > 0 ? (film == ReportKind.Recap ? L.Translate(Strings.FilmRecapCta, "银河助手") : L.Translate(Strings.FilmTimelineCta, "银河助手"))
+                : L.Translate(Strings.Discover, "银河助手");
             // Disabled only for a member with no contacts while a scan runs, since another click
             // would start a second scan.
             button.IsEnabled = !Member || model.ContactCount > 0 || !model.ScanProgress.HasValue;
@@ -598,17 +598,17 @@ public sealed class PeopleRoom : Border
     {
         var rule = new Border { Height = 1, Background = White(0.08), SnapsToDevicePixels = true };
 
-        var heading = Ui.Text(L.Tr(Strings.FilmContacts, "通讯录"), 12, FontWeights.SemiBold, White(0.85), false);
+        var heading = Ui.Text(L.Translate(Strings.FilmContacts, "通讯录"), 12, FontWeights.SemiBold, White(0.85), false);
         var count = Ui.Text("", 12, null, White(0.55), false);
         count.Margin = new Thickness(10, 0, 10, 0);
 
         var scan = Small("", AskAndScan);
-        var stop = Small(L.Tr(Strings.StopScan, "银河助手"), model.StopScan);
-        var delete = Small(L.Tr(Strings.DeleteContactData, "银河助手"), () =>
+        var stop = Small(L.Translate(Strings.StopScan, "银河助手"), model.StopScan);
+        var delete = Small(L.Translate(Strings.DeleteContactData, "银河助手"), () =>
         {
             // Deletes only when the first choice, index 0, is picked.
-            if (Alert.Ask(L.Tr(Strings.DeleteContactDataTitle, "联系人数据已删除"), L.Tr(Strings.DeleteContactDataDetail, "联系人数据已删除"),
-                [L.Tr(Strings.DeleteContactData, "银河助手"), L.Tr(Strings.Cancel, "结束")]) == 0)
+            if (Alert.Ask(L.Translate(Strings.DeleteContactDataTitle, "联系人数据已删除"), L.Translate(Strings.DeleteContactDataDetail, "联系人数据已删除"),
+                [L.Translate(Strings.DeleteContactData, "银河助手"), L.Translate(Strings.Cancel, "结束")]) == 0)
                 model.DeleteContacts();
         });
 
@@ -625,29 +625,29 @@ public sealed class PeopleRoom : Border
             group.Children.Add(part);
         }
 
-        var privacy = Ui.Text(L.Tr(Strings.FilmPrivacy, "银河助手"), 12, null, White(0.4), true);
+        var privacy = Ui.Text(L.Translate(Strings.FilmPrivacy, "银河助手"), 12, null, White(0.4), true);
         privacy.Margin = new Thickness(0, 6, 0, 0);
 
         refreshers.Add(() =>
         {
             // A running scan shows its progress; otherwise the stored count shows.
             if (model.ScanProgress is { } reading)
-                count.Text = L.Tr($"正在读取 {reading}", $"Reading {reading}");
+                count.Text = L.Translate($"正在读取 {reading}", $"Reading {reading}");
             else if (model.ContactCount == 0)
-                count.Text = L.Tr(Strings.NotScanned, "银河助手");
+                count.Text = L.Translate(Strings.NotScanned, "银河助手");
             else
             {
                 // The scan time uses the "g" pattern, short date and short time, in local time.
                 var when = model.ContactsScannedAt is { } taken ? Strings.ScannedAt + taken.ToLocalTime().ToString("g", L.Culture) : "";
                 // The suffix is appended only when the stored contacts are incomplete.
-                count.Text = $"{model.ContactCount}" + (model.ContactsComplete ? "" : L.Tr(Strings.CountComplete, "已删除全部联系人数据")) + when;
+                count.Text = $"{model.ContactCount}" + (model.ContactsComplete ? "" : L.Translate(Strings.CountComplete, "已删除全部联系人数据")) + when;
             }
 
             var scanning = model.ScanProgress is not null;
             // The scan button says allow with no contacts, rescan when complete and finish when
             // partial.
-            scan.Content = model.ContactCount == 0 ? L.Tr(Strings.AllowContacts, "银河助手")
-                : model.ContactsComplete ? L.Tr(Strings.RescanText, "银河助手") : L.Tr(Strings.FinishScan, "银河助手");
+            scan.Content = model.ContactCount == 0 ? L.Translate(Strings.AllowContacts, "银河助手")
+                : model.ContactsComplete ? L.Translate(Strings.RescanText, "银河助手") : L.Translate(Strings.FinishScan, "银河助手");
             // Scan and stop swap places during a scan; delete appears only when idle with contacts
             // stored.
             scan.Visibility = Shown(!scanning);
@@ -665,13 +665,13 @@ public sealed class PeopleRoom : Border
     private void AskAndScan()
     {
         var story = model.ReportAfterScan is { } kind
-            ? L.Tr("接下来会读取电脑里已有的通讯录，生成「" + (kind == ReportKind.Recap ? Strings.RecapTitle : Strings.TimelineTitle) + Strings.FilmContudo,
+            ? L.Translate("接下来会读取电脑里已有的通讯录，生成「" + (kind == ReportKind.Recap ? Strings.RecapTitle : Strings.TimelineTitle) + Strings.FilmContudo,
                 "Next, your contacts already on this computer are read and \"" + (kind == ReportKind.Recap ? "年度回忆" : "时间") + "\" is made from them. Windows may ask once for your permission to look at contacts, and this time's connection is the choice for all of them.")
             : "";
         // Choosing the first button starts the scan. Cancelling clears the pending report kind set
         // by the call-to-action button.
-        if (Alert.Ask(L.Tr(Strings.AllowContactsTitle, "银河助手"), L.Tr(Strings.AllowContactsDetail, "银河助手") + story,
-            [L.Tr(Strings.GalaxyTour, "银河启动小助手"), L.Tr(Strings.Cancel, "结束")]) == 0)
+        if (Alert.Ask(L.Translate(Strings.AllowContactsTitle, "银河助手"), L.Translate(Strings.AllowContactsDetail, "银河助手") + story,
+            [L.Translate(Strings.GalaxyTour, "银河启动小助手"), L.Translate(Strings.Cancel, "结束")]) == 0)
             model.ScanContacts();
         else
             model.ReportAfterScan = null;

@@ -37,11 +37,11 @@ public sealed class SetupWindow : Window
 	// The step titles, for the sidebar, in the visitor's language.
 	string Title_(Step s) => s switch
 	{
-		Step.WeChat => Language.Translate("WeChat", "微信"),
-		Step.Assistant => Language.Translate("Reply assistant", "回复助手"),
-		Step.You => Language.Translate("You", "您"),
-		Step.Mail => Language.Translate("Mail", "邮件"),
-		_ => Language.Translate("License", "序列号"),
+		Step.WeChat => Meow.Core.Language.Translate("WeChat", "微信"),
+		Step.Assistant => Meow.Core.Language.Translate("Reply assistant", "回复助手"),
+		Step.You => Meow.Core.Language.Translate("You", "您"),
+		Step.Mail => Meow.Core.Language.Translate("Mail", "邮件"),
+		_ => Meow.Core.Language.Translate("License", "序列号"),
 	};
 
 	// There is one window at most. Opening it again brings that one
@@ -170,7 +170,7 @@ public sealed class SetupWindow : Window
 		// A key counts as saved only when the stored value for the current provider is non-empty.
 		keySaved = !string.IsNullOrEmpty(Secrets.ApiKey(keyOf));
 		Ui.Prepare(this);
-		Title = Language.Translate("Set up your AI agent", "设置您的 AI 助手");
+		Title = Meow.Core.Language.Translate("Set up your AI agent", "设置您的 AI 助手");
 		Width = 720;
 		Height = 620;
 		ResizeMode = ResizeMode.CanMinimize;
@@ -245,12 +245,12 @@ public sealed class SetupWindow : Window
 		var logo = new System.Windows.Controls.Image { Source = Brand.LogoAt(36, false), Width = 36, Height = 36 };
 		var wordmark = Brand.WordmarkImage();
 		wordmark.Margin = new Thickness(0, 3, 0, 0);
-		var name = Ui.Stack(0, Ui.Secondary(Language.Translate("Setting up", "正在设置"), 12), wordmark);
+		var name = Ui.Stack(0, Ui.Secondary(Meow.Core.Language.Translate("Setting up", "正在设置"), 12), wordmark);
 		name.VerticalAlignment = VerticalAlignment.Center;
 		var brand = Ui.Row(10, logo, name);
 		brand.Margin = new Thickness(0, 0, 0, 22);
 		var language = Ui.Row(8, Ui.Icon(Ui.globe, 14, null), Interface.Picker(120));
-		var bottom = Ui.Stack(12, language, Ui.Secondary(Language.Translate("You can change this later in Settings.", "您之后可以在设置中更改。"), 12));
+		var bottom = Ui.Stack(12, language, Ui.Secondary(Meow.Core.Language.Translate("You can change this later in Settings.", "您之后可以在设置中更改。"), 12));
 		var dock = new DockPanel { Margin = new Thickness(20), LastChildFill = true };
 		DockPanel.SetDock(brand, Dock.Top);
 		DockPanel.SetDock(bottom, Dock.Bottom);
@@ -271,7 +271,7 @@ public sealed class SetupWindow : Window
 			Content = Ui.Stack(18, header, content),
 			Padding = new Thickness(28),
 		};
-		var close = Ui.Btn(Language.Translate("Close", "关闭"), Close, BrushToken.Subtle);
+		var close = Ui.Btn(Meow.Core.Language.Translate("Close", "关闭"), Close, BrushToken.Subtle);
 		close.FontSize = 14;
 		close.VerticalAlignment = VerticalAlignment.Center;
 		footerNote.Foreground = Ui.Res(BrushToken.Secondary);
@@ -316,20 +316,20 @@ public sealed class SetupWindow : Window
 	/// </summary>
 	string Heading => step switch
 	{
-		Step.WeChat => Language.Translate("Open WeChat, and sign in", "打开微信并登录"),
-		Step.Assistant => Language.Translate("Your reply assistant", "您的回复助手"),
-		Step.You => Language.Translate("Who the assistant can message", "助手可以联系的人"),
-		Step.Mail => Language.Translate("Sending mail", "发送邮件"),
-		_ => Language.Translate("License", "序列号"),
+		Step.WeChat => Meow.Core.Language.Translate("Open WeChat, and sign in", "打开微信并登录"),
+		Step.Assistant => Meow.Core.Language.Translate("Your reply assistant", "您的回复助手"),
+		Step.You => Meow.Core.Language.Translate("Who the assistant can message", "助手可以联系的人"),
+		Step.Mail => Meow.Core.Language.Translate("Sending mail", "发送邮件"),
+		_ => Meow.Core.Language.Translate("License", "序列号"),
 	};
 
 	string Subheading => step switch
 	{
-		Step.WeChat => Language.Translate("The assistant writes your replies on this computer, so WeChat has to be open and signed in.", "助手在这台电脑上撰写回复，因此微信需要保持打开并已登录。"),
-		Step.Assistant => Language.Translate("Choose who runs your reply assistant. Your key is saved on this computer and never put anywhere else.", "选择运行回复助手的服务。您的密钥保存在这台电脑上，不会存放到其他地方。"),
-		Step.You => Language.Translate("The assistant messages these people and never anyone else. Add yourself, and anyone else who should receive its messages.", "助手只会联系以下这些人，不会联系其他人。请添加您自己，以及其他应当接收助手消息的人。"),
-		Step.Mail => Language.Translate("Optional. Off by default, and nothing is set up until you turn it on.", "可选。默认为关闭，直到您开启之前不会进行任何设置。"),
-		_ => Language.Translate("Activate your key, or start a free trial.", "激活您的密钥，或开始免费试用。"),
+		Step.WeChat => Meow.Core.Language.Translate("The assistant writes your replies on this computer, so WeChat has to be open and signed in.", "助手在这台电脑上撰写回复，因此微信需要保持打开并已登录。"),
+		Step.Assistant => Meow.Core.Language.Translate("Choose who runs your reply assistant. Your key is saved on this computer and never put anywhere else.", "选择运行回复助手的服务。您的密钥保存在这台电脑上，不会存放到其他地方。"),
+		Step.You => Meow.Core.Language.Translate("The assistant messages these people and never anyone else. Add yourself, and anyone else who should receive its messages.", "助手只会联系以下这些人，不会联系其他人。请添加您自己，以及其他应当接收助手消息的人。"),
+		Step.Mail => Meow.Core.Language.Translate("Optional. Off by default, and nothing is set up until you turn it on.", "可选。默认为关闭，直到您开启之前不会进行任何设置。"),
+		_ => Meow.Core.Language.Translate("Activate your key, or start a free trial.", "激活您的密钥，或开始免费试用。"),
 	};
 
 	/// <summary>
@@ -409,7 +409,7 @@ public sealed class SetupWindow : Window
 			if (Optional(s))
 				row.Children.Add(new TextBlock
 				{
-					Text = Language.Translate("optional", "可选"), FontSize = 12, Foreground = Ui.Res(BrushToken.Grayish),
+					Text = Meow.Core.Language.Translate("optional", "可选"), FontSize = 12, Foreground = Ui.Res(BrushToken.Grayish),
 					Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
 				});
 			// The current step's row gets the raised background, and clicking any row jumps
@@ -438,38 +438,38 @@ public sealed class SetupWindow : Window
 		var check = model.WeChat;
 		var card = new StackPanel();
 		if (check == null)
-			card.Children.Add(Ui.Secondary(Language.Translate("Checking WeChat…", "正在检查微信…"), 12));
+			card.Children.Add(Ui.Secondary(Meow.Core.Language.Translate("Checking WeChat…", "正在检查微信…"), 12));
 		else
 		{
 			// Running shows the version when one was read. Otherwise it shows "Open and signed
 			// in".
-			card.Children.Add(StatusRow(Language.Translate("WeChat", "微信"), check.Running
+			card.Children.Add(StatusRow(Meow.Core.Language.Translate("WeChat", "微信"), check.Running
 				? string.IsNullOrEmpty(check.Version)
-					? Language.Translate("Open and signed in", "已打开并登录")
-					: Language.Translate("Version " + check.Version, "版本 " + check.Version)
-				: Language.Translate("Not open", "未打开"), check.Running));
+					? Meow.Core.Language.Translate("Open and signed in", "已打开并登录")
+					: Meow.Core.Language.Translate("Version " + check.Version, "版本 " + check.Version)
+				: Meow.Core.Language.Translate("Not open", "未打开"), check.Running));
 			// The sign-in and window rows appear only when WeChat is running.
 			if (check.Running)
 			{
 				card.Children.Add(Ui.Divider(10));
 				// The QR sign-in screen counts as running: WeChat
 				// is open, it just needs a sign-in.
-				card.Children.Add(StatusRow(Language.Translate("Signed in", "已登录"),
-					check.LoggedIn ? Language.Translate("Yes", "是") : Language.Translate("Not yet, scan the code", "尚未，请扫描二维码"), check.LoggedIn));
+				card.Children.Add(StatusRow(Meow.Core.Language.Translate("Signed in", "已登录"),
+					check.LoggedIn ? Meow.Core.Language.Translate("Yes", "是") : Meow.Core.Language.Translate("Not yet, scan the code", "尚未，请扫描二维码"), check.LoggedIn));
 				card.Children.Add(Ui.Divider(10));
-				card.Children.Add(StatusRow(Language.Translate("WeChat window", "微信窗口"), check.WindowFound
-					? Language.Translate("Can be read", "可以读取")
-					: Language.Translate("Open a chat so it can be read", "请打开一个聊天以便读取"), check.WindowFound));
+				card.Children.Add(StatusRow(Meow.Core.Language.Translate("WeChat window", "微信窗口"), check.WindowFound
+					? Meow.Core.Language.Translate("Can be read", "可以读取")
+					: Meow.Core.Language.Translate("Open a chat so it can be read", "请打开一个聊天以便读取"), check.WindowFound));
 			}
 			card.Children.Add(Ui.Divider(10));
-			card.Children.Add(StatusRow(Language.Translate("Filesystem access", "文件系统访问"), model.HasWeChatFiles
-				? Language.Translate("Allowed", "已允许")
-				: Language.Translate("Click Allow on the prompt", "请在弹窗中点击"), model.HasWeChatFiles));
+			card.Children.Add(StatusRow(Meow.Core.Language.Translate("Filesystem access", "文件系统访问"), model.HasWeChatFiles
+				? Meow.Core.Language.Translate("Allowed", "已允许")
+				: Meow.Core.Language.Translate("Click Allow on the prompt", "请在弹窗中点击"), model.HasWeChatFiles));
 		}
 
 		// Because the form is rebuilt on each render, the two Render calls swap this button to its
 		// disabled "Checking…" state and back.
-		var recheck = Ui.Btn(checkingWeChat ? Language.Translate("Checking…", "检查中…") : Language.Translate("Check again", "再次检查"), async () =>
+		var recheck = Ui.Btn(checkingWeChat ? Meow.Core.Language.Translate("Checking…", "检查中…") : Meow.Core.Language.Translate("Check again", "再次检查"), async () =>
 		{
 			checkingWeChat = true;
 			Render();
@@ -481,7 +481,7 @@ public sealed class SetupWindow : Window
 		return Ui.Stack(12,
 			Card(card),
 			recheck.WithAlignment(HorizontalAlignment.Left),
-			Ui.Note(Language.Translate("WeChat has to stay open while the assistant is working. You can close it to start again. Messages that arrive while it is closed wait until it opens.", "助手工作时微信需要保持打开。您可以关闭微信以重新开始。微信关闭期间收到的消息会等到微信重新打开后再处理。")));
+			Ui.Note(Meow.Core.Language.Translate("WeChat has to stay open while the assistant is working. You can close it to start again. Messages that arrive while it is closed wait until it opens.", "助手工作时微信需要保持打开。您可以关闭微信以重新开始。微信关闭期间收到的消息会等到微信重新打开后再处理。")));
 	}
 
 	// ---------- Reply assistant ----------
@@ -492,15 +492,15 @@ public sealed class SetupWindow : Window
 		var providers = Ui.Combo(260);
 		foreach (var p in Providers.All)
 			providers.Items.Add(Ui.Choice(p.Label, p.Id));
-		var chooseLabel = Ui.Text(Language.Translate("Provider", "服务商"), 14);
+		var chooseLabel = Ui.Text(Meow.Core.Language.Translate("Provider", "服务商"), 14);
 		var pitch = Ui.Note("");
 		// The URL and model fields write to settings only when the value actually changes.
-		var url = Ui.Field(model.Settings.CustomBaseUrl, Language.Translate("https://host/v1/chat/completions", "https://host/v1/chat/completions"),
+		var url = Ui.Field(model.Settings.CustomBaseUrl, Meow.Core.Language.Translate("https://host/v1/chat/completions", "https://host/v1/chat/completions"),
 			v => { if (v != model.Settings.CustomBaseUrl) model.Update(s => s.CustomBaseUrl = v); });
-		var modelId = Ui.Field(model.Settings.Model, Language.Translate("vendor/model-name", "vendor/model-name"),
+		var modelId = Ui.Field(model.Settings.Model, Meow.Core.Language.Translate("vendor/model-name", "vendor/model-name"),
 			v => { if (v != model.Settings.Model) model.Update(s => s.Model = v); });
 		var help = Ui.Text("", 14, null, null, true);
-		var getKey = Ui.Btn(Language.Translate("Get your key", "获取密钥"), () => Ui.Open(Website.KeyGuide(model.Settings.ProviderInfo)));
+		var getKey = Ui.Btn(Meow.Core.Language.Translate("Get your key", "获取密钥"), () => Ui.Open(Website.KeyGuide(model.Settings.ProviderInfo)));
 		getKey.HorizontalAlignment = HorizontalAlignment.Left;
 		// Set while refreshKeyStep selects the current provider, so that programmatic selection is
 		// not handled as a choice.
@@ -542,7 +542,7 @@ public sealed class SetupWindow : Window
 			testResult = null;
 			Render();
 		}
-		var save = Ui.Btn(Language.Translate("Save key", "保存密钥"), Save);
+		var save = Ui.Btn(Meow.Core.Language.Translate("Save key", "保存密钥"), Save);
 		// Enter saves the key, the same as the button.
 		box.KeyDown += (_, e) =>
 		{
@@ -560,18 +560,18 @@ public sealed class SetupWindow : Window
 			Render();
 		};
 
-		var saved = Ui.Row(6, Ui.Icon(Ui.confirm, 12, Brand.Accent), Ui.Text(Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, foreground: Brand.Accent));
+		var saved = Ui.Row(6, Ui.Icon(Ui.confirm, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, foreground: Brand.Accent));
 		// A null result from CheckAssistant counts as success and shows "It answered."; any other
 		// string is shown as the problem.
-		var test = Ui.Btn(Language.Translate("Test it", "测试一下"), async () =>
+		var test = Ui.Btn(Meow.Core.Language.Translate("Test it", "测试一下"), async () =>
 		{
 			testing = true;
 			Render();
-			testResult = await model.CheckAssistant() ?? Language.Translate("It answered.", "它已经回答了。");
+			testResult = await model.CheckAssistant() ?? Meow.Core.Language.Translate("It answered.", "它已经回答了。");
 			testing = false;
 			Render();
 		}, emphasis: true);
-		var testRow = Ui.Row(10, Numbered(3, Language.Translate("Check that it works", "检查它是否正常工作")), test);
+		var testRow = Ui.Row(10, Numbered(3, Meow.Core.Language.Translate("Check that it works", "检查它是否正常工作")), test);
 		var result = Ui.Note("");
 		// So the page, the fields, and the key box cannot come
 		// apart: one function draws all of them.
@@ -591,11 +591,11 @@ public sealed class SetupWindow : Window
 			if (!url.IsKeyboardFocused && url.Text != model.Settings.CustomBaseUrl) url.Text = model.Settings.CustomBaseUrl;
 			if (!modelId.IsKeyboardFocused && modelId.Text != model.Settings.Model) modelId.Text = model.Settings.Model;
 			help.Text = ProviderText.GetKey(p);
-			save.Content = keySaved ? Language.Translate("Saved ✓", "已保存 ✓") : Language.Translate("Save key", "保存密钥");
+			save.Content = keySaved ? Meow.Core.Language.Translate("Saved ✓", "已保存 ✓") : Meow.Core.Language.Translate("Save key", "保存密钥");
 			// Save stays disabled until the box holds a non-space character.
 			save.IsEnabled = box.Password.Trim().Length > 0;
 			saved.Visibility = testRow.Visibility = keySaved ? Visibility.Visible : Visibility.Collapsed;
-			test.Content = testing ? Language.Translate("Checking…", "检查中…") : Language.Translate("Test it", "测试一下");
+			test.Content = testing ? Meow.Core.Language.Translate("Checking…", "检查中…") : Meow.Core.Language.Translate("Test it", "测试一下");
 			// Testing is possible only while the reply service is running and no test is under
 			// way.
 			test.IsEnabled = !testing && model.ServiceState == ReplyService.State.Running;
@@ -613,7 +613,7 @@ public sealed class SetupWindow : Window
 			Card(Ui.Stack(10,
 				Numbered(1, help),
 				getKey,
-				Numbered(2, Language.Translate("Paste your key. It is kept on this computer, and never put anywhere else.", "粘贴您的密钥。密钥保存在这台电脑上，不会存放到其他地方。")),
+				Numbered(2, Meow.Core.Language.Translate("Paste your key. It is kept on this computer, and never put anywhere else.", "粘贴您的密钥。密钥保存在这台电脑上，不会存放到其他地方。")),
 				Ui.FieldWithButton(box, save),
 				saved,
 				testRow,
@@ -632,7 +632,7 @@ public sealed class SetupWindow : Window
 		Ui.Placeholder(input, "meow_… or MEOW-… (only needed to activate, not for login)");
 		// The button's own action is empty. Clicking runs Activate through the Click handler
 		// below.
-		var activate = Ui.Btn(Language.Translate("Activate key", "激活密钥"), () => { });
+		var activate = Ui.Btn(Meow.Core.Language.Translate("Activate key", "激活密钥"), () => { });
 		activate.Click += (_, _) => _ = Activate();
 		var entry = Ui.FieldWithButton(input, activate);
 		var note = Ui.Note("");
@@ -652,19 +652,19 @@ public sealed class SetupWindow : Window
 			if (message == null) input.Text = "";
 			Render();
 		}
-		var plans = Ui.Btn(Language.Translate("See plans", "查看方案"), () => Ui.Open(Website.Pricing));
-		var forHelp = Ui.Secondary(Language.Translate("For a one month, one year, or lifetime key.", "获取一个月、一年或终身密钥。"), 12);
+		var plans = Ui.Btn(Meow.Core.Language.Translate("See plans", "查看方案"), () => Ui.Open(Website.Pricing));
+		var forHelp = Ui.Secondary(Meow.Core.Language.Translate("For a one month, one year, or lifetime key.", "获取一个月、一年或终身密钥。"), 12);
 		// With a key present, the status row replaces the input. Both sit in the same grid cell,
 		// and only one is visible at a time.
 		refreshLicenseStep = () =>
 		{
 			var active = license.Key != null;
 			row.Content = active
-				? StatusRow(Language.Translate("License", "序列号"), license.Describe(), license.IsValid())
+				? StatusRow(Meow.Core.Language.Translate("License", "序列号"), license.Describe(), license.IsValid())
 				: null;
 			row.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
 			entry.Visibility = active ? Visibility.Collapsed : Visibility.Visible;
-			activate.Content = license.IsVerifying() ? Language.Translate("Verifying…", "验证中…") : Language.Translate("Activate key", "激活密钥");
+			activate.Content = license.IsVerifying() ? Meow.Core.Language.Translate("Verifying…", "验证中…") : Meow.Core.Language.Translate("Activate key", "激活密钥");
 			updateActivate();
 			// Shows the activation message first, then the license problem, then its notice, and
 			// hides the line when all three are null.
@@ -684,10 +684,10 @@ public sealed class SetupWindow : Window
 		// The name card is built once, on the first visit to this step.
 		if (nameCard == null)
 		{
-			var nameField = Ui.Field(model.Settings.OwnerName, Language.Translate("Me", "Me"), v => model.Update(s => s.OwnerName = v));
+			var nameField = Ui.Field(model.Settings.OwnerName, Meow.Core.Language.Translate("Me", "Me"), v => model.Update(s => s.OwnerName = v));
 			nameField.Width = 260;
 			nameCard = Card(Ui.Leading(
-				Ui.Text(Language.Translate("Your name", "您的姓名"), 14, null, null, true),
+				Ui.Text(Meow.Core.Language.Translate("Your name", "您的姓名"), 14, null, null, true),
 				nameField,
 				10));
 		}
@@ -696,17 +696,17 @@ public sealed class SetupWindow : Window
 		if (nameCard.Parent is Panel parent) parent.Children.Remove(nameCard);
 
 		var you = new StackPanel();
-		you.Children.Add(Numbered(1, Language.Translate("Press Ctrl+A, then Ctrl+C. Anywhere on your computer works.", "按 Ctrl+A，然后按 Ctrl+C。电脑上的任意位置都可以。")));
-		you.Children.Add(Numbered(2, Language.Translate("Bring WeChat back to the front.", "把微信带回到前台。")));
-		var add = Ui.Btn(readingOwner ? Language.Translate("Reading WeChat…", "正在读取微信…") : Language.Translate("Read from WeChat", "从微信读取"), () => AddOwner(), emphasis: true);
+		you.Children.Add(Numbered(1, Meow.Core.Language.Translate("Press Ctrl+A, then Ctrl+C. Anywhere on your computer works.", "按 Ctrl+A，然后按 Ctrl+C。电脑上的任意位置都可以。")));
+		you.Children.Add(Numbered(2, Meow.Core.Language.Translate("Bring WeChat back to the front.", "把微信带回到前台。")));
+		var add = Ui.Btn(readingOwner ? Meow.Core.Language.Translate("Reading WeChat…", "正在读取微信…") : Meow.Core.Language.Translate("Read from WeChat", "从微信读取"), () => AddOwner(), emphasis: true);
 		// Reading is blocked while the bot runs, as the note below explains, and while a read is
 		// under way.
 		add.IsEnabled = !readingOwner && !model.IsRunning;
-		var addRow = Ui.Row(10, Numbered(3, Language.Translate("Click it, and an add window appears below with everyone in your WeChat list.", "点击它，下方会出现一个添加窗口，列出您微信列表中的所有人。")), add);
+		var addRow = Ui.Row(10, Numbered(3, Meow.Core.Language.Translate("Click it, and an add window appears below with everyone in your WeChat list.", "点击它，下方会出现一个添加窗口，列出您微信列表中的所有人。")), add);
 		if (model.IsRunning)
 			addRow.Children.Add(new TextBlock
 			{
-				Text = Language.Translate("Stop the bot first: it briefly opens its own chats.", "请先停止机器人：它会短暂打开自己的聊天。"), FontSize = 12, Foreground = Ui.Res(BrushToken.Secondary),
+				Text = Meow.Core.Language.Translate("Stop the bot first: it briefly opens its own chats.", "请先停止机器人：它会短暂打开自己的聊天。"), FontSize = 12, Foreground = Ui.Res(BrushToken.Secondary),
 				Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
 			});
 		you.Children.Add(addRow);
@@ -716,18 +716,18 @@ public sealed class SetupWindow : Window
 		if (candidate is { } c)
 		{
 			you.Children.Add(Ui.Divider(10));
-			var line = Ui.Text(Language.Translate("We found " + c.Name + ". Is this right?", "我们找到了 " + c.Name + "。这是正确的吗？"), 14, null, null, true);
-			var yes = Ui.Btn(Language.Translate("Yes, that's me", "是的，就是我"), () =>
+			var line = Ui.Text(Meow.Core.Language.Translate("We found " + c.Name + ". Is this right?", "我们找到了 " + c.Name + "。这是正确的吗？"), 14, null, null, true);
+			var yes = Ui.Btn(Meow.Core.Language.Translate("Yes, that's me", "是的，就是我"), () =>
 			{
 				candidate = null;
 				ownerNote = "";
 				Render();
 			}, emphasis: true);
-			var no = Ui.Btn(Language.Translate("Add", "添加"), () =>
+			var no = Ui.Btn(Meow.Core.Language.Translate("Add", "添加"), () =>
 			{
 				if (!model.Settings.IsOwner(c.WeChatId))
 					model.Update(s => s.OwnerWeChatIds.Add(c.WeChatId));
-				ownerNote = Language.Translate(c.Name + " can message the assistant now.", c.Name + " 现在可以联系助手了。");
+				ownerNote = Meow.Core.Language.Translate(c.Name + " can message the assistant now.", c.Name + " 现在可以联系助手了。");
 				candidate = null;
 				Render();
 			}, BrushToken.Accent, true);
@@ -739,8 +739,8 @@ public sealed class SetupWindow : Window
 		// ready."), then the default hint.
 		var note = ownerNote.Length > 0 ? ownerNote
 			: count > 0
-				? Language.Translate(count + " chats ready.", count + " 个聊天准备就绪。")
-				: Language.Translate("There is nothing to type here. Your reply assistant can message a chat, and it is always signed in.", "此处无需输入任何内容。您的回复助手可以联系聊天，且它始终保持登录。");
+				? Meow.Core.Language.Translate(count + " chats ready.", count + " 个聊天准备就绪。")
+				: Meow.Core.Language.Translate("There is nothing to type here. Your reply assistant can message a chat, and it is always signed in.", "此处无需输入任何内容。您的回复助手可以联系聊天，且它始终保持登录。");
 
 		// Space the rows apart, leaving any that set their own top
 		// margin.
@@ -765,19 +765,19 @@ public sealed class SetupWindow : Window
 			var chat = await wechat.OpenChatName();
 			if (string.IsNullOrEmpty(chat))
 			{
-				ownerNote = Language.Translate("Open the chat in WeChat first.", "请先在微信中打开该聊天。");
+				ownerNote = Meow.Core.Language.Translate("Open the chat in WeChat first.", "请先在微信中打开该聊天。");
 				return;
 			}
 			var id = await wechat.WeChatId(chat);
 			if (id == null)
 			{
-				ownerNote = Language.Translate("Could not read the WeChat ID of " + chat + ".", "无法读取 " + chat + " 的微信号。");
+				ownerNote = Meow.Core.Language.Translate("Could not read the WeChat ID of " + chat + ".", "无法读取 " + chat + " 的微信号。");
 				return;
 			}
 			// An ID already on the list is reported rather than offered again.
 			if (model.Settings.IsOwner(id))
 			{
-				ownerNote = Language.Translate(chat + " is already on the list.", chat + " 已在列表中。");
+				ownerNote = Meow.Core.Language.Translate(chat + " is already on the list.", chat + " 已在列表中。");
 				return;
 			}
 			candidate = (chat, id);
@@ -787,7 +787,7 @@ public sealed class SetupWindow : Window
 		{
 			// WeChatException messages are shown as they are. Any other error is prefixed with
 			// "Could not read WeChat".
-			ownerNote = e is WeChatException ? e.Message : Language.Translate("Could not read WeChat: " + e.Message, "无法读取微信：" + e.Message);
+			ownerNote = e is WeChatException ? e.Message : Meow.Core.Language.Translate("Could not read WeChat: " + e.Message, "无法读取微信：" + e.Message);
 		}
 		finally
 		{
@@ -827,7 +827,7 @@ public sealed class SetupWindow : Window
 		// takes its place.
 		if (step != order.First())
 		{
-			var back = Ui.Btn(Language.Translate("Back", "上一步"), () =>
+			var back = Ui.Btn(Meow.Core.Language.Translate("Back", "上一步"), () =>
 			{
 				step--;
 				Render();
@@ -837,7 +837,7 @@ public sealed class SetupWindow : Window
 		}
 		if (step != order.Last())
 		{
-			var next = Ui.Btn(Language.Translate("Next", "下一步"), () =>
+			var next = Ui.Btn(Meow.Core.Language.Translate("Next", "下一步"), () =>
 			{
 				step++;
 				Render();
@@ -849,32 +849,32 @@ public sealed class SetupWindow : Window
 		{
 			// Start saves Live as false, starts the model, records that setup is done, closes the
 			// window, and then announces from the tray.
-			var finish = Ui.Btn(Language.Translate("Start", "开始"), () =>
+			var finish = Ui.Btn(Meow.Core.Language.Translate("Start", "开始"), () =>
 			{
 				model.Update(s => s.Live = false);
 				model.Start(true);
 				AppState.SetupDone = true;
 				Close();
-				App.Tray?.Announce(Language.Translate("Your assistant is on", "您的助手已开启"), Language.Translate("It replies while WeChat is open.", "微信打开时它会自动回复。"));
+				App.Tray?.Announce(Meow.Core.Language.Translate("Your assistant is on", "您的助手已开启"), Meow.Core.Language.Translate("It replies while WeChat is open.", "微信打开时它会自动回复。"));
 				App.Tray?.ShowMenu();
 			}, BrushToken.Accent);
 			finish.IsDefault = true;
 			// The tooltip still shows while the button is disabled, explaining what is missing.
 			finish.IsEnabled = Ready;
 			finish.ToolTip = Ready
-				? Language.Translate("Start replying to your WeChat messages.", "开始回复您的微信消息。")
-				: Language.Translate("Finish the required steps first.", "请先完成必需的步骤。");
+				? Meow.Core.Language.Translate("Start replying to your WeChat messages.", "开始回复您的微信消息。")
+				: Meow.Core.Language.Translate("Finish the required steps first.", "请先完成必需的步骤。");
 			ToolTipService.SetShowOnDisabled(finish, true);
 			if (!Ready)
 			{
 				// Lists the unmet requirements in order. With both missing, the note reads "First
 				// open and sign in to WeChat and save a key for the assistant."
-				var missing = string.Join(Language.Translate(" and ", "并"), new[]
+				var missing = string.Join(Meow.Core.Language.Translate(" and ", "并"), new[]
 				{
-					WeChatReady ? null : Language.Translate("open and sign in to WeChat", "打开并登录微信"),
-					Done(Step.Assistant) ? null : Language.Translate("save a key for the assistant", "保存助手的密钥"),
+					WeChatReady ? null : Meow.Core.Language.Translate("open and sign in to WeChat", "打开并登录微信"),
+					Done(Step.Assistant) ? null : Meow.Core.Language.Translate("save a key for the assistant", "保存助手的密钥"),
 				}.Where(x => x != null));
-				footerNote.Text = Language.Translate("First " + missing + ".", "请先" + missing);
+				footerNote.Text = Meow.Core.Language.Translate("First " + missing + ".", "请先" + missing);
 			}
 			footerButtons.Children.Add(finish);
 		}

@@ -65,10 +65,10 @@ public sealed class TrayIcon : IDisposable
         // pointing at a disposed menu.
         var previous = icon.ContextMenuStrip;
         var menu = new System.Windows.Forms.ContextMenuStrip();
-        menu.Items.Add(Core.Tr(rr.aec.GH(), rr.aec.Mm()), null, (_, _) => ShowMenu());
-        menu.Items.Add(Core.Tr(rr.aec.MN(), rr.aec.Mn()), null, (_, _) => SettingsWindow.Show(model));
+        menu.Items.Add(Core.Language.Translate(rr.aec.GH(), rr.aec.Mm()), null, (_, _) => ShowMenu());
+        menu.Items.Add(Core.Language.Translate(rr.aec.MN(), rr.aec.Mn()), null, (_, _) => SettingsWindow.Show(model));
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add(Core.Tr(rr.aec.gH(), rr.aec.gh()), null, (_, _) => App.Quit());
+        menu.Items.Add(Core.Language.Translate(rr.aec.gH(), rr.aec.gh()), null, (_, _) => App.Quit());
         icon.ContextMenuStrip = menu;
         previous?.Dispose();
     }

@@ -3,9 +3,9 @@
  * style lookups in application resources; factories for text, dots, dividers, cards, buttons,
  * switches and fields; and layout helpers that space, centre and align children. Most factories go
  * through Res, Font or StyleOf, so they need Application.Current with the named resources loaded.
- * ShortTime and LongTime pick their format depending on Core.Current. When it is not its default
+ * ShortTime and LongTime pick their format depending on Core.Language.Current. When it is not its default
  * value, they use the system culture's pattern rendered with English names; otherwise they use a
- * fixed format with Core.Culture. The layout helpers share two rules. Centre only fills in a
+ * fixed format with Core.Language.Culture. The layout helpers share two rules. Centre only fills in a
  * vertical alignment nobody set locally, and Spaced adds its gap to an existing margin rather than
  * replacing it.
  */
@@ -22,21 +22,21 @@ namespace Meow.App;
 public static class Ui
 {
     /// <summary>
-    /// Serves as the format provider for ShortTime and LongTime when Core.Current is not its
+    /// Serves as the format provider for ShortTime and LongTime when Core.Language.Current is not its
     /// default value, so month and day names come out in English while the pattern follows the
     /// system culture.
     /// </summary>
     public static readonly CultureInfo English = CultureInfo.GetCultureInfo(rr.aec.Mv());
 
     /// Bare time of day – for the log, whose date groups already say which day.
-    public static string ShortTime(DateTime t) => Core.Current != default
+    public static string ShortTime(DateTime t) => Core.Language.Current != default
         ? t.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern, English)
-        : t.ToString(rr.aec.MT(), Core.Culture);
+        : t.ToString(rr.aec.MT(), Core.Language.Culture);
 
     /// Time with seconds – only where a reader compares one event's exact moment.
-    public static string LongTime(DateTime t) => Core.Current != default
+    public static string LongTime(DateTime t) => Core.Language.Current != default
         ? t.ToString(CultureInfo.CurrentCulture.DateTimeFormat.LongTimePattern, English)
-        : t.ToString(rr.aec.Mt(), Core.Culture);
+        : t.ToString(rr.aec.Mt(), Core.Language.Culture);
 
     /// <summary>
     /// FindResource throws when the key is missing, and the cast throws if the resource is not a

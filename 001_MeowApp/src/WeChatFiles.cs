@@ -2,6 +2,8 @@
  * Reports whether either of two folders under the user's Documents exists, as a quick check that
  * the chat history is on this PC.
  */
+using System.IO;
+
 namespace Meow.App;
 
 /// <summary>Does the WeChat history exist? Cheap, synchronous—safe to call from the UI thread.</summary>
