@@ -22,6 +22,7 @@ using Microsoft.Win32;
 using Meow.App;
 using Meow.Core;
 using Meow.rr;
+using Licensing;
 
 namespace A;
 
@@ -32,9 +33,9 @@ namespace A;
 [System.Reflection.Obfuscation(Exclude = false, ApplyToMembers = true)]
 public sealed class LicenseClient
 {
-	private readonly C _store;
+	private readonly LicenseStorage _store;
 
-	private readonly d _server;
+	private readonly Licensing.LicenseClient _server;
 
 	private readonly DispatcherTimer _timer;
 
@@ -62,15 +63,15 @@ public sealed class LicenseClient
 	/// </summary>
 	private string? _statusOverride;
 
-	public c Tracker { get; }
+	public LicenseSession Tracker { get; }
 
 	public string DeviceId { get; }
 
-	public b.C State { get; private set; }
+	public LicenseManager.LeaseDecision State { get; private set; }
 
 	public string? ServerUrl { get; private set; }
 
-	public d.a? LicenseDetails { get; private set; }
+	public Licensing.LicenseClient.LicenseInfo? LicenseDetails { get; private set; }
 
 	public string? Error { get; private set; }
 
@@ -86,24 +87,24 @@ public sealed class LicenseClient
 	public event Action? Changed;
 
 	public LicenseClient()
-		: this(new C(), new d(Servers, null))
+		: this(new LicenseStorage(), new Licensing.LicenseClient(Servers, null))
 	{
 	}
 
-	public LicenseClient(C store, d server)
+	public LicenseClient(LicenseStorage store, Licensing.LicenseClient server)
 	{
-		Tracker = new c(b.a(BuildInfo.Date));
+		Tracker = new LicenseSession(LicenseManager.ParseTimestamp(BuildInfo.Date));
 		_timer = new DispatcherTimer
 		{
 			Interval = TimeSpan.FromMinutes(30.0)
 		};
 		_store = store;
 		_server = server;
-		DeviceId = b.A(ReadInstallId(), store);
-		LicenseDetails = d.a.B(AppState.LicenseInfo);
-		ServerUrl = store.a(LicenseItem.ServerUrl);
-		Tracker.A(b.A(store.a(LicenseItem.LicenseKey), (IReadOnlyDictionary<string, byte[]>?)null), DeviceId, store.a());
-		State = Tracker.A();
+		DeviceId = LicenseManager.ComputeDeviceHash(ReadInstallId(), store);
+		LicenseDetails = Licensing.LicenseClient.LicenseInfo.FromJson(AppState.LicenseInfo);
+		ServerUrl = store.ReadItem(LicenseItem.Key);
+		Tracker.ApplyLease(LicenseManager.ParseLicense(store.ReadItem(LicenseItem.Lease), (IReadOnlyDictionary<string, byte[]>?)null), DeviceId, store.LastSeen);
+		State = Tracker.Evaluate();
 		_timer.Tick += OnTimerTick;
 		_timer.Start();
 		// Queued with BeginInvoke rather than awaited, so the first check runs on the dispatcher
@@ -115,25 +116,25 @@ public sealed class LicenseClient
 	/// Uses an in-memory store and a server client with no addresses; the timer is created but not
 	/// started and has no Tick handler, so no checks ever run.
 	/// </summary>
-	private LicenseClient(string device, string? server, d.a? information, bool active, string summary, string? error, string? notice)
+	private LicenseClient(string device, string? server, Licensing.LicenseClient.LicenseInfo? information, bool active, string summary, string? error, string? notice)
 	{
-		Tracker = new c(b.a(BuildInfo.Date));
+		Tracker = new LicenseSession(LicenseManager.ParseTimestamp(BuildInfo.Date));
 		_timer = new DispatcherTimer
 		{
 			Interval = TimeSpan.FromMinutes(30.0)
 		};
-		_store = new C(new InMemorySecretStore());
-		_server = new d(Array.Empty<Uri>(), null);
+		_store = new LicenseStorage(new InMemorySecretStore());
+		_server = new Licensing.LicenseClient(Array.Empty<Uri>(), null);
 		DeviceId = device;
 		ServerUrl = server;
 		LicenseDetails = information;
 		Error = error;
 		Notice = notice;
 		_fixedStatus = (active, summary);
-		State = Tracker.A();
+		State = Tracker.Evaluate();
 	}
 
-	internal static LicenseClient CreateSnapshot(string device, string? server, d.a? information, bool active, string summary, string? error = null, string? notice = null)
+	internal static LicenseClient CreateSnapshot(string device, string? server, Licensing.LicenseClient.LicenseInfo? information, bool active, string summary, string? error = null, string? notice = null)
 	{
 		return new LicenseClient(device, server, information, active, summary, error, notice);
 	}
@@ -161,7 +162,7 @@ public sealed class LicenseClient
 			{
 				return false;
 			}
-			return State.b();
+			return State.IsValid;
 		}
 	}
 
@@ -178,39 +179,39 @@ public sealed class LicenseClient
 			{
 				return text;
 			}
-			b.a current = State.B();
-			switch (State.a())
+			LicenseManager.License? current = State.Lease;
+			switch (State.Status)
 			{
-			case b.b.A:
+			case LicenseManager.LeaseStatus.None:
 				// A stored Error replaces the generic text only when a server is configured.
 				if (ServerUrl != null)
 				{
 					return Error ?? Language.Translate(aec.ec(), aec.eD());
 				}
 				return Language.Translate(aec.ed(), aec.eE());
-			case b.b.a:
+			case LicenseManager.LeaseStatus.Valid:
 			{
-				DateTimeOffset? until = current.d();
+				DateTimeOffset? until = current.ExpiresAt;
 				if (until.HasValue)
 				{
-					return Language.Translate(b.a(current.b()) + aec.eg() + FormatDate(until.GetValueOrDefault()), b.a(current.b()) + aec.eH() + FormatDate(until.GetValueOrDefault()));
+					return Language.Translate(LicenseManager.GetEditionLabel(current.Edition) + aec.eg() + FormatDate(until.GetValueOrDefault()), LicenseManager.GetEditionLabel(current.Edition) + aec.eH() + FormatDate(until.GetValueOrDefault()));
 				}
-				DateTimeOffset? grace = current.E();
+				DateTimeOffset? grace = current.LastSeenAt;
 				if (grace.HasValue)
 				{
 					return Language.Translate(aec.ef() + FormatDate(grace.GetValueOrDefault()), aec.eG() + FormatDate(grace.GetValueOrDefault()));
 				}
 				return Language.Translate(aec.ee(), aec.eF());
 			}
-			case b.b.B:
-				// A date is always printed here, because d() (or E()) falls back to D() when it is
-				// null.
-				return Language.Translate(aec.eh() + FormatDate(current.d() ?? current.D()) + aec.eI(), aec.ei() + FormatDate(current.d() ?? current.D()) + aec.eJ());
-			case b.b.b:
+			case LicenseManager.LeaseStatus.Expired:
+				// A date is always printed here, because ExpiresAt (or LastSeenAt) falls back to
+				// ValidUntil when it is null.
+				return Language.Translate(aec.eh() + FormatDate(current.ExpiresAt ?? current.ValidUntil) + aec.eI(), aec.ei() + FormatDate(current.ExpiresAt ?? current.ValidUntil) + aec.eJ());
+			case LicenseManager.LeaseStatus.NotEntitled:
 				return Language.Translate(aec.ej(), aec.eK());
-			case b.b.d:
-				return Language.Translate(aec.ek() + FormatDate(current.E() ?? current.D()) + aec.Dv(), aec.eL() + FormatDate(current.E() ?? current.D()) + aec.el());
-			case b.b.C:
+			case LicenseManager.LeaseStatus.ClockSkew:
+				return Language.Translate(aec.ek() + FormatDate(current.LastSeenAt ?? current.ValidUntil) + aec.Dv(), aec.eL() + FormatDate(current.LastSeenAt ?? current.ValidUntil) + aec.el());
+			case LicenseManager.LeaseStatus.Revoked:
 				return Language.Translate(aec.eM(), aec.em());
 			default:
 				return Language.Translate(aec.eN(), aec.en());
@@ -227,14 +228,14 @@ public sealed class LicenseClient
 	{
 		// Captured before State is refreshed, so NotifyChanged compares against the old value.
 		bool wasActive = IsActive;
-		State = Tracker.A();
-		DateTimeOffset? contact = Tracker.b();
+		State = Tracker.Evaluate();
+		DateTimeOffset? contact = Tracker.LastSeen;
 		if (contact.HasValue)
 		{
-			_store.A(contact);
+			_store.LastSeen = contact;
 		}
 		string? server = ServerUrl;
-		if (server != null && !_revoked && !InFlight && b.A(State, DateTimeOffset.UtcNow, _lastAttempt))
+		if (server != null && !_revoked && !InFlight && LicenseManager.ShouldRefresh(State, DateTimeOffset.UtcNow, _lastAttempt))
 		{
 			await ContactAsync(server);
 		}
@@ -279,32 +280,32 @@ public sealed class LicenseClient
 		// Strips whitespace anywhere in the key, so "AB CD\nEF" becomes "ABCDEF" and parses like a
 		// key typed on one line.
 		string input = new string(key.Where((char ch) => !char.IsWhiteSpace(ch)).ToArray());
-		b.a parsed = b.A(input, (IReadOnlyDictionary<string, byte[]>?)null);
+		LicenseManager.License? parsed = LicenseManager.ParseLicense(input, (IReadOnlyDictionary<string, byte[]>?)null);
 		if (parsed == null)
 		{
 			return Language.Translate(aec.eO(), aec.eo());
 		}
 		// A key whose device value differs from this DeviceId is rejected before anything is
 		// stored.
-		if (parsed.C() != DeviceId)
+		if (parsed.DeviceId != DeviceId)
 		{
 			return Language.Translate(aec.eP(), aec.ep());
 		}
 		bool before = IsActive;
-		string? normalized = b.B(server);
+		string? normalized = LicenseManager.NormalizeLicenseKey(server);
 		// An unusable server string keeps the previously saved server; the key is still stored and
 		// applied.
 		if (normalized != null)
 		{
-			_store.A(LicenseItem.ServerUrl, normalized);
+			_store.WriteItem(LicenseItem.Key, normalized);
 			ServerUrl = normalized;
 		}
-		_store.A(LicenseItem.LicenseKey, input);
+		_store.WriteItem(LicenseItem.Lease, input);
 		_revoked = false;
 		Error = null;
 		Notice = Language.Translate(aec.eQ(), aec.eq());
-		Tracker.A(parsed, DeviceId, Tracker.b());
-		State = Tracker.A();
+		Tracker.ApplyLease(parsed, DeviceId, Tracker.LastSeen);
+		State = Tracker.Evaluate();
 		NotifyChanged(before);
 		return null;
 	}
@@ -325,14 +326,14 @@ public sealed class LicenseClient
 		{
 			// Any failure of the release call is swallowed, so the local key and server are
 			// forgotten even when the server cannot be reached.
-			await _server.A(stored, DeviceId, CancellationToken.None);
+			await _server.ReleaseAsync(stored, DeviceId, CancellationToken.None);
 		}
 		catch
 		{
 		}
 		InFlight = false;
-		_store.A(LicenseItem.ServerUrl, null);
-		_store.A(LicenseItem.LicenseKey, null);
+		_store.WriteItem(LicenseItem.Key, null);
+		_store.WriteItem(LicenseItem.Lease, null);
 		ServerUrl = null;
 		LicenseDetails = null;
 		Error = null;
@@ -342,16 +343,16 @@ public sealed class LicenseClient
 		// Read after the details are cleared but before Tracker drops the key, so the comparison
 		// uses the state from before the release.
 		bool flag = IsActive;
-		Tracker.A(null, DeviceId, Tracker.b());
-		State = Tracker.A();
+		Tracker.ApplyLease(null, DeviceId, Tracker.LastSeen);
+		State = Tracker.Evaluate();
 		NotifyChanged(flag);
 	}
 
 	private async Task ContactAsync(string server)
 	{
-		// b.A(State) chooses between renewal (false) and activation (true); renewal writes Error
+		// IsInvalidLease(State) chooses between renewal (false) and activation (true); renewal writes Error
 		// itself, while activation returns its error for this method to store.
-		if (!b.A(State))
+		if (!LicenseManager.IsInvalidLease(State))
 		{
 			await RenewAsync(server);
 			return;
@@ -365,9 +366,9 @@ public sealed class LicenseClient
 
 	private async Task<string?> ActivateAsync(string raw)
 	{
-		// A raw value that b.B cannot normalize returns a localized error at once, without
+		// A raw value that NormalizeLicenseKey cannot normalize returns a localized error at once, without
 		// touching InFlight or the network.
-		string? server = b.B(raw);
+		string? server = LicenseManager.NormalizeLicenseKey(raw);
 		if (server == null)
 		{
 			return Language.Translate(aec.op(), aec.oQ());
@@ -377,18 +378,18 @@ public sealed class LicenseClient
 		Changed?.Invoke();
 		try
 		{
-			d.B response = await _server.A(server, DeviceId, MachineName, AppVersion, CancellationToken.None);
+			Licensing.LicenseClient.ActivationResult response = await _server.ActivateAsync(server, DeviceId, MachineName, AppVersion, CancellationToken.None);
 			// The server is saved as soon as any response arrives, even when Accept then rejects
 			// the returned key.
-			_store.A(LicenseItem.ServerUrl, server);
+			_store.WriteItem(LicenseItem.Key, server);
 			ServerUrl = server;
 			bool accepted = Accept(response);
-			B.A(aec.dF(), accepted ? aec.oR() + Summary : aec.oq(), null);
+			LogManager.Write(aec.dF(), accepted ? aec.oR() + Summary : aec.oq(), null);
 			return accepted ? null : Language.Translate(aec.@or(), aec.oS());
 		}
 		catch (LicenseServerException ex)
 		{
-			B.A(aec.dF(), aec.os() + ex.Kind + aec.a() + ex.Reason, null);
+			LogManager.Write(aec.dF(), aec.os() + ex.Kind + aec.a() + ex.Reason, null);
 			// Revokes only when the failing server is the one already saved, so a revocation from
 			// a newly typed server leaves the current licence alone.
 			if (ex.Revokes && server == ServerUrl)
@@ -401,7 +402,7 @@ public sealed class LicenseClient
 		}
 		catch (Exception ex2)
 		{
-			B.A(aec.dF(), aec.os() + ex2, null);
+			LogManager.Write(aec.dF(), aec.os() + ex2, null);
 			return ex2.Message;
 		}
 		finally
@@ -417,30 +418,30 @@ public sealed class LicenseClient
 		Changed?.Invoke();
 		try
 		{
-			d.B response = await _server.A(server, DeviceId, AppVersion, CancellationToken.None);
+			Licensing.LicenseClient.ActivationResult response = await _server.RenewAsync(server, DeviceId, AppVersion, CancellationToken.None);
 			if (!Accept(response))
 			{
 				Error = Language.Translate(aec.@or(), aec.oS());
 			}
-			B.A(aec.dF(), aec.oT() + Summary, null);
+			LogManager.Write(aec.dF(), aec.oT() + Summary, null);
 		}
 		catch (LicenseServerException ex)
 		{
-			B.A(aec.dF(), aec.ot() + ex.Kind + aec.a() + ex.Reason, null);
+			LogManager.Write(aec.dF(), aec.ot() + ex.Kind + aec.a() + ex.Reason, null);
 			if (ex.Revokes)
 			{
 				Revoke(ex);
 			}
-			else if (ex.Kind == LicenseFailure.unreachable)
+			else if (ex.Kind == LicenseFailure.Unreachable)
 			{
 				Error = ex.Message;
 			}
 			else
 			{
-				b.a current = State.B();
-				// Other failures are shown only when D() is under 7 days away; with D three days
+				LicenseManager.License? current = State.Lease;
+				// Other failures are shown only when ValidUntil is under 7 days away; with it three days
 				// ahead the message is shown, with ten days ahead Error keeps its earlier value.
-				if (current != null && current.D() - DateTimeOffset.UtcNow < TimeSpan.FromDays(7.0))
+				if (current != null && current.ValidUntil - DateTimeOffset.UtcNow < TimeSpan.FromDays(7.0))
 				{
 					Error = ex.Message;
 				}
@@ -448,7 +449,7 @@ public sealed class LicenseClient
 		}
 		catch (Exception ex2)
 		{
-			B.A(aec.dF(), aec.ot() + ex2, null);
+			LogManager.Write(aec.dF(), aec.ot() + ex2, null);
 			Error = ex2.Message;
 		}
 		finally
@@ -457,31 +458,31 @@ public sealed class LicenseClient
 		}
 	}
 
-	private bool Accept(d.B response)
+	private bool Accept(Licensing.LicenseClient.ActivationResult response)
 	{
 		// The returned key is parsed first, and if it does not parse, neither the store nor
 		// Tracker changes.
-		b.a key = b.A(response.a(), (IReadOnlyDictionary<string, byte[]>?)null);
+		LicenseManager.License? key = LicenseManager.ParseLicense(response.Lease, (IReadOnlyDictionary<string, byte[]>?)null);
 		if (key == null)
 		{
 			return false;
 		}
-		_store.A(LicenseItem.LicenseKey, response.a());
-		d.a? details = response.B();
+		_store.WriteItem(LicenseItem.Lease, response.Lease);
+		Licensing.LicenseClient.LicenseInfo? details = response.License;
 		if (details != null)
 		{
 			LicenseDetails = details;
 			// Also written to AppState.LicenseInfo, which the public constructor reads back into
 			// LicenseDetails.
-			AppState.LicenseInfo = details.d();
+			AppState.LicenseInfo = details.ToJson();
 		}
 		Error = null;
-		string? message = response.b();
+		string? message = response.Token;
 		// Without a server message, any earlier Notice is cleared.
 		Notice = (message != null) ? Language.Translate(aec.eR() + message + aec.er(), aec.eS() + message + aec.es()) : null;
 		_revoked = false;
-		Tracker.A(key, DeviceId, Tracker.b());
-		State = Tracker.A();
+		Tracker.ApplyLease(key, DeviceId, Tracker.LastSeen);
+		State = Tracker.Evaluate();
 		return true;
 	}
 
@@ -489,11 +490,11 @@ public sealed class LicenseClient
 	{
 		// Only the key is dropped; ServerUrl stays, so RefreshAsync can still contact the same
 		// server.
-		_store.A(LicenseItem.LicenseKey, null);
+		_store.WriteItem(LicenseItem.Lease, null);
 		_revoked = true;
 		Error = exception.Message;
-		Tracker.A(null, DeviceId, Tracker.b());
-		State = Tracker.A();
+		Tracker.ApplyLease(null, DeviceId, Tracker.LastSeen);
+		State = Tracker.Evaluate();
 	}
 
 	private void NotifyChanged(bool wasActive)
@@ -505,11 +506,11 @@ public sealed class LicenseClient
 		Changed?.Invoke();
 	}
 
-	public static string AppVersion => Contact.AppVersion;
+	public static string AppVersion => Meow.App.Contact.AppVersion;
 
 	public static string MachineName => Environment.MachineName;
 
-	public static IReadOnlyList<Uri> Servers => d.A(AppState.LicenseServers ?? BuildInfo.LicenseServers);
+	public static IReadOnlyList<Uri> Servers => Licensing.LicenseClient.ParseEndpoints(AppState.LicenseServers ?? BuildInfo.LicenseServers);
 
 	public static string FormatDate(DateTimeOffset date)
 	{
