@@ -375,7 +375,7 @@ public partial class ActivityWindow : Window
     static string DayTitle(DateTime day) =>
         day == DateTime.Today ? Meow.Core.Language.Translate("Today", "今日")
         : day == DateTime.Today.AddDays(-1) ? Meow.Core.Language.Translate("Yesterday", "昨日")
-        : Meow.Core.Language.Current == Meow.Core.Language.Code.English
+        : Meow.Core.Language.Current == Meow.Core.AppLanguage.English
         ? day.ToString("ddd d MMM", Ui.English)
         : day.ToString("M月d日（ddd）", Meow.Core.Language.Culture);
 

@@ -198,11 +198,11 @@ public partial class App : System.Windows.Application {
     /// one is set and differs from the new one.
     /// </summary>
     internal static (string title, string message) ActivationQuestion(string key, string? current) {
-        var shown = Unbroken(Format.KeyForDisplay(key));
+        var shown = Unbroken(Licensing.LicenseManager.FormatLicenseKey(key));
         var message = Language.Translate(rr.aec.Ct() + shown + rr.aec.CU(), rr.aec.Cu() + shown + rr.aec.CV());
         // Saying what it is already set to lets someone notice the difference.
         if (current is not null && current != key)
-            message += Language.Translate(rr.aec.Cv() + Unbroken(Format.KeyForDisplay(current)) + rr.aec.CW(), rr.aec.Cw() + Unbroken(Format.KeyForDisplay(current)) + rr.aec.CX());
+            message += Language.Translate(rr.aec.Cv() + Unbroken(Licensing.LicenseManager.FormatLicenseKey(current)) + rr.aec.CW(), rr.aec.Cw() + Unbroken(Licensing.LicenseManager.FormatLicenseKey(current)) + rr.aec.CX());
         return (Language.Translate(rr.aec.Cx(), rr.aec.CY()), message);
     }
 

@@ -5,6 +5,7 @@
  * are only read from the file, and an empty string there counts as missing.
  */
 using System.IO;
+using Meow.Core;
 using System.Text.Json;
 
 namespace Meow.App;

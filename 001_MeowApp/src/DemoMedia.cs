@@ -88,7 +88,7 @@ public static class DemoMedia
         }
         catch (Exception e) when (e is NotSupportedException or FormatException or IOException
         or UnauthorizedAccessException or ArgumentException or InvalidOperationException or ExternalException)
-        { Log.Write(EquipmentClass.flux, EquipmentClass.energy + Name(kind) + EquipmentClass.dollars + e.GetType().Name); }   // keep the card's spinning rings
+        { Licensing.LogManager.Write(EquipmentClass.flux, EquipmentClass.energy + Name(kind) + EquipmentClass.dollars + e.GetType().Name); }   // keep the card's spinning rings
     }
 
     /// <summary>Keeps already-fetched examples when the website cannot be reached.</summary>
@@ -135,7 +135,7 @@ public static class DemoMedia
         catch (Exception e) when (e is HttpRequestException or OperationCanceledException
             or IOException or UnauthorizedAccessException)
         {
-            Log.Write(EquipmentClass.flux, EquipmentClass.energy + name + EquipmentClass.phasors + e.GetType().Name);
+            Licensing.LogManager.Write(EquipmentClass.flux, EquipmentClass.energy + name + EquipmentClass.phasors + e.GetType().Name);
             return File.Exists(path) ? path : null;                 // offline ⇒ use what we have
         }
     }

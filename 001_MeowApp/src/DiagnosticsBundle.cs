@@ -2,7 +2,7 @@
  * Builds a diagnostics zip: recent crash reports and a seven-day activity summary are copied into
  * a unique temp staging folder, zipped to the chosen or desktop location, and the staging folder
  * is removed whether or not that succeeds. The crash list is a lazy sequence, read only as
- * BundleBuilder.Copy enumerates it.
+ * LogManager.ExportSupportBundle enumerates it.
  */
 using System.IO;
 using System.Diagnostics;
@@ -30,7 +30,7 @@ public static class DiagnosticsBundle
         var bundle = Path.Combine(folder, Strings.BundleFolderPrefix + stamp.Replace(' ', '-'));
         try
         {
-            BundleBuilder.Copy(bundle, CrashReports(), Summary());
+            Licensing.LogManager.ExportSupportBundle(bundle, CrashReports(), Summary());
             var zip = Path.Combine(destination ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                 Language.Translate(Strings.ZipNameEnglish, Strings.ZipNameChinese) + Strings.NameSeparator + stamp + Strings.ZipExtension);
             // CreateFromDirectory fails when the target exists, so an earlier zip with the same
@@ -38,7 +38,7 @@ public static class DiagnosticsBundle
             File.Delete(zip);
             ZipFile.CreateFromDirectory(bundle, zip, CompressionLevel.Optimal, includeBaseDirectory: true);
             // Recorded only after the zip exists, so a failed build is not marked as sent.
-            BundleBuilder.Record(Strings.DiagnosticsSentKey, Strings.DiagnosticsSentValue, null);
+            Licensing.LogManager.Write(Strings.DiagnosticsSentKey, Strings.DiagnosticsSentValue, null);
             return zip;
         }
         finally
@@ -48,7 +48,7 @@ public static class DiagnosticsBundle
         }
     }
 
-    private static BundleBuilder.Summary Summary()
+    private static Licensing.LogManager.LogSummary Summary()
     {
         var week = DateTime.Now.AddDays(-7);
         var entries = ActivityLog.Read().Where(e => e.Time > week).ToList();
@@ -56,9 +56,9 @@ public static class DiagnosticsBundle
         // raw-text prefix, independent of the kinds, so one entry can add to both; a reply, a
         // reply and an error give Replied 2, Failed 1, Asked 0.
         return new(
-            Since: entries.Count == 0 ? null : entries.Min(e => e.Time), Until: entries.Count == 0 ? null : entries.Max(e => e.Time),
-            Replied: entries.Count(e => e.Kind == ActivityLog.Kind.Reply), Asked: entries.Count(e => e.Kind == ActivityLog.Kind.Quiet),
-            Failed: entries.Count(e => e.Kind == ActivityLog.Kind.Error), Dropped: entries.Count(e => e.Raw.StartsWith(Strings.DroppedPrefix, StringComparison.Ordinal)));
+            StartTime: entries.Count == 0 ? null : entries.Min(e => e.Time), EndTime: entries.Count == 0 ? null : entries.Max(e => e.Time),
+            FirstCount: entries.Count(e => e.Kind == ActivityLog.Kind.Reply), SecondCount: entries.Count(e => e.Kind == ActivityLog.Kind.Quiet),
+            ThirdCount: entries.Count(e => e.Kind == ActivityLog.Kind.Error), FourthCount: entries.Count(e => e.Raw.StartsWith(Strings.DroppedPrefix, StringComparison.Ordinal)));
     }
 
     private static IEnumerable<(string Name, string Text)> CrashReports()

@@ -559,11 +559,11 @@ public sealed class PeopleRoom : Border
         };
         button.Click += (_, _) =>
         {
-            // Without a licence the button calls Tally.Beam and opens the pricing page instead of
+            // Without a licence the button calls LogManager.Write and opens the pricing page instead of
             // a report.
             if (!Member)
             {
-                Tally.Beam("film", Strings.FilmUpgrade + (film == ReportKind.Recap ? Strings.RecapTitle : Strings.TimelineTitle));
+                Licensing.LogManager.Write("film", Strings.FilmUpgrade + (film == ReportKind.Recap ? Strings.RecapTitle : Strings.TimelineTitle));
                 Ui.Open(Website.Pricing);
                 return;
             }
@@ -786,7 +786,7 @@ public sealed class PeopleRoom : Border
                 IsMuted = Muted,
                 Visibility = Visibility.Collapsed,
             };
-            film.MediaOpened += (_, _) => Tally.Beam("film",
+            film.MediaOpened += (_, _) => Licensing.LogManager.Write("film",
                 Strings.FilmFilmDescription + Name(kind) + Strings.FilmFormat + (film.NaturalDuration.HasTimeSpan ? Strings.FilmSeconds + film.NaturalDuration.TimeSpan.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + Strings.FilmSecond : ""));
             // Ignored if another film is showing. Pause holds the last frame under the end card.
             film.MediaEnded += (_, _) =>
@@ -801,7 +801,7 @@ public sealed class PeopleRoom : Border
             // and speaker go away.
             film.MediaFailed += (_, e) =>
             {
-                Tally.Beam("film", Strings.FilmFilmDescription + Name(kind) + Strings.FilmRead + e.ErrorException?.GetType().Name + ", 0x" + e.ErrorException?.HResult.ToString("X8"));
+                Licensing.LogManager.Write("film", Strings.FilmFilmDescription + Name(kind) + Strings.FilmRead + e.ErrorException?.GetType().Name + ", 0x" + e.ErrorException?.HResult.ToString("X8"));
                 failed.Add(kind);
                 film.Visibility = Visibility.Collapsed;
                 Changed?.Invoke();

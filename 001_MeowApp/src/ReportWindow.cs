@@ -82,7 +82,7 @@ public sealed class ReportWindow : Window
         // window at the downloads feature instead of opening a page.
         if (!model.License.IsActive() || model.Directory.Count == 0)
         {
-            Log.Write("report",
+            Licensing.LogManager.Write("report",
                 $"{(kind == ReportKind.Recap ? Package.Label : Downloads.Label)} not opened ({from})." +
                 $" license={(model.License.IsActive() ? "active" : "expired")}");
             SettingsWindow.Show(model, Strings.DownloadsFeature);
@@ -99,7 +99,7 @@ public sealed class ReportWindow : Window
         }
         if (PageFolder is not { } folder)
         {
-            Log.Write("report", "Recap not opened: 030 is not in the bundle (run Install.ps1).");
+            Licensing.LogManager.Write("report", "Recap not opened: 030 is not in the bundle (run Install.ps1).");
             return;
         }
         // The open time is stored per kind in AppState before the window is built.
@@ -107,7 +107,7 @@ public sealed class ReportWindow : Window
             AppState.ReportOpenedAt = DateTime.Now;
         else
             AppState.TimelineOpenedAt = DateTime.Now;
-        Log.Write("report",
+        Licensing.LogManager.Write("report",
             $"{(kind == ReportKind.Recap ? Package.Label : Downloads.Label)} opened from {from} (contacts={model.Directory.Count}).");
         // Output is null here, which marks the window as interactive: saves go to the Desktop and
         // Copy uses the Clipboard.
@@ -240,7 +240,7 @@ public sealed class ReportWindow : Window
             catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException
                 or InvalidDataException or JsonException or KeyNotFoundException)
             {
-                Log.Write("report",
+                Licensing.LogManager.Write("report",
                     $"Report code not applied: {ex.GetType().Name}");
             }
         }
@@ -299,7 +299,7 @@ public sealed class ReportWindow : Window
         {
             // The browser language follows the app language, and the user data lives under
             // AppPaths.SupportDir in AppSupport.
-            var options = new CoreWebView2EnvironmentOptions("--lang=" + Meow.Core.Language.Current.Code());
+            var options = new CoreWebView2EnvironmentOptions("--lang=" + Meow.Core.Language.Culture.Name);
             var environment = await CoreWebView2Environment.CreateAsync(null,
                 Path.Combine(AppPaths.SupportDir, "AppSupport"), options);
             await web.EnsureCoreWebView2Async(environment);
@@ -308,7 +308,7 @@ public sealed class ReportWindow : Window
         {
             // In a headless run a WebView2 failure ends the app with exit code 1; interactively
             // the user is told and the window closes.
-            Log.Write("report", "Throws the WebView2: " + ex.GetType().Name + ": " + ex.Message);
+            Licensing.LogManager.Write("report", "Throws the WebView2: " + ex.GetType().Name + ": " + ex.Message);
             if (output != null)
             {
                 System.Windows.Application.Current.Shutdown(1);
@@ -383,10 +383,10 @@ public sealed class ReportWindow : Window
                 // Warnings without text, or with the debug prefix, are not logged.
                 if (erro is null || erro.StartsWith("[meow debug]"))
                     break;
-                Log.Write("report", erro);
+                Licensing.LogManager.Write("report", erro);
                 break;
             case "ts.err":
-                Log.Write("report", "JS error: " + (string?)message["erro"]);
+                Licensing.LogManager.Write("report", "JS error: " + (string?)message["erro"]);
                 // A script error also ends a headless run with exit code 1.
                 if (output != null)
                     System.Windows.Application.Current.Shutdown(1);
@@ -412,13 +412,13 @@ public sealed class ReportWindow : Window
                     JsonSerializer.Serialize(data)})");
                 break;
             case "planos":
-                Log.Write("report", "Plans opened from the Downloads: " +
+                Licensing.LogManager.Write("report", "Plans opened from the Downloads: " +
                     (string?)message["abrir"]);
                 // Opens the pricing page after logging which view asked.
                 Ui.Open(Website.Pricing);
                 break;
             case "atualizar":
-                Log.Write("report", "Update requested from the Downloads: " +
+                Licensing.LogManager.Write("report", "Update requested from the Downloads: " +
                     (string?)message["abrir"]);
                 // Only with a model, since a headless window has no settings to show.
                 if (model != null)
@@ -435,7 +435,7 @@ public sealed class ReportWindow : Window
         {
             ["contatos"] = JsonSerializer.SerializeToNode(directory.Contacts),
             ["desativados"] = Math.Max(directory.DeactivatedRows, directory.Deactivated.Count),
-            ["lang"] = Meow.Core.Language.Current == Meow.Core.Language.Portuguese ? "pt-BR" : "en",
+            ["lang"] = Meow.Core.Language.Current == Meow.Core.AppLanguage.Chinese ? "zh-CN" : "en",
             ["export"] = output != null,
             ["member"] = (bool?)Member,
         };
@@ -528,7 +528,7 @@ public sealed class ReportWindow : Window
                 saved.Add(path);
             }
             // The count covers only written files, and the reply is ok even when it is zero.
-            Log.Write("report", $"Saved {saved.Count} png to the desktop.");
+            Licensing.LogManager.Write("report", $"Saved {saved.Count} png to the desktop.");
             Reply("img.grupo", true, Path.GetFileName(folder), Copy(saved));
             if (output == null)
                 Reveal(folder);
@@ -541,7 +541,7 @@ public sealed class ReportWindow : Window
         {
             // Files written before the failure stay in the folder, but the page is told the save
             // failed.
-            Log.Write("report", "Error while saving the images: " + ex.Message);
+            Licensing.LogManager.Write("report", "Error while saving the images: " + ex.Message);
             Reply("img.grupo", false, "");
         }
     }
@@ -555,7 +555,7 @@ public sealed class ReportWindow : Window
             if (data == null) throw new FormatException("no dataURL in the reply.");
             var path = FreeName(title, ".png");
             File.WriteAllBytes(path, Convert.FromBase64String(data));
-            Log.Write("report", $"Saved the single image: {new FileInfo(path).Length / 1024} kB");
+            Licensing.LogManager.Write("report", $"Saved the single image: {new FileInfo(path).Length / 1024} kB");
             Reply("img.unica", true, Path.GetFileName(path), Copy([path]));
             if (output == null)
                 Reveal(path);
@@ -564,7 +564,7 @@ public sealed class ReportWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
         {
-            Log.Write("report", "Error while saving the image: " + ex.Message);
+            Licensing.LogManager.Write("report", "Error while saving the image: " + ex.Message);
             Reply("img.unica", false, "");
         }
     }
@@ -599,7 +599,7 @@ public sealed class ReportWindow : Window
             current.file.Dispose();
             var path2 = FreeName(title, ".mp4");
             File.Move(current.path, path2);
-            Log.Write("report", $"Saved the video: {new FileInfo(path2).Length / 1024} kB");
+            Licensing.LogManager.Write("report", $"Saved the video: {new FileInfo(path2).Length / 1024} kB");
             Reply("vid.fim", true, Path.GetFileName(path2), Copy([path2]));
             if (output == null)
                 Reveal(path2);
@@ -612,7 +612,7 @@ public sealed class ReportWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
         {
-            Log.Write("report", "Error while saving the video: " + ex.Message);
+            Licensing.LogManager.Write("report", "Error while saving the video: " + ex.Message);
             // A failed write discards the temporary file, and the next attempt must start again
             // from part 0.
             DropVideo();

@@ -621,7 +621,7 @@ public sealed partial class SettingsWindow : Window
     /// <summary>
     /// Yuan is used only when the interface is Chinese and DeepSeek is the selected provider.
     /// </summary>
-    private bool CapInYuan => CoreLanguage.Current == Lang.Chinese && S.Provider == Providers.DeepSeek.Id;
+    private bool CapInYuan => CoreLanguage.Current == Meow.Core.AppLanguage.Chinese && S.Provider == Providers.DeepSeek.Id;
     private double CapUnit => CapInYuan ? 5 : 0.5;
     private double CapRate => CapInYuan ? 6.8 : 1;
     /// <summary>

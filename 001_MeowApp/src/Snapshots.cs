@@ -121,11 +121,11 @@ public static class Snapshots
         DemoMedia.StillsOnly = true; // a screenshot may not start a process or download
         var args = Environment.GetCommandLineArgs();
         // The value after --snapshot picks the language: "app --snapshot en" gives English, and
-        // any other value gives System. If --snapshot is the last argument, or absent,
+        // any other value gives Chinese. If --snapshot is the last argument, or absent,
         // Language.Current is left unchanged.
         int at = Array.IndexOf(args, "--snapshot");
         if (at >= 0 && at + 1 < args.Length)
-            Language.Current = args[at + 1] == "en" ? AppLanguage.English : AppLanguage.System;
+            Language.Current = args[at + 1] == "en" ? AppLanguage.English : AppLanguage.Chinese;
         // Swapped before any capture, so the SetKey calls in Settings and Setup go to this store.
         Secrets.Store = new InMemorySecretStore();
         // The activity captures read this sample, and one of them briefly swaps it for an empty
@@ -202,15 +202,15 @@ public static class Snapshots
     /// unverified, with a server timeout message. Every other value, including None, has no key and
     /// no entitlement.
     /// </summary>
-    private static License.Result SampleLicense(Lic kind)
+    private static A.LicenseClient SampleLicense(Lic kind)
     {
         var thirdMonth = DateTimeOffset.Now.AddDays(365);
         return kind switch
         {
-            Lic.Active => License.Result.Create(SampleDevice, SampleKey, new License.Entitlement(License.Entitlement.R.New, "ava@example.com", thirdMonth.ToUnixTimeSeconds(), null, new License.Meta(1, 2), "dev-001"),
-                verified: true, License.Entitlement.Label(License.Entitlement.R.New) + ", valid until " + License.Result.FormatDate(thirdMonth), null, "Preview licence"),
-            Lic.Problem => License.Result.Create(SampleDevice, SampleKey, null, verified: false, "Not recognised", "License server: connection timed out", null),
-            _ => License.Result.Create(SampleDevice, null, null, verified: false, "Using the shared assistant", null, null)
+            Lic.Active => A.LicenseClient.CreateSnapshot(SampleDevice, SampleKey, new Licensing.LicenseClient.LicenseInfo(Licensing.LicenseManager.Edition.Basic, "ava@example.com", thirdMonth.ToUnixTimeSeconds(), null, new Licensing.LicenseClient.AppVersion(1, 2), "dev-001"),
+                active: true, Licensing.LicenseManager.GetEditionLabel(Licensing.LicenseManager.Edition.Basic) + ", valid until " + A.LicenseClient.FormatDate(thirdMonth), null, "Preview licence"),
+            Lic.Problem => A.LicenseClient.CreateSnapshot(SampleDevice, SampleKey, null, active: false, "Not recognised", "License server: connection timed out", null),
+            _ => A.LicenseClient.CreateSnapshot(SampleDevice, null, null, active: false, "Using the shared assistant", null, null)
         };
     }
 
@@ -476,7 +476,7 @@ public static class Snapshots
 
         // A null error with the Active licence summary gives the success dialog; an error message
         // with an empty summary gives the refusal.
-        var (taken, takenText) = App.ActivationResult(null, SampleLicense(Lic.Active).Summary());
+        var (taken, takenText) = App.ActivationResult(null, SampleLicense(Lic.Active).Summary);
         await Alert("dialog-done", taken, takenText, Language.Translate("Not now", "以后再说"));
 
         var (refused, refusedText) = App.ActivationResult("That licence code does not belong to this computer.", "");
