@@ -393,3 +393,4 @@ public sealed record ActivityItem(
     string Symbol, string Title, string Detail, string Time, string Raw,
     System.Windows.Media.Brush Tint, System.Windows.Media.Brush IconBackground,
     System.Windows.Media.Brush DetailBrush);
+public sealed record ActivityDay(string Title);

@@ -111,11 +111,11 @@ public partial class App : System.Windows.Application {
         // Exceptions on the UI thread are swallowed in OnUnhandled; those from other threads and
         // unobserved tasks are only logged.
         DispatcherUnhandledException += OnUnhandled;
-        AppDiagnostics.Open(null, null, rr.aec.CR());
+        Licensing.LogManager.Start(null, null, rr.aec.CR());
         AppDomain.CurrentDomain.UnhandledException += (_, x) =>
-            AppDiagnostics.Info(rr.aec.cb(), rr.aec.OV() + x.ExceptionObject);
+            Licensing.LogManager.Write(rr.aec.cb(), rr.aec.OV() + x.ExceptionObject);
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, x) =>
-            AppDiagnostics.Info(rr.aec.cb(), rr.aec.Ov() + x.Exception);
+            Licensing.LogManager.Write(rr.aec.cb(), rr.aec.Ov() + x.Exception);
 
         // Set before the setup check below, which reads the API key through Secrets.
         Secrets.Store = new DpapiSecretStore();
@@ -251,7 +251,7 @@ public partial class App : System.Windows.Application {
     /// </summary>
     void OnUnhandled(object sender, DispatcherUnhandledExceptionEventArgs e) {
         e.Handled = true;
-        AppDiagnostics.Info(rr.aec.cb(), rr.aec.cC() + e.Exception);
+        Licensing.LogManager.Write(rr.aec.cb(), rr.aec.cC() + e.Exception);
         try { Model?.Log(rr.aec.cc() + e.Exception.GetType().Name + rr.aec.cD() + e.Exception.Message, error: true); } catch { }
     }
 
@@ -281,7 +281,7 @@ public partial class App : System.Windows.Application {
         try { instance?.ReleaseMutex(); } catch { }
         instance?.Dispose();
         // The exit is logged and diagnostics are closed only when they are available.
-        if (AppDiagnostics.Available()) { AppDiagnostics.Info(rr.aec.cd(), rr.aec.cE()); AppDiagnostics.Dispose(); }
+        if (Licensing.LogManager.IsActive) { Licensing.LogManager.Write(rr.aec.cd(), rr.aec.cE()); Licensing.LogManager.Stop(); }
         base.OnExit(e);
     }
 

@@ -19,6 +19,9 @@ public static class Brand
     /// </summary>
     public static System.Windows.Media.Brush Accent => Ui.Res(rr.aec.Mp());
 
+    /// Keys of the ink brushes and the switched-on button style in the application resources.
+    public const string Ink500 = "TextSecondary", Ink300 = "TextTertiary", ToggleOn = "Accent";
+
     public static readonly System.Windows.Media.Color AccentColor = System.Windows.Media.Color.FromRgb(255, 107, 26);
 
     /// Small brand mark for headers, taskbar buttons and alert panes.

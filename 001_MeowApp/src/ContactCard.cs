@@ -71,7 +71,7 @@ public sealed class ContactCard : Border
         // border and a transparent background make it read as plain text inside addressBox.
         var address = new TextBox
         {
-            Text = Contact.Address,
+            Text = Contact.Email,
             IsReadOnly = true,
             BorderThickness = new Thickness(0),
             Background = System.Windows.Media.Brushes.Transparent,

@@ -38,7 +38,7 @@ public static class DemoMedia
     static readonly Dictionary<string, Task<string?>> copies = new();
 
     public static bool StillsOnly { get; set; } = false;
-    static string Name(ReportKind kind) => kind == ReportKind.Monthly ? "demo-monthly" : "demo-recap";
+    static string Name(ReportKind kind) => kind == ReportKind.Timeline ? "demo-monthly" : "demo-recap";
     /// <summary>
     /// The poster and the film of one kind differ only in the extension passed here.
     /// </summary>

@@ -28,7 +28,7 @@ public static class Glyph
         Search = "\uE721", Clear = "\uE711", Remove = "\uE738", SendFill = "\uE725",
         Settings = "\uE713", Globe = "\uE774", Eye = "\uE890",
         PlaySolid = "\uF5B0", Volume = "\uE767", Mute = "\uE74F",
-        Replay = "\uE72C", Contact = "\uE77B", Inbox = "\uE81C";
+        Replay = "\uE72C", Contact = "\uE77B", Inbox = "\uE81C", Clock = "\uE823";
 }
 
 /// <summary>

@@ -137,7 +137,7 @@ public sealed class MailSetupView : UserControl
         if (!model.Preview && !ChromeLinks.ChromeInstalled)
         {
             var banner = Ui.Row(6,
-                Ui.Icon(Res.Clock, 12, Ui.Res(Brand.Ink500)),
+                Ui.Icon(Glyph.Clock, 12, Ui.Res(Brand.Ink500)),
                 Ui.Text("Requires a Chromium browser (Chrome, Edge, Brave, Arc, Helium).",
                     14, foreground: Ui.Res(Brand.Ink500)));
             banner.Margin = new Thickness(0, 0, 0, 10);
@@ -147,7 +147,7 @@ public sealed class MailSetupView : UserControl
         root.Children.Add(Step(1, "Get the app", Added, Added
             ? "It's Chrome's own firewall against phishing — and why it opens links, not quotes. Nothing to hand-write, nothing to copy, nothing to paste."
             : "OpenMessage runs inside Chrome, the same way it does for quotes. It checks your browser, drives it from here, and never gets near your mail contents.",
-            Ui.Btn("Set up", () => ChromeLinks.Open(Launch.Arg(Res.AssistantStore)))));
+            Ui.Btn("Set up", () => ChromeLinks.Open([ChromeLinks.StoreUrl]))));
         root.Children.Add(Ui.Divider(10));
 
         // Order of precedence: pairing wins, then the last connect note, then a null or stale
@@ -213,7 +213,7 @@ public sealed class MailSetupView : UserControl
     {
         // The ring holds its size in both states, so the rows stay aligned.
         UIElement glyph = done
-            ? Ui.Icon(Res.Check, 16, Brand.Accent)
+            ? Ui.Icon(Glyph.Check, 16, Brand.Accent)
             : new Border
             {
                 Width = 16, Height = 16, CornerRadius = new CornerRadius(8),

@@ -324,7 +324,7 @@ public sealed class PeopleRoom : Border
         {
             Width = 58, Height = 58, CornerRadius = new CornerRadius(29), Background = Black(0.55),
             IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
-            Child = Icon(Glyphs.Play, 22, Brushes.White),
+            Child = Icon(Glyph.PlaySolid, 22, Brushes.White),
         };
         // Always visible; no refresher changes it.
         var soon = new Border
@@ -334,7 +334,7 @@ public sealed class PeopleRoom : Border
             Child = Ui.Text(L.Translate(Strings.ComingSoon, "即将推出"), 12, FontWeights.SemiBold, Brushes.White, false),
         };
 
-        var sound = Icon(Glyphs.Mute, 12);
+        var sound = Icon(Glyph.Mute, 12);
         var speaker = new Button
         {
             Style = Ui.StyleOf(WindowsTemplates.IconButton),
@@ -372,7 +372,7 @@ public sealed class PeopleRoom : Border
             // ended.
             play.Visibility = Shown(theater.Waiting && playing && !over);
             speaker.Visibility = Shown(playing && !over);
-            sound.Text = theater.Muted ? Glyphs.Mute : Glyphs.Sound;
+            sound.Text = theater.Muted ? Glyph.Mute : Glyph.Volume;
             // The label names the action: while muted the button offers sound, otherwise silence.
             var named = theater.Muted ? L.Translate(Strings.SoundOn, "播放声音") : L.Translate(Strings.SoundOff, "静音");
             speaker.ToolTip = named;
@@ -454,7 +454,7 @@ public sealed class PeopleRoom : Border
         {
             Style = Ui.StyleOf(WindowsTemplates.ChromeButton),
             HorizontalAlignment = HorizontalAlignment.Center,
-            Content = Ui.Row(5, Icon(Glyphs.Replay, 12), Ui.Text(L.Translate(Strings.FilmReplay, "重播"), 12, null, null, false)),
+            Content = Ui.Row(5, Icon(Glyph.Replay, 12), Ui.Text(L.Translate(Strings.FilmReplay, "重播"), 12, null, null, false)),
         };
         // Replay rewinds and clears the waiting state, so it plays even when system animations are
         // off.

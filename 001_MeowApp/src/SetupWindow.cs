@@ -249,7 +249,7 @@ public sealed class SetupWindow : Window
 		name.VerticalAlignment = VerticalAlignment.Center;
 		var brand = Ui.Row(10, logo, name);
 		brand.Margin = new Thickness(0, 0, 0, 22);
-		var language = Ui.Row(8, Ui.Icon(Ui.globe, 14, null), Interface.Picker(120));
+		var language = Ui.Row(8, Ui.Icon(Glyph.Globe, 14, null), Interface.Picker(120));
 		var bottom = Ui.Stack(12, language, Ui.Secondary(Meow.Core.Language.Translate("You can change this later in Settings.", "您之后可以在设置中更改。"), 12));
 		var dock = new DockPanel { Margin = new Thickness(20), LastChildFill = true };
 		DockPanel.SetDock(brand, Dock.Top);
@@ -399,7 +399,7 @@ public sealed class SetupWindow : Window
 				// A row is only ticked once it is DONE. One that is
 				// not keeps its number, and an optional one an empty
 				// ring.
-				: Ui.Icon(Ui.confirm, 15, Brand.Accent);
+				: Ui.Icon(Glyph.Check, 15, Brand.Accent);
 			// The empty ring of an undone optional step is drawn in translucent black instead of
 			// the secondary brush.
 			if (!done && Optional(s)) ((Border)badge).BorderBrush = new SolidColorBrush(Color.FromArgb(0x70, 0, 0, 0));
@@ -560,7 +560,7 @@ public sealed class SetupWindow : Window
 			Render();
 		};
 
-		var saved = Ui.Row(6, Ui.Icon(Ui.confirm, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, foreground: Brand.Accent));
+		var saved = Ui.Row(6, Ui.Icon(Glyph.Check, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, foreground: Brand.Accent));
 		// A null result from CheckAssistant counts as success and shows "It answered."; any other
 		// string is shown as the problem.
 		var test = Ui.Btn(Meow.Core.Language.Translate("Test it", "测试一下"), async () =>
@@ -890,7 +890,7 @@ public sealed class SetupWindow : Window
 	static UIElement StatusRow(string title, string detail, bool ok)
 	{
 		// A passed check gets the accent tick. Any other state gets the empty ring.
-		UIElement mark = ok ? Ui.Icon(Ui.confirm, 16, Brand.Accent) : new Ellipse16();
+		UIElement mark = ok ? Ui.Icon(Glyph.Check, 16, Brand.Accent) : new Ellipse16();
 		var text = Ui.Stack(1, Ui.Text(title, 14, FontWeights.Medium), Ui.Secondary(detail, 12));
 		return Ui.Beside(mark, text, 10);
 	}

@@ -103,7 +103,7 @@ public sealed class TrayIcon : IDisposable
 
     private void Update()
     {
-        icon.Icon = model.Status == BotStatus.Inactive ? off : on;
+        icon.Icon = model.Status == BotModel.BotStatus.Stopped ? off : on;
         var text = rr.aec.Mo() + MenuWindow.StatusText(model);
         // NotifyIcon rejects tooltips longer than 127 characters. Anything longer keeps its first
         // 126 characters and gets the suffix appended.
