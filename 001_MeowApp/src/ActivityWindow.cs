@@ -301,7 +301,7 @@ public partial class ActivityWindow : Window
         {
             CostRows.Children.Add(Ui.Text(
                 !costRead ? Meow.Core.Language.Translate("Reading usage", "使用量を取得しています") : cost is null ? Meow.Core.Language.Translate("Usage is unavailable", "使用量を取得できません") : Meow.Core.Language.Translate("No successful requests yet", "成功したリクエストはまだありません"),
-                14, brush: Ui.Res("Faint")));
+                14, color: Ui.Res("Faint")));
             return;
         }
 
@@ -318,11 +318,11 @@ public partial class ActivityWindow : Window
         {
             var text = new StackPanel();
             text.Children.Add(Ui.Text(title, 14));
-            text.Children.Add(Ui.Text(detail, 12, brush: Ui.Res("Faint")));
+            text.Children.Add(Ui.Text(detail, 12, color: Ui.Res("Faint")));
 
             // A row with no estimate shows "No price" in the faint brush instead of an amount.
             var value = Ui.Text(estimate is null ? Meow.Core.Language.Translate("No price", "価格なし") : Meow.Core.Language.Translate("About " + estimate, "約 " + estimate),
-                14, brush: estimate is null ? Ui.Res("Faint") : null);
+                14, color: estimate is null ? Ui.Res("Faint") : null);
             value.VerticalAlignment = VerticalAlignment.Center;
 
             CostRows.Children.Add(Ui.Leading(text, value, 10));
@@ -339,7 +339,7 @@ public partial class ActivityWindow : Window
         // common single-provider case.
         if (cost.Providers is null && cost.CostUsd is { } amount)
             Row(Meow.Core.Language.Translate("Estimated total", "見積もり合計"), Requests(cost.Requests),
-                new UsageCost { Provider = "", Requests = cost.Requests, CostUsd = amount }.Estimate);
+                new UsageCost { Provider = "", Model = "", Day = "", Requests = cost.Requests, CostUsd = amount }.Estimate);
 
         if (cost.Models is { Count: > 0 })
         {

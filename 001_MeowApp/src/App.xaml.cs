@@ -224,9 +224,9 @@ public partial class App : System.Windows.Application {
         try {
             if (Meow.Core.DeepLink.ActivationKey(link) is { } key) {
                 var license = App.Model.License;
-                var (title, message) = App.ActivationQuestion(key, license.CurrentKey);
+                var (title, message) = App.ActivationQuestion(key, license.ServerUrl);
                 if (Alert.Ask(title, message, new[] { Language.Translate(rr.aec.fY(), rr.aec.fy()), Language.Translate(rr.aec.Gm(), rr.aec.GN()) }) == 0) {
-                    var (atitle, amessage) = App.ActivationResult(await license.Activate(key), license.Summary());
+                    var (atitle, amessage) = App.ActivationResult(await license.ConnectAsync(key), license.Summary);
                     Alert.Ask(atitle, amessage, new[] { Language.Translate(rr.aec.OW(), rr.aec.Ow()) });
                 }
             }

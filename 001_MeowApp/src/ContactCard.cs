@@ -56,7 +56,7 @@ public sealed class ContactCard : Border
         var copy = Ui.Btn(
             Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc),
             () => { },
-            primary: true);
+            WindowsTemplates.Primary);
         // The label shows confirmation for 1500 ms and then reverts; a second click inside that
         // window starts another delay, and whichever delay ends first restores the label.
         copy.Click += async (_, _) =>
@@ -99,7 +99,7 @@ public sealed class ContactCard : Border
         var saveReport = Ui.Btn(
             Meow.Core.Language.Translate(StringCatalog.UiSave, StringCatalog.UiDSave),
             () => Ui.Open(Website.DiagnosticsHelp),
-            Ui.Res("Panel"),
+            "Panel",
             false);
         saveReport.Foreground = Brand.Accent;
         saveReport.FontSize = 12;

@@ -139,7 +139,7 @@ public sealed class MailSetupView : UserControl
             var banner = Ui.Row(6,
                 Ui.Icon(Glyph.Clock, 12, Ui.Res(Brand.Ink500)),
                 Ui.Text("Requires a Chromium browser (Chrome, Edge, Brave, Arc, Helium).",
-                    14, foreground: Ui.Res(Brand.Ink500)));
+                    14, color: Ui.Res(Brand.Ink500)));
             banner.Margin = new Thickness(0, 0, 0, 10);
             root.Children.Add(banner);
         }

@@ -289,7 +289,7 @@ public sealed class MenuWindow : Window
     /// Live alone is not enough. When the license refuses, the card shows watching, and Problems
     /// adds a license row instead.
     /// </summary>
-    private static bool Sending(BotModel model) => model.Settings.Live && model.License.Allows;
+    private static bool Sending(BotModel model) => model.Settings.Live && model.License.IsActive;
 
     /// <summary>
     /// Rows are added in a fixed order, and that order matters: when something is required, the
@@ -354,9 +354,9 @@ public sealed class MenuWindow : Window
 
         // Sending is switched on but the license refuses. The fix label depends on whether a
         // license is still pending, and the button opens the license settings.
-        if (model.Settings.Live && !model.License.Allows)
+        if (model.Settings.Live && !model.License.IsActive)
         {
-            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.fW(), Meow.rr.aec.fw()), model.License.Reason, model.License.Pending is null ? Meow.Core.Language.Translate(Meow.rr.aec.fY(), Meow.rr.aec.fy()) : Meow.Core.Language.Translate(Meow.rr.aec.fX(), Meow.rr.aec.fx()),
+            items.Add(new Problem(Meow.Core.Language.Translate(Meow.rr.aec.fW(), Meow.rr.aec.fw()), model.License.Summary, model.License.ServerUrl is null ? Meow.Core.Language.Translate(Meow.rr.aec.fY(), Meow.rr.aec.fy()) : Meow.Core.Language.Translate(Meow.rr.aec.fX(), Meow.rr.aec.fx()),
                 Required: false, ShowLicense));
         }
         return items;
@@ -383,7 +383,7 @@ public sealed class MenuWindow : Window
         // blocking.
         rows.Children.Add(Ui.Text(blocked
             ? (model.IsRunning ? Meow.Core.Language.Translate(Meow.rr.aec.GB(), Meow.rr.aec.Gb()) : Meow.Core.Language.Translate(Meow.rr.aec.GA(), Meow.rr.aec.Ga()))
-            : Meow.Core.Language.Translate(Meow.rr.aec.fZ(), Meow.rr.aec.fz()), Shadow, weight: FontWeights.SemiBold, foreground: Ui.Res("TextSecondary"), wrap: false));
+            : Meow.Core.Language.Translate(Meow.rr.aec.fZ(), Meow.rr.aec.fz()), Shadow, weight: FontWeights.SemiBold, color: Ui.Res("TextSecondary"), wrap: false));
 
         foreach (var item in problems)
         {
@@ -432,7 +432,7 @@ public sealed class MenuWindow : Window
         HideMenu();
         // Staleness is only asked about when the license allows. Without it, or with a fresh scan,
         // the recap opens directly.
-        if (model.License.Allows && Meow.Core.ReportSeason.IsStale(model.ContactsScannedAt?.ToLocalTime(), DateTime.Now))
+        if (model.License.IsActive && Meow.Core.ReportSeason.IsStale(model.ContactsScannedAt?.ToLocalTime(), DateTime.Now))
         {
             int choice = Alert.Ask(Meow.Core.Language.Translate("Want the last 12 months too?", Meow.rr.aec.GJ()),
                 Meow.Core.Language.Translate(Meow.rr.aec.Gj(), Meow.rr.aec.GK()),
@@ -493,10 +493,10 @@ public sealed class MenuWindow : Window
     private UIElement TimelineHeader()
     {
         // Both this link and each timeline row hide the card and open the activity window.
-        var heading = new Button { Style = Ui.StyleOf("Link"), Content = Ui.Text(Meow.Core.Language.Translate("Developer details", Meow.rr.aec.Gx()), Shadow, foreground: Ui.Res("TextSecondary"), wrap: false), ToolTip = Meow.Core.Language.Translate("For help solving a problem posted online", Meow.rr.aec.Gy()), Padding = new Thickness(0) };
+        var heading = new Button { Style = Ui.StyleOf("Link"), Content = Ui.Text(Meow.Core.Language.Translate("Developer details", Meow.rr.aec.Gx()), Shadow, color: Ui.Res("TextSecondary"), wrap: false), ToolTip = Meow.Core.Language.Translate("For help solving a problem posted online", Meow.rr.aec.Gy()), Padding = new Thickness(0) };
         heading.Click += (_, _) => { HideMenu(); ActivityWindow.Show(); };
 
-        var row = Ui.Leading(Ui.Text(Meow.Core.Language.Translate("Today", Meow.rr.aec.FR()), Shadow, weight: FontWeights.SemiBold, foreground: Ui.Res("TextSecondary"), wrap: false), heading);
+        var row = Ui.Leading(Ui.Text(Meow.Core.Language.Translate("Today", Meow.rr.aec.FR()), Shadow, weight: FontWeights.SemiBold, color: Ui.Res("TextSecondary"), wrap: false), heading);
         row.Margin = new Thickness(16, 0, 16, 4);
         return row;
     }
@@ -540,7 +540,7 @@ public sealed class MenuWindow : Window
                 new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }
             },
         };
-        var time = Ui.Text(Ui.ShortTime(entry.Time), Shadow, foreground: Ui.Res("TextSecondary"), wrap: false);
+        var time = Ui.Text(Ui.ShortTime(entry.Time), Shadow, color: Ui.Res("TextSecondary"), wrap: false);
         // Tabular digits give every digit the same width, so times of the same length line up.
         time.Typography.NumeralAlignment = FontNumeralAlignment.Tabular;
         time.VerticalAlignment = VerticalAlignment.Top;           // anchored beside the title's first line
@@ -608,7 +608,7 @@ public sealed class MenuWindow : Window
         }
         // Without a license the click does not switch anything on. It opens the license settings
         // instead.
-        if (!model.License.Allows)
+        if (!model.License.IsActive)
         {
             ShowLicense();
             return;
@@ -658,7 +658,7 @@ public sealed class MenuWindow : Window
     private static TextBlock Detail(ActivityLog.Entry entry)
     {
         // Errors wrap and are coloured, and every other detail stays on one line.
-        var text = Ui.Text(entry.Detail, Shadow, foreground: Ui.Res(entry.IsError ? "StatusError" : "TextSecondary"), wrap: entry.IsError);
+        var text = Ui.Text(entry.Detail, Shadow, color: Ui.Res(entry.IsError ? "StatusError" : "TextSecondary"), wrap: entry.IsError);
         if (entry.IsError)
         {
             text.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -694,7 +694,7 @@ public sealed class MenuWindow : Window
         liveCell.Content = Ui.Row(5, icon, label);
         // There are three tooltips: one while sending, one when sending could be turned on, and
         // one when the license is missing.
-        liveCell.ToolTip = live ? Meow.Core.Language.Translate("Meow is reading and sending: click to go back to only watching", Meow.rr.aec.gm()) : model.License.Allows ? Meow.Core.Language.Translate("Meow only reads your chats: click to turn on sending", Meow.rr.aec.gl()) : Meow.Core.Language.Translate("Meow only reads your chats: sending needs Meow App Key", Meow.rr.aec.gk());
+        liveCell.ToolTip = live ? Meow.Core.Language.Translate("Meow is reading and sending: click to go back to only watching", Meow.rr.aec.gm()) : model.License.IsActive ? Meow.Core.Language.Translate("Meow only reads your chats: click to turn on sending", Meow.rr.aec.gl()) : Meow.Core.Language.Translate("Meow only reads your chats: sending needs Meow App Key", Meow.rr.aec.gk());
     }
 
     private void ShowSettings() { HideMenu(); SettingsWindow.Show(model); }

@@ -175,7 +175,7 @@ public sealed class PeopleRoom : Border
     /// <summary>
     /// Re-evaluated on every read, so each refresh reflects the current licence state.
     /// </summary>
-    private bool Member => model.License.Active();
+    private bool Member => model.License.IsActive;
 
     /// <summary>
     /// Any kind other than Recap gets the timeline title.

@@ -80,11 +80,11 @@ public sealed class ReportWindow : Window
     {
         // A licence that is not active, or an empty directory, sends the user to the settings
         // window at the downloads feature instead of opening a page.
-        if (!model.License.IsActive() || model.Directory.Count == 0)
+        if (!model.License.IsActive || model.Directory.Count == 0)
         {
             Licensing.LogManager.Write("report",
                 $"{(kind == ReportKind.Recap ? Package.Label : Downloads.Label)} not opened ({from})." +
-                $" license={(model.License.IsActive() ? "active" : "expired")}");
+                $" license={(model.License.IsActive ? "active" : "expired")}");
             SettingsWindow.Show(model, Strings.DownloadsFeature);
             return;
         }
@@ -291,7 +291,7 @@ public sealed class ReportWindow : Window
     /// With a model, membership follows its licence. Without one, as in Render, it is true when an
     /// output folder is set.
     /// </summary>
-    bool Member => model?.License.IsActive() ?? output != null;
+    bool Member => model?.License.IsActive ?? output != null;
 
     async Task Load()
     {

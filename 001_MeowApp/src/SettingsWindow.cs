@@ -363,15 +363,15 @@ public sealed partial class SettingsWindow : Window
             // The notes row is collapsed whenever there is no note text.
             notes.Visibility = Shown(notes.Text.Length > 0);
         });
-        // The footer embeds UpdateModel.Version, with an extra segment chosen by A.b.B() between
+        // The footer embeds UpdateModel.Version, with an extra segment chosen by Licensing.LicenseManager.HasDefaultKey between
         // fixed texts in both languages.
         return Section(Translate(rr.aec.IR(), rr.aec.fu()), new UIElement[]
         {
             Ui.Leading(Ui.Beside(Ui.Text(Translate(rr.aec.Ir(), rr.aec.IS())), text), button),
             notes,
             Toggle(Translate(rr.aec.Is(), rr.aec.IT()), () => updates.AutoCheck, v => updates.AutoCheck = v, direct: true),
-        }, Translate(rr.aec.It() + UpdateModel.Version + (A.b.B() ? rr.aec.IU() : rr.aec.B()) + rr.aec.Iu(),
-              rr.aec.IV() + UpdateModel.Version + (A.b.B() ? rr.aec.Iv() : rr.aec.B()) + rr.aec.IW()));
+        }, Translate(rr.aec.It() + UpdateModel.Version + (Licensing.LicenseManager.HasDefaultKey ? rr.aec.IU() : rr.aec.B()) + rr.aec.Iu(),
+              rr.aec.IV() + UpdateModel.Version + (Licensing.LicenseManager.HasDefaultKey ? rr.aec.Iv() : rr.aec.B()) + rr.aec.IW()));
     }
 
     /// <summary>Everything a configured target needs from this user's configuration, with the one
@@ -865,8 +865,8 @@ public sealed partial class SettingsWindow : Window
         var devicesRow = Ui.Leading(Ui.Text(Translate(rr.aec.Kh(), rr.aec.KI())), devices);
         // The check and deactivate buttons call the licence directly, and their labels and enabled
         // state come from the refresher.
-        var check = Ui.Btn(Translate(rr.aec.Ki(), rr.aec.KJ()), () => license.f());
-        var deactivate = Ui.Btn(Translate(rr.aec.Kj(), rr.aec.KK()), () => license.G());
+        var check = Ui.Btn(Translate(rr.aec.Ki(), rr.aec.KJ()), () => license.RefreshAsync());
+        var deactivate = Ui.Btn(Translate(rr.aec.Kj(), rr.aec.KK()), () => license.ReleaseAsync());
         var actions = Ui.Row(8, check, deactivate);
         var input = new TextBox();
         Ui.Placeholder(input, rr.aec.Kk());
@@ -875,8 +875,8 @@ public sealed partial class SettingsWindow : Window
         var activate = Ui.Btn(Translate(rr.aec.fY(), rr.aec.fy()), () => { });
         activate.Click += (_, _) => _ = Activate();
         var entry = Ui.FieldWithButton(input, activate);
-        // Activation needs non-blank input and license.d() returning false.
-        void RefreshEnabled() => activate.IsEnabled = !license.d() && input.Text.Trim().Length > 0;
+        // Activation needs non-blank input and license.InFlight returning false.
+        void RefreshEnabled() => activate.IsEnabled = !license.InFlight && input.Text.Trim().Length > 0;
         // Enter submits rather than inserting a line, which a single-line form would discard anyway.
         input.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = Activate(); };
         input.TextChanged += (_, _) => RefreshEnabled();
@@ -886,7 +886,7 @@ public sealed partial class SettingsWindow : Window
         // that comes back for it.
         var request = new TextBox
         {
-            Text = license.amk(),
+            Text = license.DeviceId,
             IsReadOnly = true,
             FontFamily = Ui.Font(rr.aec.jL()),
             FontSize = 12,
@@ -897,14 +897,14 @@ public sealed partial class SettingsWindow : Window
         };
         var copy = Ui.Btn(Translate(rr.aec.KL(), rr.aec.Kl()), () => { });
         // After copying, the label changes and stays changed for the life of the window.
-        copy.Click += (_, _) => { Ui.Copy(license.amk()); copy.Content = Translate(rr.aec.px(), rr.aec.pY()); };
+        copy.Click += (_, _) => { Ui.Copy(license.DeviceId); copy.Content = Translate(rr.aec.px(), rr.aec.pY()); };
         var offlineKey = new TextBox();
         Ui.Placeholder(offlineKey, Translate(rr.aec.Kg(), rr.aec.KH()));
         var lease = new TextBox { TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, MinLines = 2, MaxLines = 4, VerticalContentAlignment = VerticalAlignment.Top };
         Ui.Placeholder(lease, Translate(rr.aec.KM(), rr.aec.Km()));
-        // A null message from license.A(lease, key) counts as success and clears both boxes. Any
+        // A null message from license.ApplyKey(lease, key) counts as success and clears both boxes. Any
         // other message is kept and shown in the note on the next refresh.
-        var use = Ui.Btn(Translate(rr.aec.KN(), rr.aec.Kn()), () => { message = license.A(lease.Text, offlineKey.Text); if (message is null) { lease.Text = rr.aec.B(); offlineKey.Text = rr.aec.B(); } Refresh(); });
+        var use = Ui.Btn(Translate(rr.aec.KN(), rr.aec.Kn()), () => { message = license.ApplyKey(lease.Text, offlineKey.Text); if (message is null) { lease.Text = rr.aec.B(); offlineKey.Text = rr.aec.B(); } Refresh(); });
         // Only the lease is required to enable the button; the offline key box may be blank.
         void RefreshUse() => use.IsEnabled = lease.Text.Trim().Length > 0;
         lease.TextChanged += (_, _) => RefreshUse();
@@ -920,28 +920,28 @@ public sealed partial class SettingsWindow : Window
 
         refreshers.Add(() =>
         {
-            // The dot takes the accent colour when license.E() is true and another resource
+            // The dot takes the accent colour when license.IsActive is true and another resource
             // otherwise.
-            dot.Fill = license.E() ? Brand.Accent : Ui.Res(rr.aec.eV());
-            summary.Text = license.e();
-            var key = license.A;
-            masked.Text = key is null ? rr.aec.B() : A.b.c(key);
+            dot.Fill = license.IsActive ? Brand.Accent : Ui.Res(rr.aec.eV());
+            summary.Text = license.Summary;
+            var key = license.ServerUrl;
+            masked.Text = key is null ? rr.aec.B() : Licensing.LicenseManager.MaskLicenseKey(key);
             // With a key, its masked form and the check and deactivate buttons show. Without one,
             // the activation field and the offline key box show instead.
             keyRow.Visibility = actions.Visibility = Shown(key is not null);
             entry.Visibility = offlineKey.Visibility = Shown(key is null);
-            // The device count appears only when there is a key and license.cei?.c() returns a
+            // The device count appears only when there is a key and license.LicenseDetails?.AmountUsed has a
             // value.
-            devicesRow.Visibility = Shown(key is not null && license.cei?.c() is not null);
-            if (license.cei?.c() is { } used)
-                devices.Text = Translate($"{used.a()}{rr.aec.py()}{used.B()}", $"{used.a()}{rr.aec.pZ()}{used.B()}");
-            check.Content = license.d() ? Translate(rr.aec.fP(), rr.aec.fp()) : Translate(rr.aec.Ki(), rr.aec.KJ());
-            check.IsEnabled = deactivate.IsEnabled = !license.d();
-            activate.Content = license.d() ? Translate(rr.aec.pz(), rr.aec.QA()) : Translate(rr.aec.fY(), rr.aec.fy());
+            devicesRow.Visibility = Shown(key is not null && license.LicenseDetails?.AmountUsed is not null);
+            if (license.LicenseDetails is { AmountUsed: not null } used)
+                devices.Text = Translate($"{used.AmountUsed}{rr.aec.py()}{used.AmountLimit}", $"{used.AmountUsed}{rr.aec.pZ()}{used.AmountLimit}");
+            check.Content = license.InFlight ? Translate(rr.aec.fP(), rr.aec.fp()) : Translate(rr.aec.Ki(), rr.aec.KJ());
+            check.IsEnabled = deactivate.IsEnabled = !license.InFlight;
+            activate.Content = license.InFlight ? Translate(rr.aec.pz(), rr.aec.QA()) : Translate(rr.aec.fY(), rr.aec.fy());
             RefreshEnabled();
-            // The message from the last activation or lease takes precedence over license.B, then
-            // license.b. The note is hidden only when all three are null.
-            var text = message ?? license.B ?? license.b;
+            // The message from the last activation or lease takes precedence over license.Error, then
+            // license.Notice. The note is hidden only when all three are null.
+            var text = message ?? license.Error ?? license.Notice;
             note.Text = text ?? rr.aec.B();
             note.Visibility = Shown(text is not null);
         });
@@ -957,7 +957,7 @@ public sealed partial class SettingsWindow : Window
             // Enter reaches here even when the button is disabled, so the same enablement rule
             // guards both paths.
             if (!activate.IsEnabled) return;
-            message = await license.C(input.Text);
+            message = await license.ConnectAsync(input.Text);
             // On success the field would otherwise still show the key just consumed.
             if (message is null) input.Text = rr.aec.B();
             Refresh();

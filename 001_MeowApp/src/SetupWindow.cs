@@ -308,7 +308,7 @@ public sealed class SetupWindow : Window
 		Step.Assistant => keySaved && model.Settings.ProviderProblem == null,
 		Step.You => model.Settings.OwnerWeChatIds.Count > 0,
 		Step.Mail => mailReported,
-		_ => model.License.IsValid(),
+		_ => model.License.IsActive,
 	};
 
 	/// <summary>
@@ -560,7 +560,7 @@ public sealed class SetupWindow : Window
 			Render();
 		};
 
-		var saved = Ui.Row(6, Ui.Icon(Glyph.Check, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, foreground: Brand.Accent));
+		var saved = Ui.Row(6, Ui.Icon(Glyph.Check, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, color: Brand.Accent));
 		// A null result from CheckAssistant counts as success and shows "It answered."; any other
 		// string is shown as the problem.
 		var test = Ui.Btn(Meow.Core.Language.Translate("Test it", "测试一下"), async () =>
@@ -570,7 +570,7 @@ public sealed class SetupWindow : Window
 			testResult = await model.CheckAssistant() ?? Meow.Core.Language.Translate("It answered.", "它已经回答了。");
 			testing = false;
 			Render();
-		}, emphasis: true);
+		}, WindowsTemplates.Primary);
 		var testRow = Ui.Row(10, Numbered(3, Meow.Core.Language.Translate("Check that it works", "检查它是否正常工作")), test);
 		var result = Ui.Note("");
 		// So the page, the fields, and the key box cannot come
@@ -637,7 +637,7 @@ public sealed class SetupWindow : Window
 		var entry = Ui.FieldWithButton(input, activate);
 		var note = Ui.Note("");
 		// Activation is allowed only when the text is not blank and no verification is running.
-		void updateActivate() => activate.IsEnabled = !license.IsVerifying() && input.Text.Trim().Length > 0;
+		void updateActivate() => activate.IsEnabled = !license.InFlight && input.Text.Trim().Length > 0;
 		input.KeyDown += (_, e) =>
 		{
 			if (e.Key == System.Windows.Input.Key.Enter) { _ = Activate(); e.Handled = true; }
@@ -648,7 +648,7 @@ public sealed class SetupWindow : Window
 		async Task Activate()
 		{
 			if (!activate.IsEnabled) return;
-			message = await license.Activate(input.Text);
+			message = await license.ConnectAsync(input.Text);
 			if (message == null) input.Text = "";
 			Render();
 		}
@@ -658,17 +658,17 @@ public sealed class SetupWindow : Window
 		// and only one is visible at a time.
 		refreshLicenseStep = () =>
 		{
-			var active = license.Key != null;
+			var active = license.ServerUrl != null;
 			row.Content = active
-				? StatusRow(Meow.Core.Language.Translate("License", "序列号"), license.Describe(), license.IsValid())
+				? StatusRow(Meow.Core.Language.Translate("License", "序列号"), license.Summary, license.IsActive)
 				: null;
 			row.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
 			entry.Visibility = active ? Visibility.Collapsed : Visibility.Visible;
-			activate.Content = license.IsVerifying() ? Meow.Core.Language.Translate("Verifying…", "验证中…") : Meow.Core.Language.Translate("Activate key", "激活密钥");
+			activate.Content = license.InFlight ? Meow.Core.Language.Translate("Verifying…", "验证中…") : Meow.Core.Language.Translate("Activate key", "激活密钥");
 			updateActivate();
 			// Shows the activation message first, then the license problem, then its notice, and
 			// hides the line when all three are null.
-			var shown = message ?? license.Problem ?? license.Notice;
+			var shown = message ?? license.Error ?? license.Notice;
 			note.Text = shown ?? "";
 			note.Visibility = shown == null ? Visibility.Collapsed : Visibility.Visible;
 		};
@@ -698,7 +698,7 @@ public sealed class SetupWindow : Window
 		var you = new StackPanel();
 		you.Children.Add(Numbered(1, Meow.Core.Language.Translate("Press Ctrl+A, then Ctrl+C. Anywhere on your computer works.", "按 Ctrl+A，然后按 Ctrl+C。电脑上的任意位置都可以。")));
 		you.Children.Add(Numbered(2, Meow.Core.Language.Translate("Bring WeChat back to the front.", "把微信带回到前台。")));
-		var add = Ui.Btn(readingOwner ? Meow.Core.Language.Translate("Reading WeChat…", "正在读取微信…") : Meow.Core.Language.Translate("Read from WeChat", "从微信读取"), () => AddOwner(), emphasis: true);
+		var add = Ui.Btn(readingOwner ? Meow.Core.Language.Translate("Reading WeChat…", "正在读取微信…") : Meow.Core.Language.Translate("Read from WeChat", "从微信读取"), () => AddOwner(), WindowsTemplates.Primary);
 		// Reading is blocked while the bot runs, as the note below explains, and while a read is
 		// under way.
 		add.IsEnabled = !readingOwner && !model.IsRunning;
@@ -722,7 +722,7 @@ public sealed class SetupWindow : Window
 				candidate = null;
 				ownerNote = "";
 				Render();
-			}, emphasis: true);
+			}, WindowsTemplates.Primary);
 			var no = Ui.Btn(Meow.Core.Language.Translate("Add", "添加"), () =>
 			{
 				if (!model.Settings.IsOwner(c.WeChatId))

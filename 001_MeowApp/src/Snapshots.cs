@@ -70,13 +70,13 @@ public static class Snapshots
         CostUsd = 3.93,
         Providers =
         [
-            new() { Provider = Meow.Core.Providers.DeepSeek.Id, Requests = 1255, CostUsd = 3.39, CostCny = 22.6 },
-            new() { Provider = Meow.Core.Providers.Anthropic.Id, Requests = 29, CostUsd = 0.54 },
+            new() { Day = "", Model = "", Provider = Meow.Core.Providers.DeepSeek.Id, Requests = 1255, CostUsd = 3.39, CostCny = 22.6 },
+            new() { Day = "", Model = "", Provider = Meow.Core.Providers.Anthropic.Id, Requests = 29, CostUsd = 0.54 },
         ],
         Models =
         [
-            new() { Provider = Meow.Core.Providers.DeepSeek.Id, Model = Meow.Core.Providers.DeepSeek.DefaultModel, Requests = 1255, Input = 2_099_910, CacheWrite = 0, CacheRead = 1_686_541, Output = 207_179, CostUsd = 3.39, CostCny = 22.6 },
-            new() { Provider = Meow.Core.Providers.Anthropic.Id, Model = Meow.Core.Providers.Anthropic.DefaultModel, Requests = 29, Input = 90, CacheWrite = 300_000, CacheRead = 213_459, Output = 2_821, CostUsd = 0.54 },
+            new() { Day = "", Provider = Meow.Core.Providers.DeepSeek.Id, Model = Meow.Core.Providers.DeepSeek.DefaultModel, Requests = 1255, Input = 2_099_910, CacheWrite = 0, CacheRead = 1_686_541, Output = 207_179, CostUsd = 3.39, CostCny = 22.6 },
+            new() { Day = "", Provider = Meow.Core.Providers.Anthropic.Id, Model = Meow.Core.Providers.Anthropic.DefaultModel, Requests = 29, Input = 90, CacheWrite = 300_000, CacheRead = 213_459, Output = 2_821, CostUsd = 0.54 },
         ],
         // Spread over a couple of days.
         Days =
