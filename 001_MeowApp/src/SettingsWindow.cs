@@ -359,7 +359,7 @@ public sealed partial class SettingsWindow : Window
             // Disabled while the updater reports itself busy, so a second check or install cannot
             // start from here.
             button.IsEnabled = !updates.Busy;
-            notes.Text = updates.Available?.G() ?? rr.aec.B();
+            notes.Text = updates.Available?.Details ?? rr.aec.B();
             // The notes row is collapsed whenever there is no note text.
             notes.Visibility = Shown(notes.Text.Length > 0);
         });

@@ -9,8 +9,8 @@ namespace Meow.Core;
 
 public sealed class ReplyService
 {
-    /// <summary>How the daemon stands: no address file, not answering, answering, or answering while a reply runs.</summary>
-    public enum State { Missing, Down, Running, Sending }
+    /// <summary>How the daemon stands: no address file, not answering, answering, answering while a reply runs, or held by the owner.</summary>
+    public enum State { Missing, Down, Running, Sending, Paused }
 
     public Uri BaseUrl { get; }
     public string Token { get; }
