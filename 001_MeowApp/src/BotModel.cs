@@ -156,17 +156,12 @@ public sealed class BotModel
     public void Stop()
     {
         AppState.WasRunning = false;
-        Halt();
-        Log(Language.Translate("Stopped.", "已停止。"));
-    }
-
-    private void Halt()
-    {
         run?.Cancel();
         run = null;
         awake.Hold(false);
         Status = BotStatus.Stopped;
         Notify();
+        Log(Language.Translate("Stopped.", "已停止。"));
     }
 
     /// <summary>Stops everything at exit; a bot that was running is resumed at the next launch.</summary>

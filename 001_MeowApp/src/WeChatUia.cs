@@ -120,9 +120,23 @@ public sealed partial class WeChatUia : IWeChat
 
     public Task<string> OpenChatName() => Task.Run(() => OpenName(Window()));
 
-    public async Task<IReadOnlyList<Bubble>> Read(string chat)
+    /// <summary>Opens the chat unless it is already the open one.</summary>
+    private async Task Ensure(string chat)
     {
         if (await OpenChatName() != chat) await Open(chat);
+    }
+
+    /// <summary>The open chat's input box, brought forward; null when there is none, and a draft in it stops the send.</summary>
+    private AutomationElement? EmptyInput()
+    {
+        if (InputBox(Forward()) is not { } input) return null;
+        if (((ValuePattern)input.GetCurrentPattern(ValuePattern.Pattern)).Current.Value.Length > 0) throw WeChatException.DraftInInput();
+        return input;
+    }
+
+    public async Task<IReadOnlyList<Bubble>> Read(string chat)
+    {
+        await Ensure(chat);
         return await Task.Run<IReadOnlyList<Bubble>>(() =>
         {
             var window = Window();
@@ -141,12 +155,10 @@ public sealed partial class WeChatUia : IWeChat
 
     public async Task<bool> Send(string chat, string text)
     {
-        if (await OpenChatName() != chat) await Open(chat);
+        await Ensure(chat);
         return await Task.Run(() =>
         {
-            var window = Forward();
-            if (InputBox(window) is not { } input) return false;
-            if (((ValuePattern)input.GetCurrentPattern(ValuePattern.Pattern)).Current.Value.Length > 0) throw WeChatException.DraftInInput();
+            if (EmptyInput() is not { } input) return false;
             Owner.Input.Own(() => { input.SetFocus(); ((ValuePattern)input.GetCurrentPattern(ValuePattern.Pattern)).SetValue(text); });
             Keys("{ENTER}");
             return true;
@@ -156,10 +168,8 @@ public sealed partial class WeChatUia : IWeChat
     public async Task<bool> SendFile(string chat, string path)
     {
         if (!System.IO.File.Exists(path)) return false;
-        if (await OpenChatName() != chat) await Open(chat);
-        var window = Forward();
-        if (InputBox(window) is not { } input) return false;
-        if (((ValuePattern)input.GetCurrentPattern(ValuePattern.Pattern)).Current.Value.Length > 0) throw WeChatException.DraftInInput();
+        await Ensure(chat);
+        if (EmptyInput() is not { } input) return false;
         // The file goes over the clipboard, which needs a single-threaded apartment.
         var done = new TaskCompletionSource<bool>();
         var thread = new Thread(() =>
@@ -199,7 +209,7 @@ public sealed partial class WeChatUia : IWeChat
     /// <summary>Opens the chat's profile card and reads the ID under its label.</summary>
     public async Task<string> WeChatId(string chat)
     {
-        if (await OpenChatName() != chat) await Open(chat);
+        await Ensure(chat);
         return await Task.Run(() =>
         {
             var window = Forward();
@@ -261,6 +271,7 @@ public sealed partial class WeChatUia : IWeChat
         var sessions = SessionList(window);
         var rows = sessions is null ? [] : Items(sessions).ToList();
         var open = OpenName(window);
+        var messages = MessageList(window) is not null;
         return new Compatibility.Facts
         {
             Window = true,
@@ -270,9 +281,9 @@ public sealed partial class WeChatUia : IWeChat
             SessionRows = rows.Count,
             NamedSessionRows = rows.Count(r => r.Current.Name.Length > 0),
             SearchField = SearchBox(window) is not null,
-            ChatOpen = MessageList(window) is not null,
+            ChatOpen = messages,
             ChatName = open.Length > 0,
-            MessageList = MessageList(window) is not null,
+            MessageList = messages,
             Input = InputBox(window) is not null,
         };
     }
