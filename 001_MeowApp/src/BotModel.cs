@@ -116,6 +116,7 @@ public sealed class BotModel
         if (!Preview)
         {
             Settings.Save();
+            Settings.WriteServiceConfig(AppPaths.ConfigFile);
             if (Settings.DiagnosticChanges(old) is { Count: > 0 } changes) Licensing.LogManager.Write("settings", string.Join("; ", changes));
         }
         Notify();
