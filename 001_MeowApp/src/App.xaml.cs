@@ -40,8 +40,30 @@ public partial class App : System.Windows.Application {
     /// </summary>
     public static BotModel Model { get; private set; } = null!;
 
+    /// <summary>
+    /// Adds the shared brushes, fonts and styles whose keys come from the hidden string table,
+    /// beside those that App.xaml names; most are ones App.xaml already holds.
+    /// </summary>
+    void AddResources() {
+        Resources[rr.aec.Mp()] = new System.Windows.Media.SolidColorBrush(Brand.AccentColor);
+        Resources[rr.aec.gb()] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1D, 0x1D, 0x1F));
+        Resources[rr.aec.Mu()] = Resources["Surface"];
+        Resources[rr.aec.bm()] = Resources["TextSecondary"];
+        Resources[rr.aec.bN()] = Resources["StatusError"];
+        Resources[rr.aec.eV()] = Resources["Danger"];
+        Resources[rr.aec.bn()] = Resources["Pale"];
+        Resources[rr.aec.kM()] = Resources["Hairline"];
+        Resources[rr.aec.MU()] = Resources["BodyFont"];
+        Resources[rr.aec.HT()] = new System.Windows.Media.FontFamily("Segoe Fluent Icons");
+        Resources[rr.aec.jL()] = new System.Windows.Media.FontFamily("Consolas");
+        foreach (var key in new[] { rr.aec.Gw(), rr.aec.Gd(), rr.aec.GD() })
+            Resources[key] = new Style(typeof(System.Windows.Controls.Button));
+        Resources[rr.aec.MV()] = new Style(typeof(System.Windows.Controls.CheckBox));
+    }
+
     protected override void OnStartup(StartupEventArgs e) {
         base.OnStartup(e);
+        AddResources();
 
         // Background-task mode: the snapshot writer.
         int snapIdx = Array.IndexOf(e.Args, rr.aec.Ci());

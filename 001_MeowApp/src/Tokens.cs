@@ -7,7 +7,7 @@ namespace Meow.App;
 public static class BrushToken
 {
     public const string Accent = "Accent", Border = "Separator", Grayish = "TextTertiary", Secondary = "TextSecondary",
-        Subtle = "Subtle", Sidebar = "Panel", LoweredBackground = "SegButton", RaisedBackground = "SurfaceElevated";
+        Subtle = "Subtle", Sidebar = "Sidebar", LoweredBackground = "SegButton", RaisedBackground = "SurfaceElevated";
 }
 
 public static class WindowsTemplates
