@@ -80,8 +80,9 @@ public static class Brand
 
     private static System.Collections.Generic.IReadOnlyList<System.Windows.Media.Imaging.BitmapFrame> LoadFrames(string path)
     {
+        using var stream = System.Windows.Application.GetResourceStream(new Uri(rr.aec.MQ() + path)).Stream;
         var frames = new System.Windows.Media.Imaging.IconBitmapDecoder(
-            System.Windows.Application.GetResourceStream(new Uri(rr.aec.MQ() + path)).Stream,
+            stream,
             System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
             System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames;
         // Frozen frames become immutable and can be used from any thread. Frames that cannot

@@ -350,7 +350,7 @@ public sealed class ReportWindow : Window
             core.NavigationCompleted += async (_, e) =>
             {
                 if (e.IsSuccess)
-                    await core.ExecuteScriptAsync("(async()=>{}" + code);
+                    await core.ExecuteScriptAsync("(async()=>{" + code + "\n})()");
             };
         }
         core.Navigate("https://" + Host + "/" + PageFile(kind));

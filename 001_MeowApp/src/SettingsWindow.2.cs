@@ -270,7 +270,7 @@ public sealed partial class SettingsWindow
         // A path under the home folder, matched case-insensitively, has that prefix replaced. With
         // home C:\Users\me, C:\Users\me\Shared becomes the replacement text followed by \Shared.
         // Other paths are shown unchanged.
-        return path.StartsWith(home, StringComparison.OrdinalIgnoreCase)
+        return (path + System.IO.Path.DirectorySeparatorChar).StartsWith(home + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             ? rr.aec.Kx() + path[home.Length..]
             : path;
     }

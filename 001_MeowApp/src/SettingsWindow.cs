@@ -842,7 +842,10 @@ public sealed partial class SettingsWindow : Window
         async Task RunCheck()
         {
             checking = true; Refresh();
-            checkResult = await model.CheckAssistant() ?? Translate(rr.aec.rO(), rr.aec.ro());
+            var checkedFor = S.ProviderInfo;
+            var answer = await model.CheckAssistant() ?? Translate(rr.aec.rO(), rr.aec.ro());
+            // A result for a provider switched away from meanwhile is dropped.
+            if (S.ProviderInfo == checkedFor) checkResult = answer;
             checking = false; Refresh();
         }
     }

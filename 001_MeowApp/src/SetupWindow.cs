@@ -711,14 +711,16 @@ public sealed class SetupWindow : Window
 			});
 		you.Children.Add(addRow);
 
-		// A found chat asks for confirmation. "Yes" just clears the prompt, while "Add" stores the
-		// ID if it is new and reports it.
+		// A found chat asks for confirmation. "Yes" stores the ID if it is new and clears the
+		// prompt, while "Add" also stores it and reports it.
 		if (candidate is { } c)
 		{
 			you.Children.Add(Ui.Divider(10));
 			var line = Ui.Text(Meow.Core.Language.Translate("We found " + c.Name + ". Is this right?", "我们找到了 " + c.Name + "。这是正确的吗？"), 14, null, null, true);
 			var yes = Ui.Btn(Meow.Core.Language.Translate("Yes, that's me", "是的，就是我"), () =>
 			{
+				if (!model.Settings.IsOwner(c.WeChatId))
+					model.Update(s => s.OwnerWeChatIds.Add(c.WeChatId));
 				candidate = null;
 				ownerNote = "";
 				Render();

@@ -148,8 +148,8 @@ public static class Snapshots
                     string.Join(Environment.NewLine, written)
                     + Environment.NewLine + (errors.Length > 0 ? "errors:" + Environment.NewLine + errors : ""));
             }
-            catch (IOException) { }
-            // Exit code 0 only when no capture recorded an error.
+            catch (IOException e) { errors.AppendLine("manifest: " + e); }
+            // Exit code 0 only when no capture recorded an error and the manifest was written.
             app.Shutdown(errors.Length == 0 ? 0 : 1);
         });
     }

@@ -84,7 +84,7 @@ public sealed class TrayIcon : IDisposable
 
     private static Drawing.Icon Load(string name)
     {
-        var stream = System.Windows.Application.GetResourceStream(new Uri(rr.aec.MO() + name)).Stream;
+        using var stream = System.Windows.Application.GetResourceStream(new Uri(rr.aec.MO() + name)).Stream;
 
         var size = 16;
         try

@@ -78,6 +78,7 @@ namespace Licensing {
                 // The salt is reread on every Start, so a salt file left in place keeps pseudonyms
                 // stable across runs.
                 salt = LoadOrCreateSalt(saltPath ?? SettingsPath);
+                writer?.CloseWriter();
                 writer = new LogWriter(dir, publicKey);
                 // On a first run Prune finds no directory and returns; the directory is created
                 // just below.

@@ -1,7 +1,8 @@
 /*
  * Keeps an in-memory copy of the contact file, loaded once by the constructor and guarded by one
  * lock. Load falls back to empty data for a null path, an unreadable file or bad JSON. Merge folds
- * a scan in and serializes under the lock, then writes after releasing it. Getters return copies
+ * a scan in, serializes and writes under the lock, so a later merge's file is never overwritten by
+ * an earlier one's. Getters return copies
  * or plain values, and name lookups count a name as usable only when exactly one contact carries
  * it.
  */
@@ -206,9 +207,8 @@ public sealed class ContactDirectory {
 			file.Complete = complete;
 
 			text = JsonSerializer.Serialize(file, Json);
+			Write(text);
 		}
-
-		Write(text);
 	}
 
 	public void Merge(ContactScan scan, DateTime? at = null) {

@@ -67,7 +67,7 @@ public static class Turns
     /// <summary>A reply WeChat puts into the message text as its last line; tried in order.</summary>
     public static readonly IReadOnlyList<string> QuotePatterns =
     [
-        "^(.*?[:：])\\s*「(.*)」$",
+        "^(.*?)[:：]\\s*「(.*)」$",
         "^「([^「」:：\\n]+)[:：]\\s*(.*)」$",
     ];
 
