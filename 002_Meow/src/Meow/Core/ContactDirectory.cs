@@ -170,7 +170,6 @@ public sealed class ContactDirectory {
 		passedOver ??= new HashSet<string>();
 		deactivated ??= new HashSet<string>();
 
-		string text;
 		lock (gate) {
 			Dictionary<string, Contact> byID = new();
 			foreach (var c in file.Contacts) {
@@ -206,8 +205,7 @@ public sealed class ContactDirectory {
 			file.ScannedAt = at ?? DateTime.UtcNow;
 			file.Complete = complete;
 
-			text = JsonSerializer.Serialize(file, Json);
-			Write(text);
+			Write(JsonSerializer.Serialize(file, Json));
 		}
 	}
 
