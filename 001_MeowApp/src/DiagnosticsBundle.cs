@@ -57,8 +57,8 @@ public static class DiagnosticsBundle
         // reply and an error give Replied 2, Failed 1, Asked 0.
         return new(
             StartTime: entries.Count == 0 ? null : entries.Min(e => e.Time), EndTime: entries.Count == 0 ? null : entries.Max(e => e.Time),
-            FirstCount: entries.Count(e => e.Kind == ActivityLog.Kind.Reply), SecondCount: entries.Count(e => e.Kind == ActivityLog.Kind.Quiet),
-            ThirdCount: entries.Count(e => e.Kind == ActivityLog.Kind.Error), FourthCount: entries.Count(e => e.Raw.StartsWith(Strings.DroppedPrefix, StringComparison.Ordinal)));
+            Replied: entries.Count(e => e.Kind == ActivityLog.Kind.Reply), Asked: entries.Count(e => e.Kind == ActivityLog.Kind.Quiet),
+            Failed: entries.Count(e => e.Kind == ActivityLog.Kind.Error), Dropped: entries.Count(e => e.Raw.StartsWith(Strings.DroppedPrefix, StringComparison.Ordinal)));
     }
 
     private static IEnumerable<(string Name, string Text)> CrashReports()

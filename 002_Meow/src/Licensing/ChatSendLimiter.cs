@@ -37,9 +37,9 @@ public sealed class ChatSendLimiter
         DateTime cutoff = moment.AddSeconds(-3600.0);
         foreach (List<DateTime> times in sentTimes.Values)
         {
-            times.RemoveAll((DateTime dateTime) => dateTime <= cutoff);
+            times.RemoveAll(time => time <= cutoff);
         }
-        int total = sentTimes.Values.Sum((List<DateTime> q) => q.Count);
+        int total = sentTimes.Values.Sum(times => times.Count);
         // Example: with PerChatLimit 3 and three sends to this chat in the hour, overChat is true
         // even if the total is under TotalLimit; a chat with no history counts as zero.
         bool overChat = (sentTimes.TryGetValue(chat, out List<DateTime>? value) ? value.Count : 0) >= PerChatLimit;
@@ -65,7 +65,7 @@ public sealed class ChatSendLimiter
     {
         if (!sentTimes.TryGetValue(chat, out List<DateTime>? times))
         {
-            times = (sentTimes[chat] = new List<DateTime>());
+            times = sentTimes[chat] = new List<DateTime>();
         }
         times.Add(at ?? DateTime.Now);
     }

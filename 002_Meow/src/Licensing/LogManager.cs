@@ -2,7 +2,7 @@
  * Keeps an encrypted diagnostic log behind one lock. Start checks the recipient key, loads or
  * creates the salt file, creates a LogWriter and prunes old files. Write then formats timestamped
  * lines, and the writer encrypts them into one file per day under a key that LogEncryptor agrees
- * with an ephemeral P-256 key. Until Start succeeds, Write and Flush2 do nothing and Pseudonymize
+ * with an ephemeral P-256 key. Until Start succeeds, Write and Flush do nothing and Pseudonymize
  * returns a fixed fallback.
  */
 using System;
@@ -189,7 +189,7 @@ namespace Licensing {
             }
         }
 
-        public static void Flush2()
+        public static void Flush()
         {
             lock (Gate)
             {
@@ -244,13 +244,13 @@ namespace Licensing {
                     + end.ToString(StringTable.LocalizedString112()) : null;
             var primary = summary == null ? StringTable.LocalizedString0() : StringTable.LocalizedString114()
                 + (range == null ? StringTable.LocalizedString0() : StringTable.LocalizedString115() + range + StringTable.LocalizedString116())
-                + StringTable.LocalizedString117() + summary.FirstCount + StringTable.LocalizedString118() + summary.SecondCount
-                + StringTable.LocalizedString119() + summary.ThirdCount + StringTable.LocalizedString120() + summary.FourthCount
+                + StringTable.LocalizedString117() + summary.Replied + StringTable.LocalizedString118() + summary.Asked
+                + StringTable.LocalizedString119() + summary.Failed + StringTable.LocalizedString120() + summary.Dropped
                 + StringTable.LocalizedString121();
             var secondary = summary == null ? StringTable.LocalizedString0() : StringTable.LocalizedString122()
                 + (range == null ? StringTable.LocalizedString0() : StringTable.LocalizedString123() + range + StringTable.LocalizedString124())
-                + StringTable.LocalizedString125() + summary.FirstCount + StringTable.LocalizedString126() + summary.SecondCount
-                + StringTable.LocalizedString127() + summary.ThirdCount + StringTable.LocalizedString128() + summary.FourthCount
+                + StringTable.LocalizedString125() + summary.Replied + StringTable.LocalizedString126() + summary.Asked
+                + StringTable.LocalizedString127() + summary.Failed + StringTable.LocalizedString128() + summary.Dropped
                 + StringTable.LocalizedString129();
             return StringTable.LocalizedString130() + primary + StringTable.LocalizedString131() + secondary + StringTable.LocalizedString132();
         }
@@ -291,8 +291,8 @@ namespace Licensing {
             return created;
         }
 
-        public sealed record LogSummary(DateTime? StartTime, DateTime? EndTime, int FirstCount, int SecondCount,
-            int ThirdCount, int FourthCount);
+        public sealed record LogSummary(DateTime? StartTime, DateTime? EndTime, int Replied, int Asked,
+            int Failed, int Dropped);
 
         /// <summary>
         /// One instance fixes one ephemeral key pair and one AES key; its PublicKey line lets the

@@ -16,19 +16,19 @@ public static class Glow
 	public static byte[] Make(byte[] pixels, int width, int height, double sigma = 12.0,
 		float saturation = 1.7f)
 	{
-		var size0 = width * 2;
-		var size = height * 2;
+		var canvasWidth = width * 2;
+		var canvasHeight = height * 2;
 		var linear = new float[256];
 		for (var i = 0; i < 256; i++) linear[i] = ToLinear(i / 255f);
 
-		var image = new float[size0 * size * 4];
+		var image = new float[canvasWidth * canvasHeight * 4];
 		for (var row = 0; row < height; row++)
 			for (var col = 0; col < width; col++)
 			{
 				var source = (row * width + col) * 4;
 				// A 100 by 40 source puts its pixel (0,0) at column 50, row 20 of the 200 by 80
 				// canvas.
-				var destination = ((row + height / 2) * size0 + col + width / 2) * 4;
+				var destination = ((row + height / 2) * canvasWidth + col + width / 2) * 4;
 				var alpha = pixels[source + 3] / 255f;
 				// Transparent pixels are skipped, which avoids division by zero and leaves zeros.
 				if (alpha == 0f) continue;
@@ -40,12 +40,12 @@ public static class Glow
 				image[destination + 3] = alpha;
 			}
 
-		Blur(image, size0, size, sigma);
+		Blur(image, canvasWidth, canvasHeight, sigma);
 
 		// 饱和化只发生在线性光上(预乘，因此 alpha 不变)；与屏幕上的字色无关，
 		// 让光晕更纯覆在桌面上。
 		var result = new byte[image.Length];
-		for (var i = 0; i < size0 * size; i++)
+		for (var i = 0; i < canvasWidth * canvasHeight; i++)
 		{
 			// Blurred alpha is clamped, and zero-alpha pixels stay all zero.
 			var alpha = Math.Clamp(image[i * 4 + 3], 0f, 1f);
