@@ -17,11 +17,11 @@ public sealed class Compatibility
     /// <summary>The app versions this cat has been driven against, as short versions.</summary>
     public static readonly IReadOnlySet<string> VerifiedVersions = new HashSet<string> { "1.0.1" };
 
-    private static string ItemChanged => StringTable.LocalizedString25();
+    private static string ItemWindow => StringTable.LocalizedString25();
 
     private static string ItemSignedIn => StringTable.LocalizedString26();
 
-    private static string ItemHandDown => StringTable.LocalizedString27();
+    private static string ItemLanguage => StringTable.LocalizedString27();
 
     private static string ItemChats => StringTable.LocalizedString28();
 
@@ -53,7 +53,7 @@ public sealed class Compatibility
         public bool LoggedIn { get; init; }
 
         /// <summary>
-        /// Null means the language could not be told; Judge fails the ItemHandDown check only then,
+        /// Null means the language could not be told; Judge fails the ItemLanguage check only then,
         /// and passes it for true or false.
         /// </summary>
         public bool? English { get; init; }
@@ -127,11 +127,11 @@ public sealed class Compatibility
         // never fails Passed by itself; the checks that depend on it turn Skipped instead.
         return
         [
-            Of(ItemChanged, f.Window, critical: false),
+            Of(ItemWindow, f.Window, critical: false),
 
             Of(ItemSignedIn, f.Window ? f.LoggedIn : null, critical: false),
 
-            Of(ItemHandDown, reached ? f.English is not null : null, critical: true),
+            Of(ItemLanguage, reached ? f.English is not null : null, critical: true),
 
             // There must be chat rows, and every one of them must carry a name.
             Of(ItemChats, reached && f.OnChats ? f.SessionRows > 0 && f.NamedSessionRows == f.SessionRows : null, critical: true),
@@ -150,9 +150,9 @@ public sealed class Compatibility
     /// </summary>
     private static string ProblemText(string id) => id switch
     {
-        _ when id == ItemChanged => Language.Translate(StringTable.LocalizedString31(), StringTable.LocalizedString32()),
+        _ when id == ItemWindow => Language.Translate(StringTable.LocalizedString31(), StringTable.LocalizedString32()),
         _ when id == ItemSignedIn => Language.Translate(StringTable.LocalizedString33(), StringTable.LocalizedString34()),
-        _ when id == ItemHandDown => Language.Translate(StringTable.LocalizedString35(), StringTable.LocalizedString36()),
+        _ when id == ItemLanguage => Language.Translate(StringTable.LocalizedString35(), StringTable.LocalizedString36()),
         _ => Language.Translate(StringTable.LocalizedString37(), StringTable.LocalizedString38()),
     };
 
@@ -161,9 +161,9 @@ public sealed class Compatibility
     /// </summary>
     private static string Title(string id) => id switch
     {
-        _ when id == ItemChanged => Language.Translate(StringTable.LocalizedString39(), StringTable.LocalizedString40()),
+        _ when id == ItemWindow => Language.Translate(StringTable.LocalizedString39(), StringTable.LocalizedString40()),
         _ when id == ItemSignedIn => Language.Translate(StringTable.LocalizedString41(), StringTable.LocalizedString42()),
-        _ when id == ItemHandDown => Language.Translate(StringTable.LocalizedString43(), StringTable.LocalizedString44()),
+        _ when id == ItemLanguage => Language.Translate(StringTable.LocalizedString43(), StringTable.LocalizedString44()),
         _ => Language.Translate(StringTable.LocalizedString45(), StringTable.LocalizedString46()),
     };
 }
