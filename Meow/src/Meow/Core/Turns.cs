@@ -468,8 +468,7 @@ public static class Turns
             // bubbles unchanged.
             // Every bubble gets a direction here; with no usable signature all of them become
             // incoming.
-            var prefixed = b with { Dir = sigs.Count > 0 && Signed(b.Text, sigs) ? Direction.Outgoing : Direction.Incoming };
-            return prefixed;
+            return b with { Dir = sigs.Count > 0 && Signed(b.Text, sigs) ? Direction.Outgoing : Direction.Incoming };
         }).ToList();
     }
 
@@ -503,7 +502,7 @@ public static class Turns
         // text.Length is an upper bound on the element count, used as the starting capacity.
         var graphemes = new List<string>(text.Length);
         var enumerator = StringInfo.GetTextElementEnumerator(text);
-        while (enumerator.MoveNext()) graphemes.Add((string)enumerator.Current);
+        while (enumerator.MoveNext()) graphemes.Add(enumerator.GetTextElement());
         return graphemes;
     }
 
