@@ -54,7 +54,7 @@ public sealed class ContactCard : Border
         // The button is given an empty action, and the real work is attached as an async Click
         // handler so it can await the label reset.
         var copy = Ui.Btn(
-            Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc),
+            Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiCopyZh),
             () => { },
             WindowsTemplates.Primary);
         // The label shows confirmation for 1500 ms and then reverts; a second click inside that
@@ -62,9 +62,9 @@ public sealed class ContactCard : Border
         copy.Click += async (_, _) =>
         {
             Contact.Copy();
-            copy.Content = Meow.Core.Language.Translate(StringCatalog.UiLDMsgc, StringCatalog.UiADMsgc);
+            copy.Content = Meow.Core.Language.Translate(StringCatalog.UiCopied, StringCatalog.UiCopiedZh);
             await Task.Delay(1500);
-            copy.Content = Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiDMsgc);
+            copy.Content = Meow.Core.Language.Translate(StringCatalog.UiCopy, StringCatalog.UiCopyZh);
         };
 
         // Being read-only, the box still lets the user select and copy the address by hand; no
@@ -89,7 +89,7 @@ public sealed class ContactCard : Border
 
         var attach = new CheckBox
         {
-            Content = Meow.Core.Language.Translate(StringCatalog.MsgDiagnosticReport, StringCatalog.MsgDiagnosticReportZhHant),
+            Content = Meow.Core.Language.Translate(StringCatalog.MsgDiagnosticReport, StringCatalog.MsgDiagnosticReportZh),
             IsChecked = true,
             FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center,
@@ -97,7 +97,7 @@ public sealed class ContactCard : Border
         // Whatever its variable name, this button only opens the diagnostics help page; the report
         // itself is written by ReportForMail.
         var saveReport = Ui.Btn(
-            Meow.Core.Language.Translate(StringCatalog.UiSave, StringCatalog.UiDSave),
+            Meow.Core.Language.Translate(StringCatalog.UiSave, StringCatalog.UiSaveZh),
             () => Ui.Open(Website.DiagnosticsHelp),
             "Panel",
             false);
@@ -136,19 +136,19 @@ public sealed class ContactCard : Border
                 // The exception message is appended to both language variants, so the detail
                 // appears whichever one Tr returns.
                 problem.Text = Meow.Core.Language.Translate(
-                    StringCatalog.LaunchDiagnostics + ex.Message,
-                    StringCatalog.LaunchDiagZhHant + ex.Message);
+                    StringCatalog.SaveReportFailed + ex.Message,
+                    StringCatalog.SaveReportFailedZh + ex.Message);
                 problem.Visibility = Visibility.Visible;
                 return null;
             }
         }
 
         var send = Ui.Btn(
-            Meow.Core.Language.Translate(StringCatalog.MsgWriteGmail, StringCatalog.MsgWriteGmailZhHant),
+            Meow.Core.Language.Translate(StringCatalog.MsgWriteGmail, StringCatalog.MsgWriteGmailZh),
             () => Ui.Open(Contact.GmailWith(ReportForMail())),
             Brand.ToggleOn);
         var write = Ui.Btn(
-            Meow.Core.Language.Translate(StringCatalog.MsgDefaultMailApp, StringCatalog.MsgDefaultMailAppZhHant),
+            Meow.Core.Language.Translate(StringCatalog.MsgDefaultMailApp, StringCatalog.MsgDefaultMailAppZh),
             () => Ui.Open(Contact.MailToWith(ReportForMail())));
         // Two equal columns; the 4-unit inner margins on each button add up to an 8-unit gap
         // between them.
@@ -162,12 +162,12 @@ public sealed class ContactCard : Border
         // click.
         Child = Ui.Stack(12,
             Ui.Stack(2,
-                Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgContact, StringCatalog.MsgContactZhHant), 14, FontWeights.SemiBold),
-                Ui.Secondary(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackAddress, StringCatalog.MsgFeedbackAddressZhHant), 12, wrap: true)),
+                Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgContact, StringCatalog.MsgContactZh), 14, FontWeights.SemiBold),
+                Ui.Secondary(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackAddress, StringCatalog.MsgFeedbackAddressZh), 12, wrap: true)),
             addressBox,
             Ui.Leading(attach, saveReport, 10),
             actions,
             problem,
-            Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackPrivacy, StringCatalog.MsgFeedbackPrivacyZhHant), 12, color: Ui.Res("TextSecondary"), wrap: true));
+            Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackPrivacy, StringCatalog.MsgFeedbackPrivacyZh), 12, color: Ui.Res("TextSecondary"), wrap: true));
     }
 }

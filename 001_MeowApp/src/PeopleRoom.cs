@@ -665,7 +665,7 @@ public sealed class PeopleRoom : Border
     private void AskAndScan()
     {
         var story = model.ReportAfterScan is { } kind
-            ? L.Translate("接下来会读取电脑里已有的通讯录，生成「" + (kind == ReportKind.Recap ? Strings.RecapTitle : Strings.TimelineTitle) + Strings.FilmContudo,
+            ? L.Translate("接下来会读取电脑里已有的通讯录，生成「" + (kind == ReportKind.Recap ? Strings.RecapTitle : Strings.TimelineTitle) + Strings.FilmPermissionNote,
                 "Next, your contacts already on this computer are read and \"" + (kind == ReportKind.Recap ? "年度回忆" : "时间") + "\" is made from them. Windows may ask once for your permission to look at contacts, and this time's connection is the choice for all of them.")
             : "";
         // Choosing the first button starts the scan. Cancelling clears the pending report kind set
@@ -787,7 +787,7 @@ public sealed class PeopleRoom : Border
                 Visibility = Visibility.Collapsed,
             };
             film.MediaOpened += (_, _) => Licensing.LogManager.Write("film",
-                Strings.FilmFilmDescription + Name(kind) + Strings.FilmFormat + (film.NaturalDuration.HasTimeSpan ? Strings.FilmSeconds + film.NaturalDuration.TimeSpan.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + Strings.FilmSecond : ""));
+                Strings.FilmLogPrefix + Name(kind) + Strings.FilmOpened + (film.NaturalDuration.HasTimeSpan ? Strings.FilmDurationSeparator + film.NaturalDuration.TimeSpan.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) + Strings.FilmSecondsUnit : ""));
             // Ignored if another film is showing. Pause holds the last frame under the end card.
             film.MediaEnded += (_, _) =>
             {
@@ -801,7 +801,7 @@ public sealed class PeopleRoom : Border
             // and speaker go away.
             film.MediaFailed += (_, e) =>
             {
-                Licensing.LogManager.Write("film", Strings.FilmFilmDescription + Name(kind) + Strings.FilmRead + e.ErrorException?.GetType().Name + ", 0x" + e.ErrorException?.HResult.ToString("X8"));
+                Licensing.LogManager.Write("film", Strings.FilmLogPrefix + Name(kind) + Strings.FilmFailed + e.ErrorException?.GetType().Name + ", 0x" + e.ErrorException?.HResult.ToString("X8"));
                 failed.Add(kind);
                 film.Visibility = Visibility.Collapsed;
                 Changed?.Invoke();

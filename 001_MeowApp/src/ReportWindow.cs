@@ -379,11 +379,11 @@ public sealed class ReportWindow : Window
                 Close();
                 break;
             case "avisos":
-                var erro = (string?)message["erro"];
+                var warning = (string?)message["erro"];
                 // Warnings without text, or with the debug prefix, are not logged.
-                if (erro is null || erro.StartsWith("[meow debug]"))
+                if (warning is null || warning.StartsWith("[meow debug]"))
                     break;
-                Licensing.LogManager.Write("report", erro);
+                Licensing.LogManager.Write("report", warning);
                 break;
             case "ts.err":
                 Licensing.LogManager.Write("report", "JS error: " + (string?)message["erro"]);
@@ -597,15 +597,15 @@ public sealed class ReportWindow : Window
             // cannot delete the finished video.
             video = null;
             current.file.Dispose();
-            var path2 = FreeName(title, ".mp4");
-            File.Move(current.path, path2);
-            Licensing.LogManager.Write("report", $"Saved the video: {new FileInfo(path2).Length / 1024} kB");
-            Reply("vid.fim", true, Path.GetFileName(path2), Copy([path2]));
+            var videoPath = FreeName(title, ".mp4");
+            File.Move(current.path, videoPath);
+            Licensing.LogManager.Write("report", $"Saved the video: {new FileInfo(videoPath).Length / 1024} kB");
+            Reply("vid.fim", true, Path.GetFileName(videoPath), Copy([videoPath]));
             if (output == null)
-                Reveal(path2);
+                Reveal(videoPath);
             else
             {
-                Console.WriteLine("Wrote " + path2);
+                Console.WriteLine("Wrote " + videoPath);
                 // In a headless run a finished video ends the app with exit code 0.
                 System.Windows.Application.Current.Shutdown(0);
             }

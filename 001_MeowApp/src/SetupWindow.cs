@@ -35,7 +35,7 @@ public sealed class SetupWindow : Window
 	static bool Optional(Step s) => s is Step.Mail or Step.License;
 
 	// The step titles, for the sidebar, in the visitor's language.
-	string Title_(Step s) => s switch
+	string StepTitle(Step s) => s switch
 	{
 		Step.WeChat => Meow.Core.Language.Translate("WeChat", "微信"),
 		Step.Assistant => Meow.Core.Language.Translate("Reply assistant", "回复助手"),
@@ -312,7 +312,7 @@ public sealed class SetupWindow : Window
 	};
 
 	/// <summary>
-	/// Heading and Subheading fall through to License for the last step, just as Title_ does.
+	/// Heading and Subheading fall through to License for the last step, just as StepTitle does.
 	/// </summary>
 	string Heading => step switch
 	{
@@ -404,7 +404,7 @@ public sealed class SetupWindow : Window
 			// the secondary brush.
 			if (!done && Optional(s)) ((Border)badge).BorderBrush = new SolidColorBrush(Color.FromArgb(0x70, 0, 0, 0));
 
-			var title = Ui.Text(Title_(s), 14, step == s ? FontWeights.SemiBold : FontWeights.Normal);
+			var title = Ui.Text(StepTitle(s), 14, step == s ? FontWeights.SemiBold : FontWeights.Normal);
 			var row = Ui.Row(10, badge, title);
 			if (Optional(s))
 				row.Children.Add(new TextBlock
@@ -725,7 +725,7 @@ public sealed class SetupWindow : Window
 				ownerNote = "";
 				Render();
 			}, WindowsTemplates.Primary);
-			var no = Ui.Btn(Meow.Core.Language.Translate("Add", "添加"), () =>
+			var addCandidate = Ui.Btn(Meow.Core.Language.Translate("Add", "添加"), () =>
 			{
 				if (!model.Settings.IsOwner(c.WeChatId))
 					model.Update(s => s.OwnerWeChatIds.Add(c.WeChatId));
@@ -733,7 +733,7 @@ public sealed class SetupWindow : Window
 				candidate = null;
 				Render();
 			}, BrushToken.Accent, true);
-			you.Children.Add(Ui.Leading(line, Ui.Row(6, yes, no), 10));
+			you.Children.Add(Ui.Leading(line, Ui.Row(6, yes, addCandidate), 10));
 		}
 
 		var count = model.Settings.OwnerWeChatIds.Count;

@@ -44,22 +44,22 @@ public static class Strings
     public const string AllowContacts = "Read contacts", RescanText = "Read again", FinishScan = "Finish reading";
     public const string AllowContactsTitle = "Read your contacts?", AllowContactsDetail = "Meow reads the contacts already on this computer. ",
         GalaxyTour = "Start";
-    public const string FilmContudo = "」。Windows 可能会请求一次查看联系人的权限。";
-    public const string FilmFilmDescription = "film ", FilmFormat = " opened", FilmSeconds = ", ", FilmSecond = " s", FilmRead = " failed: ";
+    public const string FilmPermissionNote = "」。Windows 可能会请求一次查看联系人的权限。";
+    public const string FilmLogPrefix = "film ", FilmOpened = " opened", FilmDurationSeparator = ", ", FilmSecondsUnit = " s", FilmFailed = " failed: ";
     public const string DownloadsFeature = "downloads";
 }
 
 public static class StringCatalog
 {
-    public const string UiCopy = "Copy", UiDMsgc = "复制", UiLDMsgc = "Copied", UiADMsgc = "已复制";
-    public const string UiSave = "Save a diagnostic report", UiDSave = "保存诊断报告";
-    public const string MsgDiagnosticReport = "Diagnostic report", MsgDiagnosticReportZhHant = "诊断报告";
-    public const string LaunchDiagnostics = "Could not save the report: ", LaunchDiagZhHant = "无法保存报告：";
-    public const string MsgWriteGmail = "Write in Gmail", MsgWriteGmailZhHant = "用 Gmail 写信";
-    public const string MsgDefaultMailApp = "Use my mail app", MsgDefaultMailAppZhHant = "用我的邮件应用";
-    public const string MsgContact = "Contact us", MsgContactZhHant = "联系我们";
-    public const string MsgFeedbackAddress = "Write to " + Contact.Email, MsgFeedbackAddressZhHant = "写信到 " + Contact.Email;
-    public const string MsgFeedbackPrivacy = "Only what you send is shared.", MsgFeedbackPrivacyZhHant = "只会分享你发送的内容。";
+    public const string UiCopy = "Copy", UiCopyZh = "复制", UiCopied = "Copied", UiCopiedZh = "已复制";
+    public const string UiSave = "Save a diagnostic report", UiSaveZh = "保存诊断报告";
+    public const string MsgDiagnosticReport = "Diagnostic report", MsgDiagnosticReportZh = "诊断报告";
+    public const string SaveReportFailed = "Could not save the report: ", SaveReportFailedZh = "无法保存报告：";
+    public const string MsgWriteGmail = "Write in Gmail", MsgWriteGmailZh = "用 Gmail 写信";
+    public const string MsgDefaultMailApp = "Use my mail app", MsgDefaultMailAppZh = "用我的邮件应用";
+    public const string MsgContact = "Contact us", MsgContactZh = "联系我们";
+    public const string MsgFeedbackAddress = "Write to " + Contact.Email, MsgFeedbackAddressZh = "写信到 " + Contact.Email;
+    public const string MsgFeedbackPrivacy = "Only what you send is shared.", MsgFeedbackPrivacyZh = "只会分享你发送的内容。";
 }
 
 public static class Strs
