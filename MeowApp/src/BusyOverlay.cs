@@ -247,11 +247,11 @@ public sealed class BusyOverlay
 public sealed class BusyView : System.Windows.Controls.Grid
 {
     /// <summary>
-    /// Me is parsed as the white shape and Ow as the accent-coloured one; both are drawn around
-    /// (0,0) and moved by the same OriginX/OriginY offset.
+    /// LeftHalf is parsed as the white shape and RightHalf as the accent-coloured one; both are
+    /// drawn around (0,0) and moved by the same OriginX/OriginY offset.
     /// </summary>
-    private const string Me = "M0.00 -310.00 C-19.64 -310.00 -39.28 -308.81 -58.71 -306.43 C-78.14 -304.06 -97.35 -300.50 -116.14 -295.80 L-193.59 -418.43 C-202.43 -432.43 -218.68 -439.93 -235.07 -437.57 C-251.46 -435.22 -264.94 -423.45 -269.49 -407.53 L-346.10 -139.11 C-355.98 -123.27 -364.22 -106.65 -370.64 -89.49 C-377.06 -72.33 -381.65 -54.63 -384.30 -36.69 C-386.95 -18.76 -387.65 -0.60 -386.39 17.46 C-385.13 35.51 -381.90 53.46 -376.80 70.96 C-371.69 88.47 -364.71 105.54 -356.02 121.90 C-347.33 138.26 -336.93 153.92 -325.04 168.67 C-313.14 183.42 -299.74 197.27 -285.07 210.04 C-270.40 222.82 -254.45 234.54 -237.47 245.08 C-220.49 255.62 -202.47 264.98 -183.66 273.06 C-164.85 281.15 -145.25 287.97 -125.11 293.45 C-104.97 298.93 -84.30 303.07 -63.36 305.84 C-42.42 308.61 -21.21 310.00 -0.00 310.00 L0.00 306.00 L6.00 306.00 L6.00 -306.00 L0.00 -306.00 Z";
-    private const string Ow = "M0.00 310.00 C21.21 310.00 42.42 308.61 63.36 305.84 C84.30 303.07 104.97 298.93 125.11 293.45 C145.25 287.97 164.85 281.15 183.66 273.06 C202.47 264.98 220.49 255.62 237.47 245.08 C254.45 234.54 270.40 222.82 285.07 210.04 C299.74 197.27 313.14 183.42 325.04 168.67 C336.93 153.92 347.33 138.26 356.02 121.90 C364.71 105.54 371.69 88.47 376.80 70.96 C381.90 53.46 385.13 35.51 386.39 17.46 C387.65 -0.60 386.95 -18.76 384.30 -36.69 C381.65 -54.63 377.06 -72.33 370.64 -89.49 C364.22 -106.65 355.98 -123.27 346.10 -139.11 L269.49 -407.53 C264.94 -423.45 251.46 -435.22 235.07 -437.57 C218.68 -439.93 202.43 -432.43 193.59 -418.43 L116.14 -295.80 C97.35 -300.50 78.14 -304.06 58.71 -306.43 C39.28 -308.81 19.64 -310.00 -0.00 -310.00 Z";
+    private const string LeftHalf = "M0.00 -310.00 C-19.64 -310.00 -39.28 -308.81 -58.71 -306.43 C-78.14 -304.06 -97.35 -300.50 -116.14 -295.80 L-193.59 -418.43 C-202.43 -432.43 -218.68 -439.93 -235.07 -437.57 C-251.46 -435.22 -264.94 -423.45 -269.49 -407.53 L-346.10 -139.11 C-355.98 -123.27 -364.22 -106.65 -370.64 -89.49 C-377.06 -72.33 -381.65 -54.63 -384.30 -36.69 C-386.95 -18.76 -387.65 -0.60 -386.39 17.46 C-385.13 35.51 -381.90 53.46 -376.80 70.96 C-371.69 88.47 -364.71 105.54 -356.02 121.90 C-347.33 138.26 -336.93 153.92 -325.04 168.67 C-313.14 183.42 -299.74 197.27 -285.07 210.04 C-270.40 222.82 -254.45 234.54 -237.47 245.08 C-220.49 255.62 -202.47 264.98 -183.66 273.06 C-164.85 281.15 -145.25 287.97 -125.11 293.45 C-104.97 298.93 -84.30 303.07 -63.36 305.84 C-42.42 308.61 -21.21 310.00 -0.00 310.00 L0.00 306.00 L6.00 306.00 L6.00 -306.00 L0.00 -306.00 Z";
+    private const string RightHalf = "M0.00 310.00 C21.21 310.00 42.42 308.61 63.36 305.84 C84.30 303.07 104.97 298.93 125.11 293.45 C145.25 287.97 164.85 281.15 183.66 273.06 C202.47 264.98 220.49 255.62 237.47 245.08 C254.45 234.54 270.40 222.82 285.07 210.04 C299.74 197.27 313.14 183.42 325.04 168.67 C336.93 153.92 347.33 138.26 356.02 121.90 C364.71 105.54 371.69 88.47 376.80 70.96 C381.90 53.46 385.13 35.51 386.39 17.46 C387.65 -0.60 386.95 -18.76 384.30 -36.69 C381.65 -54.63 377.06 -72.33 370.64 -89.49 C364.22 -106.65 355.98 -123.27 346.10 -139.11 L269.49 -407.53 C264.94 -423.45 251.46 -435.22 235.07 -437.57 C218.68 -439.93 202.43 -432.43 193.59 -418.43 L116.14 -295.80 C97.35 -300.50 78.14 -304.06 58.71 -306.43 C39.28 -308.81 19.64 -310.00 -0.00 -310.00 Z";
     /// <summary>
     /// Eyes use path units: each is 72 wide (2 × EyeRadius), and EyeCentres are offsets from the
     /// path origin.
@@ -298,13 +298,11 @@ public sealed class BusyView : System.Windows.Controls.Grid
         // Canvas sized to the mascot's path extent; the Viewbox below scales it uniformly to 168
         // wide, so every position inside stays in path units.
         var mark = new System.Windows.Controls.Canvas { Width = 776, Height = 750, ClipToBounds = false };
-        var head = Geometry.Parse(Me);
-        var earParts = Geometry.Parse(Ow);
         var offset = new TranslateTransform(OriginX, OriginY);
         // Children draw in the order added: the white shape first, the accent shape over it, then
         // the eyes on top.
-        mark.Children.Add(new Path { Data = head, Fill = System.Windows.Media.Brushes.White, RenderTransform = offset });
-        mark.Children.Add(new Path { Data = earParts, Fill = new SolidColorBrush(Brand.AccentColor), RenderTransform = offset });
+        mark.Children.Add(new Path { Data = Geometry.Parse(LeftHalf), Fill = System.Windows.Media.Brushes.White, RenderTransform = offset });
+        mark.Children.Add(new Path { Data = Geometry.Parse(RightHalf), Fill = new SolidColorBrush(Brand.AccentColor), RenderTransform = offset });
 
         foreach (var eye in eyes)
         {

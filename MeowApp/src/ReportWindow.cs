@@ -437,7 +437,7 @@ public sealed class ReportWindow : Window
             ["desativados"] = Math.Max(directory.DeactivatedRows, directory.Deactivated.Count),
             ["lang"] = Meow.Core.Language.Current == Meow.Core.AppLanguage.Chinese ? "zh-CN" : "en",
             ["export"] = output != null,
-            ["member"] = (bool?)Member,
+            ["member"] = Member,
         };
         foreach (var (name, value) in options)
             open[name] = value;
@@ -590,7 +590,7 @@ public sealed class ReportWindow : Window
             if (video is not { } current || current.next != seq || chunk == null)
                 throw new InvalidDataException("video part out of order or missing.");
             current.file.Write(Convert.FromBase64String(chunk));
-            this.video = current with { next = seq + 1 };
+            video = current with { next = seq + 1 };
             if (!last)
                 return;
             // The field is cleared before the file is closed and moved, so a later DropVideo

@@ -637,12 +637,12 @@ public sealed class SetupWindow : Window
 		var entry = Ui.FieldWithButton(input, activate);
 		var note = Ui.Note("");
 		// Activation is allowed only when the text is not blank and no verification is running.
-		void updateActivate() => activate.IsEnabled = !license.InFlight && input.Text.Trim().Length > 0;
+		void UpdateActivate() => activate.IsEnabled = !license.InFlight && input.Text.Trim().Length > 0;
 		input.KeyDown += (_, e) =>
 		{
 			if (e.Key == System.Windows.Input.Key.Enter) { _ = Activate(); e.Handled = true; }
 		};
-		input.TextChanged += (_, _) => updateActivate();
+		input.TextChanged += (_, _) => UpdateActivate();
 		// Guarded by the button's enabled state, so Enter on an empty field or during verification
 		// does nothing. A null result means success and clears the input.
 		async Task Activate()
@@ -665,7 +665,7 @@ public sealed class SetupWindow : Window
 			row.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
 			entry.Visibility = active ? Visibility.Collapsed : Visibility.Visible;
 			activate.Content = license.InFlight ? Meow.Core.Language.Translate("Verifying…", "验证中…") : Meow.Core.Language.Translate("Activate key", "激活密钥");
-			updateActivate();
+			UpdateActivate();
 			// Shows the activation message first, then the license problem, then its notice, and
 			// hides the line when all three are null.
 			var shown = message ?? license.Error ?? license.Notice;

@@ -357,7 +357,7 @@ public static class Snapshots
     {
         // The suffix is appended without a separator: page "API" with "api-funded" saves
         // settings-APIapi-funded.png.
-        static async Task Port(BotModel model, string page, string suffix)
+        static async Task PageShot(BotModel model, string page, string suffix)
         {
             var window = new SettingsWindow(model);
             await Show(window);
@@ -384,23 +384,23 @@ public static class Snapshots
         var balanced = Model(true, Lic.None, "deepseek");
         balanced.PreviewCompatibility(new Compatibility(
             "Measured on WeChat 3.9.9.34 //preview.", ReadableWeChat with { Input = false }, null));
-        await Port(balanced, "API", "api-funded");
+        await PageShot(balanced, "API", "api-funded");
 
         var versioned = Model(true, Lic.None, "deepseek");
         versioned.Updates.ShowPreview(SampleRelease, UpdateModel.Phase.Idle, 0);
-        await Port(versioned, "API", "api-update");
+        await PageShot(versioned, "API", "api-update");
 
         // These models are not live and use the non-default providers; the custom one shows the
         // local base URL from Model.
-        await Port(Model(false, Lic.None, Providers.Anthropic.Id), "Model", "api-claude");
-        await Port(Model(false, Lic.None, Providers.Custom.Id), "Model", "api-custom");
+        await PageShot(Model(false, Lic.None, Providers.Anthropic.Id), "Model", "api-claude");
+        await PageShot(Model(false, Lic.None, Providers.Custom.Id), "Model", "api-custom");
 
         var alerts = Model(false, Lic.None, "deepseek");
         alerts.PreviewMail = (false, null, null, null);
-        await Port(alerts, "E-mail", "api-alerts");
+        await PageShot(alerts, "E-mail", "api-alerts");
 
-        await Port(Model(true, Lic.Active, "deepseek"), "Account", "account-on");
-        await Port(Model(true, Lic.Problem, "deepseek"), "Account", "account-check");
+        await PageShot(Model(true, Lic.Active, "deepseek"), "Account", "account-on");
+        await PageShot(Model(true, Lic.Problem, "deepseek"), "Account", "account-check");
     }
 
     /// <summary>
