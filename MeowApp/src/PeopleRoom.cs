@@ -733,7 +733,7 @@ public sealed class PeopleRoom : Border
         var label = new TextBlock
         {
             Text = glyph,
-            FontFamily = Ui.Font(WindowsFonts.Segue),
+            FontFamily = Ui.Font(WindowsFonts.Body),
             FontSize = size,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,

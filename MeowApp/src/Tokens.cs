@@ -17,5 +17,5 @@ public static class WindowsTemplates
 
 public static class WindowsFonts
 {
-    public const string Heading = "HeadingFont", Segue = "BodyFont";
+    public const string Heading = "HeadingFont", Body = "BodyFont";
 }
