@@ -301,7 +301,7 @@ public partial class ActivityWindow : Window
         {
             CostRows.Children.Add(Ui.Text(
                 !costRead ? Meow.Core.Language.Translate("Reading usage", "使用量を取得しています") : cost is null ? Meow.Core.Language.Translate("Usage is unavailable", "使用量を取得できません") : Meow.Core.Language.Translate("No successful requests yet", "成功したリクエストはまだありません"),
-                14, color: Ui.Res("Faint")));
+                TextSize.Body, color: Ui.Res("Faint")));
             return;
         }
 
@@ -309,7 +309,7 @@ public partial class ActivityWindow : Window
         var first = true;
         void Head(string text)
         {
-            var title = Ui.Text(text, 14, FontWeights.SemiBold);
+            var title = Ui.Text(text, TextSize.Body, FontWeights.SemiBold);
             title.Margin = new Thickness(0, first ? 12 : 20, 0, 6);
             CostRows.Children.Add(title);
             first = false;
@@ -317,12 +317,12 @@ public partial class ActivityWindow : Window
         void Row(string title, string detail, string? estimate)
         {
             var text = new StackPanel();
-            text.Children.Add(Ui.Text(title, 14));
-            text.Children.Add(Ui.Text(detail, 12, color: Ui.Res("Faint")));
+            text.Children.Add(Ui.Text(title, TextSize.Body));
+            text.Children.Add(Ui.Text(detail, TextSize.Note, color: Ui.Res("Faint")));
 
             // A row with no estimate shows "No price" in the faint brush instead of an amount.
             var value = Ui.Text(estimate is null ? Meow.Core.Language.Translate("No price", "価格なし") : Meow.Core.Language.Translate("About " + estimate, "約 " + estimate),
-                14, color: estimate is null ? Ui.Res("Faint") : null);
+                TextSize.Body, color: estimate is null ? Ui.Res("Faint") : null);
             value.VerticalAlignment = VerticalAlignment.Center;
 
             CostRows.Children.Add(Ui.Leading(text, value, 10));

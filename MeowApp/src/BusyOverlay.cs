@@ -318,7 +318,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
         var title = new System.Windows.Controls.TextBlock
         {
             Text = Meow.Core.Language.Translate(Strs.Checking, Strs.PreparingScan),
-            FontSize = 26,
+            FontSize = TextSize.Display,
             FontWeight = FontWeights.SemiBold,
             Foreground = System.Windows.Media.Brushes.White,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
@@ -328,7 +328,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
         // Its text is never set here; the Count setter fills it.
         countText = new System.Windows.Controls.TextBlock
         {
-            FontSize = 14,
+            FontSize = TextSize.Body,
             Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(184, 255, 255, 255)),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new Thickness(0, 8, 0, 0)
@@ -337,7 +337,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
         var note = new System.Windows.Controls.TextBlock
         {
             Text = Meow.Core.Language.Translate(Strs.ScanNote, Strs.ScanNoteZh),
-            FontSize = 14,
+            FontSize = TextSize.Body,
             Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)),
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = System.Windows.TextAlignment.Center,
@@ -358,7 +358,7 @@ public sealed class BusyView : System.Windows.Controls.Grid
             Child = new System.Windows.Controls.TextBlock
             {
                 Text = "Esc",
-                FontSize = 12,
+                FontSize = TextSize.Note,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255))
             }
@@ -370,9 +370,9 @@ public sealed class BusyView : System.Windows.Controls.Grid
             Margin = new Thickness(0, 8, 0, 0),
             Children =
             {
-                new System.Windows.Controls.TextBlock { Text = Meow.Core.Language.Translate(Strs.PressToCancel, Strs.PressToCancelZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center },
+                new System.Windows.Controls.TextBlock { Text = Meow.Core.Language.Translate(Strs.PressToCancel, Strs.PressToCancelZh), FontSize = TextSize.Body, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center },
                 escTo,
-                new System.Windows.Controls.TextBlock { Text = Meow.Core.Language.Translate(Strs.Restart, Strs.RestartZh), FontSize = 14, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center }
+                new System.Windows.Controls.TextBlock { Text = Meow.Core.Language.Translate(Strs.Restart, Strs.RestartZh), FontSize = TextSize.Body, Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, 255, 255, 255)), VerticalAlignment = VerticalAlignment.Center }
             }
         };
 

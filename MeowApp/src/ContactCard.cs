@@ -75,7 +75,7 @@ public sealed class ContactCard : Border
             IsReadOnly = true,
             BorderThickness = new Thickness(0),
             Background = System.Windows.Media.Brushes.Transparent,
-            FontSize = 14,
+            FontSize = TextSize.Body,
             Padding = new Thickness(0),
         };
 
@@ -91,7 +91,7 @@ public sealed class ContactCard : Border
         {
             Content = Meow.Core.Language.Translate(StringCatalog.MsgDiagnosticReport, StringCatalog.MsgDiagnosticReportZh),
             IsChecked = true,
-            FontSize = 14,
+            FontSize = TextSize.Body,
             VerticalAlignment = VerticalAlignment.Center,
         };
         // Whatever its variable name, this button only opens the diagnostics help page; the report
@@ -102,12 +102,12 @@ public sealed class ContactCard : Border
             "Panel",
             false);
         saveReport.Foreground = Brand.Accent;
-        saveReport.FontSize = 12;
+        saveReport.FontSize = TextSize.Note;
         saveReport.Cursor = System.Windows.Input.Cursors.Hand;
 
         var problem = Ui.Text(
             UiStrings.Landing.Text("diagnostics_save_failed_detail"),
-            12,
+            TextSize.Note,
             color: System.Windows.Media.Brushes.IndianRed,
             wrap: true);
         // Stays hidden until a save attempt fails.
@@ -162,12 +162,12 @@ public sealed class ContactCard : Border
         // click.
         Child = Ui.Stack(12,
             Ui.Stack(2,
-                Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgContact, StringCatalog.MsgContactZh), 14, FontWeights.SemiBold),
-                Ui.Secondary(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackAddress, StringCatalog.MsgFeedbackAddressZh), 12, wrap: true)),
+                Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgContact, StringCatalog.MsgContactZh), TextSize.Body, FontWeights.SemiBold),
+                Ui.Secondary(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackAddress, StringCatalog.MsgFeedbackAddressZh), TextSize.Note, wrap: true)),
             addressBox,
             Ui.Leading(attach, saveReport, 10),
             actions,
             problem,
-            Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackPrivacy, StringCatalog.MsgFeedbackPrivacyZh), 12, color: Ui.Res("TextSecondary"), wrap: true));
+            Ui.Text(Meow.Core.Language.Translate(StringCatalog.MsgFeedbackPrivacy, StringCatalog.MsgFeedbackPrivacyZh), TextSize.Note, color: Ui.Res("TextSecondary"), wrap: true));
     }
 }

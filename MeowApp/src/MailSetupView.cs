@@ -139,7 +139,7 @@ public sealed class MailSetupView : UserControl
             var banner = Ui.Row(6,
                 Ui.Icon(Glyph.Clock, 12, Ui.Res(Brand.Ink500)),
                 Ui.Text("Requires a Chromium browser (Chrome, Edge, Brave, Arc, Helium).",
-                    14, color: Ui.Res(Brand.Ink500)));
+                    TextSize.Body, color: Ui.Res(Brand.Ink500)));
             banner.Margin = new Thickness(0, 0, 0, 10);
             root.Children.Add(banner);
         }
@@ -165,7 +165,7 @@ public sealed class MailSetupView : UserControl
         root.Children.Add(Ui.Divider(10));
 
         // This extra element appears only until an inbox reports.
-        var check = Reporting ? null : Ui.Secondary("Check", 12);
+        var check = Reporting ? null : Ui.Secondary("Check", TextSize.Note);
         root.Children.Add(Step(3, "Let it report", Reporting, InboxText,
             Ui.Btn("Open Gmail and Outlook", () => ChromeLinks.Open(ChromeLinks.MailTabs)), check));
     }
@@ -230,8 +230,8 @@ public sealed class MailSetupView : UserControl
         // Fixes the glyph at 16 wide so the check icon takes the same room as the ring.
         if (glyph is FrameworkElement gf) gf.Width = 16;
 
-        var column = Ui.Stack(1, Ui.Text(title, 14, FontWeights.Medium),
-            Ui.Secondary(detail, 12));
+        var column = Ui.Stack(1, Ui.Text(title, TextSize.Body, FontWeights.Medium),
+            Ui.Secondary(detail, TextSize.Note));
 
         var head = Ui.Leading(Ui.Beside(glyph, column, 10), action, 8);
         var stack = new StackPanel();

@@ -50,7 +50,7 @@ public sealed class MenuWindow : Window
     /// </summary>
     private DateTime hiddenAt;
     private readonly Image logo = new() { Width = 30, Height = 30 };
-    private readonly TextBlock status = Ui.Text(Meow.rr.aec.B(), 12, wrap: true);
+    private readonly TextBlock status = Ui.Text(Meow.rr.aec.B(), TextSize.Note, wrap: true);
     /// <summary>
     /// These controls start with placeholder instances and are replaced in Build, which the
     /// constructor calls before Render, so the fields are never null when used.
@@ -125,7 +125,7 @@ public sealed class MenuWindow : Window
         toggle = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
         attention = new StackPanel { Margin = new Thickness(Shadow, Shadow, Shadow, 0) };
         recap = new StackPanel { Margin = new Thickness(Shadow, Shadow, Shadow, 0) };
-        summary = new TextBlock { FontSize = 14, TextWrapping = TextWrapping.Wrap, LineHeight = 20, Margin = new Thickness(16, Shadow, 16, 6) };
+        summary = new TextBlock { FontSize = TextSize.Body, TextWrapping = TextWrapping.Wrap, LineHeight = 20, Margin = new Thickness(16, Shadow, 16, 6) };
         timeline = new StackPanel { Margin = new Thickness(8, 0, 8, 8) };
         liveCell = new Button { Style = Ui.StyleOf("IconCell") };
         more = new Button { Style = Ui.StyleOf("IconCell") };
@@ -391,7 +391,7 @@ public sealed class MenuWindow : Window
             // secondary text colour. The fixed width keeps both kinds of row aligned.
             var icon = Ui.Icon(item.Required ? "" : "", Shadow, item.Required ? Ui.Res(Meow.rr.aec.eV()) : Ui.Res("TextSecondary"));
             icon.Width = 14;
-            var text = Ui.Stack(1, Ui.Text(item.Id, 14, FontWeights.Medium, wrap: true), Ui.Secondary(item.Why, Shadow, true));
+            var text = Ui.Stack(1, Ui.Text(item.Id, TextSize.Body, FontWeights.Medium, wrap: true), Ui.Secondary(item.Why, Shadow, true));
             // The button's style follows Required as well, so the blocking fixes stand out from
             // the optional ones.
             var fix = Ui.Btn(item.Fix, item.Action, item.Required ? Meow.rr.aec.Gd() : Meow.rr.aec.GD(), true);
@@ -415,7 +415,7 @@ public sealed class MenuWindow : Window
         if (year is null) { return; }
 
         var icon = new Image { Width = 22, Height = 22, Source = Brand.LogoAt(22) };
-        var text = Ui.Text(Meow.Core.Language.Translate($"Your {year} recap is ready", $"{Meow.rr.aec.GG()}{year}{Meow.rr.aec.Gg()}"), 14, FontWeights.Medium, wrap: true);
+        var text = Ui.Text(Meow.Core.Language.Translate($"Your {year} recap is ready", $"{Meow.rr.aec.GG()}{year}{Meow.rr.aec.Gg()}"), TextSize.Body, FontWeights.Medium, wrap: true);
         var view = Ui.Btn(Meow.Core.Language.Translate("Take a look", Meow.rr.aec.Gh()), OpenSeasonRecap, Meow.rr.aec.Gd(), true);
 
         var row = Ui.Leading(Ui.Beside(icon, text), view);
@@ -551,7 +551,7 @@ public sealed class MenuWindow : Window
 
         Grid.SetColumn(dot, 1);
         // The title never wraps. The detail below it wraps only for errors.
-        var text = Ui.Stack(1, Ui.Text(entry.Title, 14, FontWeights.Medium, wrap: false), Detail(entry));
+        var text = Ui.Stack(1, Ui.Text(entry.Title, TextSize.Body, FontWeights.Medium, wrap: false), Detail(entry));
         Grid.SetColumn(text, 2);
 
         row.Children.Add(time);
@@ -568,7 +568,7 @@ public sealed class MenuWindow : Window
         liveCell.Click += (_, _) => ToggleSending();
 
         // The Settings cell is built once. Its label does not change with state.
-        var settings = Cell(Ui.Row(5, Ui.Icon("", Shadow, null), new TextBlock { Text = Meow.Core.Language.Translate("Settings", Meow.rr.aec.fJ()), FontSize = 14, VerticalAlignment = VerticalAlignment.Center }), Meow.Core.Language.Translate("Settings", Meow.rr.aec.fJ()), ShowSettings);
+        var settings = Cell(Ui.Row(5, Ui.Icon("", Shadow, null), new TextBlock { Text = Meow.Core.Language.Translate("Settings", Meow.rr.aec.fJ()), FontSize = TextSize.Body, VerticalAlignment = VerticalAlignment.Center }), Meow.Core.Language.Translate("Settings", Meow.rr.aec.fJ()), ShowSettings);
         more.Content = Ui.Icon("", Shadow, Ui.Res("TextTertiary"));
         more.Width = 52;
         // A fresh context menu is built on every click, anchored above the button.
@@ -685,7 +685,7 @@ public sealed class MenuWindow : Window
             icon.ClearValue(TextBlock.ForegroundProperty);
         }
 
-        var label = new TextBlock { Text = live ? Meow.Core.Language.Translate("Handling everything", Meow.rr.aec.gj()) : Meow.Core.Language.Translate("Only watching", Meow.rr.aec.Bb()), FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
+        var label = new TextBlock { Text = live ? Meow.Core.Language.Translate("Handling everything", Meow.rr.aec.gj()) : Meow.Core.Language.Translate("Only watching", Meow.rr.aec.Bb()), FontSize = TextSize.Body, VerticalAlignment = VerticalAlignment.Center };
         if (accent is not null)
         {
             label.Foreground = accent;

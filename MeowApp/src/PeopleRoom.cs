@@ -203,7 +203,7 @@ public sealed class PeopleRoom : Border
         var bar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         foreach (var kind in Films)
         {
-            var name = Ui.Text(Title(kind), 22, FontWeights.SemiBold, Brushes.White, false);
+            var name = Ui.Text(Title(kind), TextSize.Title, FontWeights.SemiBold, Brushes.White, false);
             name.FontFamily = Ui.Font(WindowsFonts.Heading);
             var mark = new Border
             {
@@ -331,7 +331,7 @@ public sealed class PeopleRoom : Border
         {
             CornerRadius = new CornerRadius(8), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(9),
             Background = Black(0.5), IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
-            Child = Ui.Text(L.Translate(Strings.ComingSoon, "即将推出"), 12, FontWeights.SemiBold, Brushes.White, false),
+            Child = Ui.Text(L.Translate(Strings.ComingSoon, "即将推出"), TextSize.Note, FontWeights.SemiBold, Brushes.White, false),
         };
 
         var sound = Icon(Glyph.Mute, 12);
@@ -443,9 +443,9 @@ public sealed class PeopleRoom : Border
     /// </summary>
     private void EndCard()
     {
-        var greeting = Ui.Text(L.Translate(Strings.FilmEnd, "结束"), 14, FontWeights.SemiBold, White(0.9), true);
+        var greeting = Ui.Text(L.Translate(Strings.FilmEnd, "结束"), TextSize.Body, FontWeights.SemiBold, White(0.9), true);
         greeting.TextAlignment = TextAlignment.Center;
-        var ask = Ui.Text(L.Translate(Strings.FilmAsk, "让时光照亮现在"), 26, FontWeights.SemiBold, Brand.Accent, false);
+        var ask = Ui.Text(L.Translate(Strings.FilmAsk, "让时光照亮现在"), TextSize.Display, FontWeights.SemiBold, Brand.Accent, false);
         ask.FontFamily = Ui.Font(WindowsFonts.Heading);
         ask.HorizontalAlignment = HorizontalAlignment.Center;
         var cta = Cta();
@@ -454,7 +454,7 @@ public sealed class PeopleRoom : Border
         {
             Style = Ui.StyleOf(WindowsTemplates.ChromeButton),
             HorizontalAlignment = HorizontalAlignment.Center,
-            Content = Ui.Row(5, Icon(Glyph.Replay, 12), Ui.Text(L.Translate(Strings.FilmReplay, "重播"), 12, null, null, false)),
+            Content = Ui.Row(5, Icon(Glyph.Replay, 12), Ui.Text(L.Translate(Strings.FilmReplay, "重播"), TextSize.Note, null, null, false)),
         };
         // Replay rewinds and clears the waiting state, so it plays even when system animations are
         // off.
@@ -481,9 +481,9 @@ public sealed class PeopleRoom : Border
 
     private UIElement Bar()
     {
-        var about = Ui.Text("", 14, null, White(0.85), true);
-        var mine = Ui.Text("", 14, FontWeights.SemiBold, Brand.Accent, true);
-        var tagline = Ui.Text(L.Translate(Strings.BrandTagline, "银河助手"), 12, null, White(0.4), true);
+        var about = Ui.Text("", TextSize.Body, null, White(0.85), true);
+        var mine = Ui.Text("", TextSize.Body, FontWeights.SemiBold, Brand.Accent, true);
+        var tagline = Ui.Text(L.Translate(Strings.BrandTagline, "银河助手"), TextSize.Note, null, White(0.4), true);
         var brand = Ui.Stack(5, about, mine, tagline);
         Grid.SetColumn(brand, 0);
         brand.VerticalAlignment = VerticalAlignment.Center;
@@ -549,7 +549,7 @@ public sealed class PeopleRoom : Border
     /// </summary>
     private Button Cta()
     {
-        var label = Ui.Text("", 14, FontWeights.SemiBold, null, true);
+        var label = Ui.Text("", TextSize.Body, FontWeights.SemiBold, null, true);
         label.TextAlignment = TextAlignment.Center;
         var button = new Button
         {
@@ -598,8 +598,8 @@ public sealed class PeopleRoom : Border
     {
         var rule = new Border { Height = 1, Background = White(0.08), SnapsToDevicePixels = true };
 
-        var heading = Ui.Text(L.Translate(Strings.FilmContacts, "通讯录"), 12, FontWeights.SemiBold, White(0.85), false);
-        var count = Ui.Text("", 12, null, White(0.55), false);
+        var heading = Ui.Text(L.Translate(Strings.FilmContacts, "通讯录"), TextSize.Note, FontWeights.SemiBold, White(0.85), false);
+        var count = Ui.Text("", TextSize.Note, null, White(0.55), false);
         count.Margin = new Thickness(10, 0, 10, 0);
 
         var scan = Small("", AskAndScan);
@@ -625,7 +625,7 @@ public sealed class PeopleRoom : Border
             group.Children.Add(part);
         }
 
-        var privacy = Ui.Text(L.Translate(Strings.FilmPrivacy, "银河助手"), 12, null, White(0.4), true);
+        var privacy = Ui.Text(L.Translate(Strings.FilmPrivacy, "银河助手"), TextSize.Note, null, White(0.4), true);
         privacy.Margin = new Thickness(0, 6, 0, 0);
 
         refreshers.Add(() =>

@@ -44,7 +44,7 @@ public sealed partial class SettingsWindow
         if (header is not null)
         {
             // A null header adds no title, so the card sits at the top of the section.
-            var title = Ui.Text(header, 14, FontWeights.SemiBold, null, true);
+            var title = Ui.Text(header, TextSize.Body, FontWeights.SemiBold, null, true);
             title.Margin = new(2, 0, 0, 8);
             stack.Children.Add(title);
         }
@@ -149,7 +149,7 @@ public sealed partial class SettingsWindow
             var value = Math.Clamp(get() + by, Low(), high);
             if (value != get()) Change(_ => set(value));
         }
-        var text = Ui.Text(rr.aec.B(), 14, null, null, true);
+        var text = Ui.Text(rr.aec.B(), TextSize.Body, null, null, true);
         var minus = Ui.Btn(rr.aec.Ku(), () => Step(-step));
         var plus = Ui.Btn(rr.aec.KV(), () => Step(step));
         minus.Width = plus.Width = 30;
@@ -216,7 +216,7 @@ public sealed partial class SettingsWindow
     private FrameworkElement Status(Func<string> text, Func<bool> ok)
     {
         var dot = Ui.Dot(Brand.Accent, 7);
-        var label = Ui.Text(rr.aec.B(), 14, null, null, true);
+        var label = Ui.Text(rr.aec.B(), TextSize.Body, null, null, true);
         refreshers.Add(() =>
         {
             var good = ok();
@@ -241,7 +241,7 @@ public sealed partial class SettingsWindow
     /// doing to it, choosing another and opening it.</summary>
     private UIElement FolderRow(string label, Func<string> get, Action<string> set)
     {
-        var path = Ui.Secondary(rr.aec.B(), 12, false);
+        var path = Ui.Secondary(rr.aec.B(), TextSize.Note, false);
         path.TextTrimming = TextTrimming.CharacterEllipsis;
         // The abbreviated path is also the tooltip, and the text trims with an ellipsis when it is
         // too wide.
@@ -283,11 +283,11 @@ public sealed partial class SettingsWindow
             // The whole list is rebuilt on each refresh, including the title and the empty
             // message.
             stack.Children.Clear();
-            stack.Children.Add(Ui.Text(title, 14, null, null, true));
+            stack.Children.Add(Ui.Text(title, TextSize.Body, null, null, true));
             var list = names();
             if (list.Count == 0)
             {
-                var none = Ui.Secondary(empty, 12, true);
+                var none = Ui.Secondary(empty, TextSize.Note, true);
                 none.Margin = new(0, 6, 0, 0);
                 stack.Children.Add(none);
             }

@@ -340,7 +340,7 @@ public sealed partial class SettingsWindow : Window
     {
         // The updater belongs to the app rather than to this window.
         var updates = model.Updates;
-        var text = Ui.Text(rr.aec.B(), 14, null, null, true);
+        var text = Ui.Text(rr.aec.B(), TextSize.Body, null, null, true);
         text.HorizontalAlignment = HorizontalAlignment.Right;
         text.TextAlignment = TextAlignment.Right;
         // One button does two jobs: with nothing available it starts a check, passing true; once
@@ -378,7 +378,7 @@ public sealed partial class SettingsWindow : Window
     /// that is currently wrong said in words.</summary>
     private UIElement CompatibilitySection()
     {
-        var text = Ui.Text(rr.aec.B(), 14, null, null, true);
+        var text = Ui.Text(rr.aec.B(), TextSize.Body, null, null, true);
         text.HorizontalAlignment = HorizontalAlignment.Right;
         text.TextAlignment = TextAlignment.Right;
         // The check runs with false and stays disabled while model.CompatibilityChecking is true;
@@ -438,7 +438,7 @@ public sealed partial class SettingsWindow : Window
     /// wrong if the account behind them turns out not to be the one WeChat is logged into.</summary>
     private UIElement AccountSection()
     {
-        var text = Ui.Text(rr.aec.B(), 14, null, Ui.Res(rr.aec.bm()));
+        var text = Ui.Text(rr.aec.B(), TextSize.Body, null, Ui.Res(rr.aec.bm()));
         text.HorizontalAlignment = HorizontalAlignment.Right;
         // Shows the account's name and id joined by a separator, or a fixed message when the model
         // has no account.
@@ -665,7 +665,7 @@ public sealed partial class SettingsWindow : Window
         // A null usage, or one with zero or negative requests, shows a single message and no rows.
         if (usage is null || usage.Requests <= 0)
         {
-            usageRows.Children.Add(Ui.Text(Translate(rr.aec.bu(), rr.aec.bV()), 14, null, Ui.Res(rr.aec.bm())));
+            usageRows.Children.Add(Ui.Text(Translate(rr.aec.bu(), rr.aec.bV()), TextSize.Body, null, Ui.Res(rr.aec.bm())));
             return;
         }
         // Per provider rather than one total, the current one first; a provider with no rate card
@@ -689,7 +689,7 @@ public sealed partial class SettingsWindow : Window
         foreach (var row in rows)
         {
             if (usageRows.Children.Count > 0) usageRows.Children.Add(Ui.Divider(10));
-            usageRows.Children.Add(Ui.Leading(Ui.Text(row.Metric), Ui.Text(row.Value, 14, null, Ui.Res(rr.aec.bm()))));
+            usageRows.Children.Add(Ui.Leading(Ui.Text(row.Metric), Ui.Text(row.Value, TextSize.Body, null, Ui.Res(rr.aec.bm()))));
         }
     }
 
@@ -719,7 +719,7 @@ public sealed partial class SettingsWindow : Window
         {
             IsReadOnly = true,
             FontFamily = Ui.Font(rr.aec.jL()),
-            FontSize = 12,
+            FontSize = TextSize.Note,
             BorderThickness = new(0),
             Background = Brushes.Transparent,
             Padding = new(0),
@@ -782,7 +782,7 @@ public sealed partial class SettingsWindow : Window
     private UIElement KeySection()
     {
         // The label names the current provider and is refreshed when the provider changes.
-        TextBlock keyLabel = Ui.Text(rr.aec.B(), 14, null, null, true);
+        TextBlock keyLabel = Ui.Text(rr.aec.B(), TextSize.Body, null, null, true);
         var key = Ui.Secret(rr.aec.B(), () => S.ProviderInfo.KeyPrompt, 280);
         // The provider the password box was last filled for. The box is reloaded only when the
         // provider differs, so ordinary refreshes don't wipe a key being typed.
@@ -795,7 +795,7 @@ public sealed partial class SettingsWindow : Window
         key.KeyDown += (_, e) => { if (e.Key == Key.Enter) SaveKey(); };
         var guide = Ui.Btn(Translate(rr.aec.KB(), rr.aec.Kb()), () => Ui.Open(Website.KeyGuide(S.ProviderInfo)));
         guide.VerticalAlignment = VerticalAlignment.Center;
-        var result = Ui.Secondary(rr.aec.B(), 12, true);
+        var result = Ui.Secondary(rr.aec.B(), TextSize.Note, true);
         var test = Ui.Btn(Translate(rr.aec.KC(), rr.aec.Kc()), () => _ = RunCheck());
         test.VerticalAlignment = VerticalAlignment.Center;
         void SaveKey()
@@ -860,11 +860,11 @@ public sealed partial class SettingsWindow : Window
         var license = model.License;
         string? message = null;
         var dot = Ui.Dot(Brand.Accent, 7);
-        var summary = Ui.Text(rr.aec.B(), 14, null, null, true);
+        var summary = Ui.Text(rr.aec.B(), TextSize.Body, null, null, true);
         var line = StatusRow(dot, summary, 320);
-        var masked = Ui.Text(rr.aec.B(), 14, null, Ui.Res(rr.aec.bm()));
+        var masked = Ui.Text(rr.aec.B(), TextSize.Body, null, Ui.Res(rr.aec.bm()));
         var keyRow = Ui.Leading(Ui.Text(Translate(rr.aec.Kg(), rr.aec.KH())), masked);
-        var devices = Ui.Text(rr.aec.B(), 14, null, Ui.Res(rr.aec.bm()));
+        var devices = Ui.Text(rr.aec.B(), TextSize.Body, null, Ui.Res(rr.aec.bm()));
         var devicesRow = Ui.Leading(Ui.Text(Translate(rr.aec.Kh(), rr.aec.KI())), devices);
         // The check and deactivate buttons call the licence directly, and their labels and enabled
         // state come from the refresher.
@@ -892,7 +892,7 @@ public sealed partial class SettingsWindow : Window
             Text = license.DeviceId,
             IsReadOnly = true,
             FontFamily = Ui.Font(rr.aec.jL()),
-            FontSize = 12,
+            FontSize = TextSize.Note,
             BorderThickness = new(0),
             Background = Brushes.Transparent,
             Padding = new(0),

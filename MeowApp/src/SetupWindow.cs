@@ -61,7 +61,7 @@ public sealed class SetupWindow : Window
 	/// Sidebar rows, cleared and refilled by RenderSidebar on each render.
 	/// </summary>
 	readonly StackPanel steps = new StackPanel();
-	readonly TextBlock heading = Ui.Text("", 22, FontWeights.SemiBold, null, true), subheading = Ui.Secondary("", 14, true);
+	readonly TextBlock heading = Ui.Text("", TextSize.Title, FontWeights.SemiBold, null, true), subheading = Ui.Secondary("", TextSize.Body, true);
 	/// <summary>
 	/// Holds the current step's form, which is swapped by Render.
 	/// </summary>
@@ -72,7 +72,7 @@ public sealed class SetupWindow : Window
 	/// </summary>
 	readonly TextBlock footerNote = new TextBlock
 	{
-		FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Right,
+		FontSize = TextSize.Note, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Right,
 		VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 12, 0),
 	};
 
@@ -245,12 +245,12 @@ public sealed class SetupWindow : Window
 		var logo = new System.Windows.Controls.Image { Source = Brand.LogoAt(36, false), Width = 36, Height = 36 };
 		var wordmark = Brand.WordmarkImage();
 		wordmark.Margin = new Thickness(0, 3, 0, 0);
-		var name = Ui.Stack(0, Ui.Secondary(Meow.Core.Language.Translate("Setting up", "正在设置"), 12), wordmark);
+		var name = Ui.Stack(0, Ui.Secondary(Meow.Core.Language.Translate("Setting up", "正在设置"), TextSize.Note), wordmark);
 		name.VerticalAlignment = VerticalAlignment.Center;
 		var brand = Ui.Row(10, logo, name);
 		brand.Margin = new Thickness(0, 0, 0, 22);
 		var language = Ui.Row(8, Ui.Icon(Glyph.Globe, 14, null), Interface.Picker(120));
-		var bottom = Ui.Stack(12, language, Ui.Secondary(Meow.Core.Language.Translate("You can change this later in Settings.", "您之后可以在设置中更改。"), 12));
+		var bottom = Ui.Stack(12, language, Ui.Secondary(Meow.Core.Language.Translate("You can change this later in Settings.", "您之后可以在设置中更改。"), TextSize.Note));
 		var dock = new DockPanel { Margin = new Thickness(20), LastChildFill = true };
 		DockPanel.SetDock(brand, Dock.Top);
 		DockPanel.SetDock(bottom, Dock.Bottom);
@@ -272,7 +272,7 @@ public sealed class SetupWindow : Window
 			Padding = new Thickness(28),
 		};
 		var close = Ui.Btn(Meow.Core.Language.Translate("Close", "关闭"), Close, BrushToken.Subtle);
-		close.FontSize = 14;
+		close.FontSize = TextSize.Body;
 		close.VerticalAlignment = VerticalAlignment.Center;
 		footerNote.Foreground = Ui.Res(BrushToken.Secondary);
 		footerButtons.VerticalAlignment = VerticalAlignment.Center;
@@ -404,12 +404,12 @@ public sealed class SetupWindow : Window
 			// the secondary brush.
 			if (!done && Optional(s)) ((Border)badge).BorderBrush = new SolidColorBrush(Color.FromArgb(0x70, 0, 0, 0));
 
-			var title = Ui.Text(StepTitle(s), 14, step == s ? FontWeights.SemiBold : FontWeights.Normal);
+			var title = Ui.Text(StepTitle(s), TextSize.Body, step == s ? FontWeights.SemiBold : FontWeights.Normal);
 			var row = Ui.Row(10, badge, title);
 			if (Optional(s))
 				row.Children.Add(new TextBlock
 				{
-					Text = Meow.Core.Language.Translate("optional", "可选"), FontSize = 12, Foreground = Ui.Res(BrushToken.Grayish),
+					Text = Meow.Core.Language.Translate("optional", "可选"), FontSize = TextSize.Note, Foreground = Ui.Res(BrushToken.Grayish),
 					Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
 				});
 			// The current step's row gets the raised background, and clicking any row jumps
@@ -438,7 +438,7 @@ public sealed class SetupWindow : Window
 		var check = model.WeChat;
 		var card = new StackPanel();
 		if (check == null)
-			card.Children.Add(Ui.Secondary(Meow.Core.Language.Translate("Checking WeChat…", "正在检查微信…"), 12));
+			card.Children.Add(Ui.Secondary(Meow.Core.Language.Translate("Checking WeChat…", "正在检查微信…"), TextSize.Note));
 		else
 		{
 			// Running shows the version when one was read. Otherwise it shows "Open and signed
@@ -492,14 +492,14 @@ public sealed class SetupWindow : Window
 		var providers = Ui.Combo(260);
 		foreach (var p in Providers.All)
 			providers.Items.Add(Ui.Choice(p.Label, p.Id));
-		var chooseLabel = Ui.Text(Meow.Core.Language.Translate("Provider", "服务商"), 14);
+		var chooseLabel = Ui.Text(Meow.Core.Language.Translate("Provider", "服务商"), TextSize.Body);
 		var pitch = Ui.Note("");
 		// The URL and model fields write to settings only when the value actually changes.
 		var url = Ui.Field(model.Settings.CustomBaseUrl, Meow.Core.Language.Translate("https://host/v1/chat/completions", "https://host/v1/chat/completions"),
 			v => { if (v != model.Settings.CustomBaseUrl) model.Update(s => s.CustomBaseUrl = v); });
 		var modelId = Ui.Field(model.Settings.Model, Meow.Core.Language.Translate("vendor/model-name", "vendor/model-name"),
 			v => { if (v != model.Settings.Model) model.Update(s => s.Model = v); });
-		var help = Ui.Text("", 14, null, null, true);
+		var help = Ui.Text("", TextSize.Body, null, null, true);
 		var getKey = Ui.Btn(Meow.Core.Language.Translate("Get your key", "获取密钥"), () => Ui.Open(Website.KeyGuide(model.Settings.ProviderInfo)));
 		getKey.HorizontalAlignment = HorizontalAlignment.Left;
 		// Set while refreshKeyStep selects the current provider, so that programmatic selection is
@@ -560,7 +560,7 @@ public sealed class SetupWindow : Window
 			Render();
 		};
 
-		var saved = Ui.Row(6, Ui.Icon(Glyph.Check, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), 12, color: Brand.Accent));
+		var saved = Ui.Row(6, Ui.Icon(Glyph.Check, 12, Brand.Accent), Ui.Text(Meow.Core.Language.Translate("Saved on this computer", "已保存到这台电脑"), TextSize.Note, color: Brand.Accent));
 		// A null result from CheckAssistant counts as success and shows "It answered."; any other
 		// string is shown as the problem.
 		var test = Ui.Btn(Meow.Core.Language.Translate("Test it", "测试一下"), async () =>
@@ -653,7 +653,7 @@ public sealed class SetupWindow : Window
 			Render();
 		}
 		var plans = Ui.Btn(Meow.Core.Language.Translate("See plans", "查看方案"), () => Ui.Open(Website.Pricing));
-		var forHelp = Ui.Secondary(Meow.Core.Language.Translate("For a one month, one year, or lifetime key.", "获取一个月、一年或终身密钥。"), 12);
+		var forHelp = Ui.Secondary(Meow.Core.Language.Translate("For a one month, one year, or lifetime key.", "获取一个月、一年或终身密钥。"), TextSize.Note);
 		// With a key present, the status row replaces the input. Both sit in the same grid cell,
 		// and only one is visible at a time.
 		refreshLicenseStep = () =>
@@ -687,7 +687,7 @@ public sealed class SetupWindow : Window
 			var nameField = Ui.Field(model.Settings.OwnerName, Meow.Core.Language.Translate("Me", "Me"), v => model.Update(s => s.OwnerName = v));
 			nameField.Width = 260;
 			nameCard = Card(Ui.Leading(
-				Ui.Text(Meow.Core.Language.Translate("Your name", "您的姓名"), 14, null, null, true),
+				Ui.Text(Meow.Core.Language.Translate("Your name", "您的姓名"), TextSize.Body, null, null, true),
 				nameField,
 				10));
 		}
@@ -706,7 +706,7 @@ public sealed class SetupWindow : Window
 		if (model.IsRunning)
 			addRow.Children.Add(new TextBlock
 			{
-				Text = Meow.Core.Language.Translate("Stop the bot first: it briefly opens its own chats.", "请先停止机器人：它会短暂打开自己的聊天。"), FontSize = 12, Foreground = Ui.Res(BrushToken.Secondary),
+				Text = Meow.Core.Language.Translate("Stop the bot first: it briefly opens its own chats.", "请先停止机器人：它会短暂打开自己的聊天。"), FontSize = TextSize.Note, Foreground = Ui.Res(BrushToken.Secondary),
 				Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
 			});
 		you.Children.Add(addRow);
@@ -716,7 +716,7 @@ public sealed class SetupWindow : Window
 		if (candidate is { } c)
 		{
 			you.Children.Add(Ui.Divider(10));
-			var line = Ui.Text(Meow.Core.Language.Translate("We found " + c.Name + ". Is this right?", "我们找到了 " + c.Name + "。这是正确的吗？"), 14, null, null, true);
+			var line = Ui.Text(Meow.Core.Language.Translate("We found " + c.Name + ". Is this right?", "我们找到了 " + c.Name + "。这是正确的吗？"), TextSize.Body, null, null, true);
 			var yes = Ui.Btn(Meow.Core.Language.Translate("Yes, that's me", "是的，就是我"), () =>
 			{
 				if (!model.Settings.IsOwner(c.WeChatId))
@@ -893,11 +893,11 @@ public sealed class SetupWindow : Window
 	{
 		// A passed check gets the accent tick. Any other state gets the empty ring.
 		UIElement mark = ok ? Ui.Icon(Glyph.Check, 16, Brand.Accent) : new Ellipse16();
-		var text = Ui.Stack(1, Ui.Text(title, 14, FontWeights.Medium), Ui.Secondary(detail, 12));
+		var text = Ui.Stack(1, Ui.Text(title, TextSize.Body, FontWeights.Medium), Ui.Secondary(detail, TextSize.Note));
 		return Ui.Beside(mark, text, 10);
 	}
 
-	static UIElement Numbered(int n, string text) => Numbered(n, Ui.Text(text, 14, null, null, true));
+	static UIElement Numbered(int n, string text) => Numbered(n, Ui.Text(text, TextSize.Body, null, null, true));
 
 	/// <summary>
 	/// Puts the step number beside the body text, aligned to its first line, with the body pinned
@@ -905,7 +905,7 @@ public sealed class SetupWindow : Window
 	/// </summary>
 	static UIElement Numbered(int n, TextBlock body)
 	{
-		var number = Ui.Text(n.ToString(Ui.English), 14, FontWeights.SemiBold, Ui.Res(BrushToken.Secondary));
+		var number = Ui.Text(n.ToString(Ui.English), TextSize.Body, FontWeights.SemiBold, Ui.Res(BrushToken.Secondary));
 		Ui.OnFirstLine(number, Ui.LineHeight(14), body.FontSize);
 		body.VerticalAlignment = VerticalAlignment.Top;
 		return Ui.Beside(number, body, 8);

@@ -54,7 +54,7 @@ public static class Ui
         // Sets the font, colours and icon on the window itself, so child controls inherit them
         // unless they set their own.
         window.FontFamily = Font(rr.aec.MU());
-        window.FontSize = 14;
+        window.FontSize = TextSize.Body;
         window.Foreground = Res(rr.aec.gb());
         window.Background = Res(rr.aec.Mu());
         window.Icon = Brand.AppIcon;
@@ -64,7 +64,7 @@ public static class Ui
     }
 
     /// A text label with the app's look. `wrap` lets long text flow onto further lines.
-    public static System.Windows.Controls.TextBlock Text(string text, double size = 14,
+    public static System.Windows.Controls.TextBlock Text(string text, double size = TextSize.Body,
         FontWeight? weight = null, Media.Brush? color = null, bool wrap = false)
     {
         // Wrapping and trimming are chosen together. Wrapped text never gets an ellipsis, and
@@ -84,7 +84,7 @@ public static class Ui
     }
 
     /// Secondary helper text – `textSecondary` at 12px, wrapping by default.
-    public static System.Windows.Controls.TextBlock Secondary(string text, double size = 12, bool wrap = true)
+    public static System.Windows.Controls.TextBlock Secondary(string text, double size = TextSize.Note, bool wrap = true)
         => Text(text, size, null, Res(rr.aec.bm()), wrap);
 
     /// A small note under the thing it describes – the styling honesty disclosures share.
@@ -277,7 +277,7 @@ public static class Ui
         // TextElement attached properties are inherited, so every text element inside the content
         // takes this font, size and colour unless it sets its own.
         System.Windows.Documents.TextElement.SetFontFamily(content, Font(rr.aec.MU()));
-        System.Windows.Documents.TextElement.SetFontSize(content, 14);
+        System.Windows.Documents.TextElement.SetFontSize(content, TextSize.Body);
         System.Windows.Documents.TextElement.SetForeground(content, Res(rr.aec.gb()));
         Media.TextOptions.SetTextFormattingMode(content, Media.TextFormattingMode.Display);
     }
@@ -286,7 +286,7 @@ public static class Ui
     public static System.Windows.Controls.ComboBox Combo(double width) => new()
     {
         Width = width,
-        FontSize = 14,
+        FontSize = TextSize.Body,
         VerticalAlignment = VerticalAlignment.Center,
     };
 
@@ -327,7 +327,7 @@ public static class Ui
         if (small)
         {
             button.Padding = new Thickness(10, 3, 10, 3);
-            button.FontSize = 12;
+            button.FontSize = TextSize.Note;
         }
         button.Click += (_, _) => action();
         return button;
